@@ -205,7 +205,7 @@ namespace PescaAuto {
       // For example, 1 rod with none in c.Levo reads "1 cana (0 contigo)", followed by the average
       // cost from MedioCana.
       oCanas.Text = c.Quantas + (c.Quantas == 1 ? " cana" : " canas") + " (" + contigo + " contigo)   ·   cada uma custou " + Mil(medio);
-      oArm.Text = ofi.Armadilhas + (ofi.Armadilhas == 1 ? " armadilha" : " armadilhas") + (ofi.Armadilhas > 0 ? "   ·   cada uma custou " + Mil(ofi.MedioArmadilha) : "");
+      oArm.Text = ofi.Armadilhas + (ofi.Armadilhas == 1 ? " armadilha" : " armadilhas") + (ofi.Armadilhas > 0 ? "   ·   cada uma custou " + Mil((long)Math.Round(ofi.MedioArmadilha)) : "");
       int visiveis = 0;
       for (int i = 0; i < 16; i++) {
         // visiveis ends up as the smaller of 16 and the material count, and it drives the layout

@@ -98,8 +98,8 @@ namespace PescaAuto {
             lEstado.ForeColor = cEstado;
             // boia: parada / a pescar / a puxar (minijogo activo)
             EstadoBoia be = !eng.Activo ? EstadoBoia.Parada
-                : (eng.Fase == "Minijogo activo" || eng.Fase == "Apanhado") ? EstadoBoia.APuxar
-                : EstadoBoia.APescar;
+                : (eng.Fase == "Minijogo activo" || eng.Fase == "Apanhado") ? EstadoBoia.Pica
+                : EstadoBoia.Pesca;
             pEstado.Estado = be;
             if (boiaCab != null) boiaCab.Estado = be;
 

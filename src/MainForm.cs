@@ -1,8 +1,8 @@
 /*
  * Holds the main window's state as the fields of a partial Form class: the controls of each tab
  * page, the timers, the shared objects for config, engine, stock and history, and bool flags.
- * Nothing here runs. Every field starts at its default (null, false or zero) except op, which is
- * made with the form, and the two set to false on purpose.
+ * Nothing here runs. Every field starts at its default (null, false or zero) except the two set
+ * to false on purpose; op, like the other data objects, is made in the constructor.
  */
 using System.Drawing;
 using System.Windows.Forms;
@@ -27,10 +27,10 @@ public partial class MainForm : Form {
     const int NITENS = 24;
     Diario diario;
     /// <summary>
-    /// op is the only object field made when the form is made; every other reference field stays
-    /// null until it is assigned, so using one before then throws NullReferenceException.
+    /// op, like every other reference field, stays null until it is assigned (the constructor
+    /// makes it), so using it before then throws NullReferenceException.
     /// </summary>
-    Operacoes op = new Operacoes();
+    Operacoes op;
     Caixa cGuardado, cContas, cIscas, cRegistos, cPartes;
     const int NPARTES = 8, HPARTES = 240;
     Label cvPeixe, cvSoPeixe, cvGastei, cvRecebi, cvTotal, cvTotalRot;

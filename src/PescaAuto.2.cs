@@ -578,7 +578,7 @@ public enum Resultado { Indefinido, Verde, Vermelho }
 /// <summary>
 /// JanelaRegistos uses these values to colour its rows.
 /// </summary>
-public enum Nivel { Info, Ok, Aviso, Erro, Destaque }
+public enum Nivel { Info, Ok, Aviso, Erro, Destaque, Adiante }
 
 // Como uma mensagem aparece: pergunta (sim, não), informação (ok), ou um erro.
 public enum Tipo { Info, Pergunta, Aviso, Erro, Ok }

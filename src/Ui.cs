@@ -53,7 +53,7 @@ namespace PescaAuto
         /// Height follows the font size as ceil(s × 2.1) + 6, so 9 pt gives 19 + 6 = 25 px. Sizes
         /// of 14 and above use Tema.Num two points larger and ignore st.
         /// </summary>
-        public static Label Rot(string t, int x, int y, int w, Color c, float s, FontStyle st)
+        public static Label Rot(string t, int x, int y, int w, Color c, float s = 9f, FontStyle st = FontStyle.Regular)
         {
             Label r = new RotuloEscuro();
             r.Text = t; r.Left = x; r.Top = y; r.Width = w;
@@ -87,7 +87,7 @@ namespace PescaAuto
         /// otherwise by 1. The start value is clamped into [min, max] first, because NumericUpDown
         /// throws on out-of-range values.
         /// </summary>
-        public static NumericUpDown Num(int x, int y, int w, decimal min, decimal max, decimal val, int dec, string dica)
+        public static NumericUpDown Num(int x, int y, int w, decimal min, decimal max, decimal val, int dec = 0, string dica = null)
         {
             NumericUpDown n = new CampoNumero();
             n.Left = x + RECUO; n.Top = y;
@@ -107,7 +107,7 @@ namespace PescaAuto
         /// DropDownList keeps the text read-only; the DrawItem handler paints the rows of the open
         /// list, shading the selected one in the border colour.
         /// </summary>
-        public static ComboBox Combo(int x, int y, int w, string dica)
+        public static ComboBox Combo(int x, int y, int w, string dica = null)
         {
             ComboBox c = new ComboEscuro();
             c.Left = x + RECUO; c.Top = y + 3; c.Width = w - RECUO * 2;
@@ -139,7 +139,7 @@ namespace PescaAuto
             return t;
         }
 
-        public static CaixaEscura Chk(string t, int x, int y, int w, bool val, string dica)
+        public static CaixaEscura Chk(string t, int x, int y, int w, bool val, string dica = null)
         {
             CaixaEscura c = new CaixaEscura();
             c.Text = t; c.Left = x; c.Top = y; c.Width = w; c.Checked = val;
