@@ -547,6 +547,8 @@ namespace PescaAuto
 				MostrarPrecos();
 				MostrarCal();
 				MostrarLicenca();
+				MostrarOficina();
+				MostrarResultados();
 			}
 			catch (Exception ex)
 			{

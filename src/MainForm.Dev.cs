@@ -340,6 +340,8 @@ namespace PescaAuto
                 lCanasComp.Text = stock.CanasCompradas.ToString();
             }
             finally { stkAMostrar = false; }
+            // os mesmos números nas caixas do Preparar (ao abrir, o bolso já guardado)
+            MostrarIscasSes();
         }
 
         /// <summary>

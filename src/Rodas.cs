@@ -68,6 +68,10 @@ namespace PescaAuto
             if (h != null) h.Handled = true;
             Roda.Passar(this, e.Delta);
         }
+
+        // Como no .NET: escrever o texto por código acaba a mudança (o Mono deixava-a presa e a
+        // primeira tecla do jogador não contava como edição).
+        public override string Text { get { return base.Text; } set { base.Text = value; ChangingText = false; } }
     }
 
     // Lista de escolha pintada no molde escuro: o texto escolhido e uma seta
