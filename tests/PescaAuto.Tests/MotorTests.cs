@@ -1,25 +1,23 @@
 /*
  * Runs the fishing engine (Engine) on the stand-in for the Windows screen, keyboard and game
  * (stubs/janelas.c, libjanelas.so beside the test assembly, reached through PescaAuto's dllmap):
- * a session that casts, sees the bite, reels on the cursor and reads the green result; a session
- * that waits while another window is in front; and the rule that reads the result colour.
+ * a session that waits while another window is in front, and the rule that reads the result
+ * colour. A session that casts, reels and reads the green result runs through the window in
+ * PescaTests.
  * The settings (pesca.ini) and the stand-in's key log live in a temporary folder.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using PescaAuto;
 using Xunit;
 
 namespace PescaAuto.Testes
 {
+    [Collection("Pasta")]
     public class MotorTests : IDisposable
     {
-        // a primeira isca e lancada a mao, no jogo
-        [DllImport("libjanelas.so")] static extern void keybd_event(byte vk, byte sc, uint flags, int extra);
-
         // o que o sucedaneo le do pesca.ini
         static readonly string[] NOMES = { "RefW", "RefH", "CalW", "CalH", "ColA", "ColB", "ColC", "BarraTopo", "BarraFundo",
             "ZonaAltMin", "ZonaAltMax", "CurAltMin", "CurAltMax", "CurR", "CurG", "CurB", "ZonaRMin", "ZonaRMax",
@@ -53,31 +51,6 @@ namespace PescaAuto.Testes
             var sw = Stopwatch.StartNew();
             while (!cond() && sw.ElapsedMilliseconds < ms) Thread.Sleep(50);
             return cond();
-        }
-
-        [Fact]
-        public void PescaNoJogoLancaPuxaEContaOVerde()
-        {
-            var eng = new Engine(cfg);
-            // recolhe o que estiver na linha e lanca a primeira isca a mao
-            foreach (int vk in new[] { cfg.TeclaPuxar, cfg.TeclaLancar }) { keybd_event((byte)vk, 0, 0, 0); keybd_event((byte)vk, 0, 2, 0); }
-            int antes = File.Exists(teclas) ? File.ReadAllText(teclas).Length : 0;
-            eng.Arrancar();
-            try
-            {
-                // o peixe da isca lancada a mao: verde; depois a app lanca a isca seguinte
-                Assert.True(Ate(() => eng.St.Verdes >= 1 && eng.St.Iscas >= 1, 15000), "verdes " + eng.St.Verdes + ", iscas " + eng.St.Iscas + ", fase " + eng.Fase);
-            }
-            finally { eng.Parar(); eng.Esperar(5000); }
-            Assert.Equal("Rapido (BitBlt)", eng.ModoCaptura);
-            Assert.True(eng.St.Ciclos >= 1 && eng.St.Acertos >= 1);
-            // no registo do jogo: pica, a app puxa, verde, e a app lanca outra isca
-            string log = File.ReadAllText(teclas).Substring(antes);
-            int iMordida = log.IndexOf("mordida");
-            int iPuxar = log.IndexOf(string.Format("tecla 0x{0:X2} baixo", cfg.TeclaPuxar), iMordida + 1);
-            int iVerde = log.IndexOf("verde", iPuxar + 1);
-            Assert.True(iMordida >= 0 && iPuxar > iMordida && iVerde > iPuxar, log);
-            Assert.True(log.IndexOf(string.Format("tecla 0x{0:X2} baixo", cfg.TeclaLancar), iVerde) > iVerde, log);
         }
 
         [Fact]
