@@ -49,6 +49,9 @@ namespace PescaAuto.Testes
         {
             if (f == null || f.IsDisposed) return;
             f.Close();
+            // a janela fechada não pára os relógios: no processo dos testes continuariam a bater
+            foreach (string t in new[] { "tmr", "tmrTeclas", "amostra" })
+                Campo<System.Windows.Forms.Timer>(f, t)?.Stop();
             Bombear(100);
             if (!f.IsDisposed) f.Dispose();
         }
