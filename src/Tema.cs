@@ -201,7 +201,7 @@ namespace PescaAuto
                 Tema.Apagado, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
             // The text starts 10 px after the measured time column.
             TextRenderer.DrawText(g, l.Texto, fonte, new Rectangle(x + w + 10, e.Bounds.Y, e.Bounds.Width, e.Bounds.Height),
-                cor, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+                cor, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
         }
     }
 
