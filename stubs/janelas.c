@@ -16,7 +16,8 @@
  * PESCA_JANELA  title of the front window (default "FiveM");
  * PESCA_TECLAS  log of keys and game events, "ms tecla 0x31 baixo|cima" and "ms mordida|verde|
  *               vermelho|fugiu", ms since the library started (default /tmp/pesca_teclas.txt);
- * PESCA_MORDIDA_MS  fixed wait from a cast to the bite (default 1.5 to 4 s at random).
+ * PESCA_MORDIDA_MS  fixed wait from a cast to the bite (default 2.5 to 5 s at random, so a fish
+ *               never bites before the engine has settled after the cast).
  * GetAsyncKeyState reads the X keyboard (XQueryKeymap; 0 without a display) and the keys held
  * through keybd_event. RegisterHotKey answers 0, so the program polls. Every call is thread safe.
  * Build: gcc -shared -fPIC -O2 -o libjanelas.so janelas.c -lX11 -lpthread
@@ -117,7 +118,7 @@ static void registar(long t, const char *s)
 static long esperaMordida(void)
 {
     const char *e = getenv("PESCA_MORDIDA_MS");
-    return e && *e ? atol(e) : 1500 + sorte(2500);
+    return e && *e ? atol(e) : 2500 + sorte(2500);
 }
 
 // o peixe pica: zona cinzenta num sitio ao acaso, cursor a varrer a barra
