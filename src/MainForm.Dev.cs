@@ -425,23 +425,7 @@ namespace PescaAuto
 
         void StkVender(int i)
         {
-            if (stkItem[i] == null) return;
-            Stock.Item it = stock.Achar(op.Lista(stkCat[i]), stkItem[i]);
-            if (it == null || it.Total <= 0) return;
-            string cat = stkCat[i];
-            int q, p;
-            // Não se vende mais do que se tem.
-            using (Compra c = new Compra("Vendi " + Bonito(it.Nome).ToLower(),
-                "Quantos vendeste? (tens " + it.Total + ")", it.Total, it.Preco, null, 0, null, true))
-            {
-                c.Maximo(it.Total);
-                if (c.ShowDialog(this) != DialogResult.OK) return;
-                q = c.Qtd; p = c.Preco;
-            }
-            Antes("venda de " + q + " " + it.Nome);
-            op.Vender(cat, it.Nome, q, p);
-            Reg("vendi " + q + " " + Bonito(it.Nome).ToLower() + " por " + Mil((long)q * p), Nivel.Ok);
-            Depois();
+            if (stkItem[i] != null) VenderGuardado(stkCat[i], stkItem[i]);
         }
 
         // Uma compra de peixe ou de um item: entra no stock com o que custou e sai do dinheiro.

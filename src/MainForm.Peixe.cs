@@ -356,8 +356,13 @@ namespace PescaAuto
         // Vendi parte do que está guardado nesta linha, ao preço que o jogo deu.
         void VendiGuardado(int i)
         {
-            if (gItem[i] == null) return;
-            Stock.Item it = stock.Achar(op.Lista(gCat[i]), gItem[i]);
+            if (gItem[i] != null) VenderGuardado(gCat[i], gItem[i]);
+        }
+
+        // A venda de parte de um peixe ou item guardado (desta página e do Stock).
+        void VenderGuardado(string cat, string nome)
+        {
+            Stock.Item it = stock.Achar(op.Lista(cat), nome);
             // Não se vende o que não se tem.
             if (it == null || it.Total <= 0) return;
             int q, p;
@@ -369,7 +374,7 @@ namespace PescaAuto
                 q = c.Qtd; p = c.Preco;
             }
             Antes("venda de " + q + " " + it.Nome);
-            op.Vender(gCat[i], it.Nome, q, p);
+            op.Vender(cat, it.Nome, q, p);
             Reg("vendi " + q + " " + Bonito(it.Nome).ToLower() + " por " + Mil((long)q * p), Nivel.Ok);
             Depois();
         }
