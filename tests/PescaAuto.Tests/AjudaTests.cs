@@ -102,6 +102,11 @@ namespace PescaAuto.Testes
             Assert.Equal(0x7A, g.TeclaArrancar);
             Assert.Equal(0x7A, C<Atalhos>("atalhos").VkArrancar);
             Assert.Contains("F11", C<BotaoEscuro>("bArrancar").Text);
+
+            // o que mudou no Preparar está no cartão dos Ajustes ao voltar à Ajuda
+            C<NumericUpDown>("nGanhoC").Value = 45;
+            tabs.SelectedTab = aj;
+            Assert.Equal(45, C<NumericUpDown>("aGanhoC").Value);
         }
 
         [Fact]
