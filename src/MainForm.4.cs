@@ -47,6 +47,7 @@ namespace PescaAuto
             stock.Guardar();
             MostrarStock();
             Calcular();
+            MostrarResultados();
         }
 
         /// <summary>

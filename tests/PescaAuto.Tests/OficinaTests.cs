@@ -104,6 +104,9 @@ namespace PescaAuto.Testes
             Assert.Equal("Perderam 30.000", T("rLucro"));
             Stock s = Janela.Campo<Stock>(f, "stock");
             Assert.Equal(60, s.Achar(s.Isca, "Caranguejo").Total);
+            // o preço de hoje do caranguejo chega logo aos Resultados
+            Janela.Campo<NumericUpDown>(f, "oPrecoCar").Value = 2500;
+            Assert.Contains("comprado, 2.500", T("rcCaranguejo"));
 
             // a calculadora junta o que as canas e as armadilhas pedem (a truta vem das iscas)
             Janela.Campo<NumericUpDown>(f, "cNCanas").Value = 2;
