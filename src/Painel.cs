@@ -225,8 +225,6 @@ namespace PescaAuto
             inicio = Cursor.Position;
             caixaInicio = Bounds;
             tamInicio = tam;
-            // O canto de cima à esquerda passa a ser o sítio escolhido.
-            px = Left - ecra.Bounds.Left; py = Top - ecra.Bounds.Top;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
@@ -251,7 +249,7 @@ namespace PescaAuto
             base.OnMouseUp(e);
             if (modo == 0) return;
             modo = 0;
-            // Um clique sem arrastar não muda nada.
+            // Um clique sem arrastar não muda nada: só um arrasto escolhe o sítio.
             if (Bounds == caixaInicio && tam == tamInicio) return;
             ecra = Screen.FromRectangle(Bounds);
             px = Left - ecra.Bounds.Left; py = Top - ecra.Bounds.Top;

@@ -332,6 +332,10 @@ namespace PescaAuto.Testes
             Janela.Campo<BotaoEscuro>(f, "bAjustarPainel").PerformClick();
             Assert.True(p.AAjustar);
             Rectangle ecra = Screen.PrimaryScreen.Bounds;
+            // um clique sem arrastar deixa-o seguir o canto
+            Arrastar(p, new Point(20, 10), Point.Empty);
+            p.Canto(0);
+            Assert.Equal(Screen.PrimaryScreen.WorkingArea.Left + Uf.E(16), p.Left);
             Arrastar(p, new Point(20, 10), new Point(-300, 200));
             Assert.Equal(p.Left - ecra.Left, cfg.PainelX);
             Assert.Equal(p.Top - ecra.Top, cfg.PainelY);
