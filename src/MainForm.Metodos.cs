@@ -368,7 +368,7 @@ namespace PescaAuto
             hist.Juntar(l);
             cfg.Guardar();
 
-            int peixes = l.Verdes > 0 ? l.Verdes : l.Disparos;
+            int peixes = (cfg.VerificarResultado && st.Verdes + st.Vermelhos > 0) ? st.Verdes : st.Acertos;
             Reg("sessao registada: " + l.Lances + " lancamentos, " + peixes + " peixes em " + l.Minutos
                 + " min - custou " + Mil(l.CustoTotal), Nivel.Info);
             if (aFechar) return;

@@ -311,6 +311,13 @@ namespace PescaAuto.Testes
             Assert.False(Janela.Campo<Control>(f, "cPendente").Visible);
             Assert.Equal(antes + l.Verdes, s.Achar(s.Isca, "Truta").Total);
             Assert.Contains(";pesca;isca;Truta;" + l.Verdes + ";", File.ReadAllText(Pasta.Ficheiro("pesca_diario.csv")));
+
+            // com os resultados lidos e todos vermelhos, o registo não conta peixes
+            eng.St.Verdes = 0; eng.St.Vermelhos = eng.St.Acertos;
+            typeof(MainForm).GetField("sessaoRegistada", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(f, false);
+            Janela.Chamar(f, "RegistarSessao", "vermelhos", true);
+            Janela.Bombear(200);
+            Assert.Contains(" 0 peixes em ", Janela.Campo<System.Collections.Generic.List<string>>(f, "regTecnico").FindLast(x => x.Contains("sessao registada")));
         }
 
         [Fact]
