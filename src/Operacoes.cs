@@ -451,19 +451,19 @@ namespace PescaAuto
                         : "as " + e.Qtd + " canas novas saem") + " da tua lista (as que ainda estão a 100%).";
             return e.Cat == "licenca" || e.Cat == "fabrico" ? "Os " + Evento.Mil(e.Valor)
                         + " saem do investido."
-                        : q + " sai" + (e.Qtd == 1 ? string.Empty : "em") + " do que tens e os "
+                        : q + " sa" + (e.Qtd == 1 ? "i" : "em") + " do que tens e os "
                         + Evento.Mil(e.Valor) + " saem do investido.";
                 case "perda":
             return e.Cat == "cana"
                         ? "Sai só dos Resultados. A cana que a polícia levou não volta à lista sozinha: junta-a no Preparar (Canas)."
                         : q + " volta" + (e.Qtd == 1 ? string.Empty : "m") + " ao que tens.";
                 case "pesca":
-            return q + " sai" + (e.Qtd == 1 ? string.Empty : "em") + " do que tens"
+            return q + " sa" + (e.Qtd == 1 ? "i" : "em") + " do que tens"
                         + (e.Sessao.Length > 0 ? " e da sessão onde foi apanhado." : ".");
                 case "gasto":
             return q + " volta" + (e.Qtd == 1 ? string.Empty : "m") + " às tuas iscas.";
                 case "entrada":
-            return q + " sai" + (e.Qtd == 1 ? string.Empty : "em") + " das tuas iscas.";
+            return q + " sa" + (e.Qtd == 1 ? "i" : "em") + " das tuas iscas.";
                 case "reciclagem":
             return q + " volta" + (e.Qtd == 1 ? string.Empty : "m") + " ao que tens e as peças ("
                         + e.Nota + ") saem da Oficina.";

@@ -317,7 +317,7 @@ namespace PescaAuto
                 Activate();
                 // The flag is reset here so a later successful capture does not show the cancel
                 // message.
-                if (cancelado) { cancelado = false; lEstado.Text = ecra == null ? "Desististe da fotografia. Carrega em \"Fotografar outra vez\"." : "Desististe da fotografia - ficou a anterior."; lEstado.ForeColor = Tema.Amarelo; }
+                if (cancelado) { cancelado = false; lEstado.Text = ecra == null ? "Desististe da fotografia. Carrega em \"Recapturar\"." : "Desististe da fotografia - ficou a anterior."; lEstado.ForeColor = Tema.Amarelo; }
             }
         }
 
