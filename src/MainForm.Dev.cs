@@ -189,7 +189,7 @@ namespace PescaAuto
             {
                 int y = 62 + i * 28;
                 int k = i;
-                sNome[i] = Uf.Txt(16, y, 176, string.Empty, "Escreve um nome numa linha vazia para juntar; muda o nome para o corrigir.");
+                sNome[i] = Uf.Txt(16, y, 176, string.Empty, "Escreve um nome numa linha vazia para juntar.");
                 sQtd[i] = Uf.Num(196, y, 74, 0, 999999, 0, 0, null);
                 sPreco[i] = Uf.Num(272, y, 96, 0, 100000000, 0, 0, null);
                 sValor[i] = Uf.Rot("-", 372, y + 1, 80, Tema.Fraco, 9f, FontStyle.Regular);
@@ -295,6 +295,7 @@ namespace PescaAuto
                     stkCat[i] = tem ? linhas[i].Key : null;
                     stkItem[i] = tem ? it.Nome : null;
                     if (!sNome[i].Focused) sNome[i].Text = tem ? it.Nome : string.Empty;
+                    sNome[i].ReadOnly = tem;
                     sQtd[i].Value = tem ? Math.Min(sQtd[i].Maximum, Math.Max(0, it.Total)) : 0;
                     sPreco[i].Value = tem ? Math.Min(sPreco[i].Maximum, Math.Max(0, it.Preco)) : 0;
                     sQtd[i].Enabled = sPreco[i].Enabled = tem;
@@ -309,6 +310,7 @@ namespace PescaAuto
                     bool tem = i < stock.Isca.Count;
                     Stock.Item it = tem ? stock.Isca[i] : null;
                     if (!iNome[i].Focused) iNome[i].Text = tem ? it.Nome : string.Empty;
+                    iNome[i].ReadOnly = tem;
                     iQtd[i].Value = tem ? Math.Min(iQtd[i].Maximum, Math.Max(0, it.Qtd)) : 0;
                     iBolso[i].Value = tem ? Math.Min(iBolso[i].Maximum, Math.Max(0, it.Bolso)) : 0;
                     iPreco[i].Value = tem ? Math.Min(iPreco[i].Maximum, Math.Max(0, it.Preco)) : 0;
@@ -392,34 +394,20 @@ namespace PescaAuto
 
         /// <summary>
         /// A name typed in an empty row adds an entry (to the items when the catalogue lists the
-        /// name as an item, to the fish otherwise); a changed name renames the entry. A blank name
-        /// or a name another entry already has puts the old text back.
+        /// name as an item, to the fish otherwise); a name another entry already has is cleared. A
+        /// filled row keeps its name: the diary and the catch rules know the item by it.
         /// </summary>
         void StkNomeMudou(int i)
         {
             if (stkAMostrar) return;
             string novo = sNome[i].Text.Trim();
-            string velho = stkItem[i];
-            if (velho == null)
-            {
-                if (novo.Length == 0) return;
-                string cat = Catalogo.EhItem(cfg, novo) ? "item" : "peixe";
-                if (stock.Achar(op.Lista(cat), novo) != null) { sNome[i].Text = string.Empty; MostrarStock(); return; }
-                Antes("entrada de " + novo);
-                op.Lista(cat).Add(new Stock.Item(novo, 0, Catalogo.PrecoDe(cfg, novo)));
-                stock.Guardar();
-                Reg("juntei " + Bonito(novo).ToLower() + " ao stock", Nivel.Ok);
-                Depois();
-                return;
-            }
-            List<Stock.Item> lista = op.Lista(stkCat[i]);
-            Stock.Item it = stock.Achar(lista, velho);
-            Stock.Item outro = stock.Achar(lista, novo);
-            if (it == null || novo.Length == 0 || novo == velho || (outro != null && outro != it)) { sNome[i].Text = velho; return; }
-            Antes("nome de " + velho);
-            it.Nome = novo;
+            if (stkItem[i] != null || novo.Length == 0) return;
+            string cat = Catalogo.EhItem(cfg, novo) ? "item" : "peixe";
+            if (stock.Achar(op.Lista(cat), novo) != null) { sNome[i].Text = string.Empty; MostrarStock(); return; }
+            Antes("entrada de " + novo);
+            op.Lista(cat).Add(new Stock.Item(novo, 0, Catalogo.PrecoDe(cfg, novo)));
             stock.Guardar();
-            Reg("mudei o nome de " + Bonito(velho).ToLower() + " para " + Bonito(novo).ToLower(), Nivel.Ok);
+            Reg("juntei " + Bonito(novo).ToLower() + " ao stock", Nivel.Ok);
             Depois();
         }
 
@@ -487,34 +475,19 @@ namespace PescaAuto
         }
 
         /// <summary>
-        /// Adds or renames a bait like StkNomeMudou, then refills the session bait list. A rename
-        /// of the session bait carries cfg.IscaSessao with it.
+        /// Adds a bait like StkNomeMudou, then refills the session bait list. A filled row keeps
+        /// its name.
         /// </summary>
         void StkIscaNome(int i)
         {
             if (stkAMostrar) return;
             string novo = iNome[i].Text.Trim();
-            Stock.Item it = i < stock.Isca.Count ? stock.Isca[i] : null;
-            if (it == null)
-            {
-                if (novo.Length == 0) return;
-                if (stock.Achar(stock.Isca, novo) != null) { iNome[i].Text = string.Empty; MostrarStock(); return; }
-                Antes("entrada de " + novo);
-                stock.Isca.Add(new Stock.Item(novo, 0, 0, 0, true));
-                stock.Guardar();
-                Reg("juntei a isca " + novo.ToLower(), Nivel.Ok);
-            }
-            else
-            {
-                Stock.Item outro = stock.Achar(stock.Isca, novo);
-                if (novo.Length == 0 || novo == it.Nome || (outro != null && outro != it)) { iNome[i].Text = it.Nome; return; }
-                Antes("nome de " + it.Nome);
-                string velho = it.Nome;
-                it.Nome = novo;
-                if (string.Compare(cfg.IscaSessao, velho, true) == 0) cfg.IscaSessao = novo;
-                stock.Guardar();
-                Reg("mudei o nome de " + velho.ToLower() + " para " + novo.ToLower(), Nivel.Ok);
-            }
+            if (i < stock.Isca.Count || novo.Length == 0) return;
+            if (stock.Achar(stock.Isca, novo) != null) { iNome[i].Text = string.Empty; MostrarStock(); return; }
+            Antes("entrada de " + novo);
+            stock.Isca.Add(new Stock.Item(novo, 0, 0, 0, true));
+            stock.Guardar();
+            Reg("juntei a isca " + novo.ToLower(), Nivel.Ok);
             if (cbIsca != null) EncherIscas();
             Depois();
         }

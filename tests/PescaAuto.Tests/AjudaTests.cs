@@ -253,6 +253,7 @@ namespace PescaAuto.Testes
             // Stock: o peixe guardado, e corrigir uma linha grava
             Stock s = Stock.Carregar();
             Assert.Equal(s.Peixe[0].Nome, C<TextBox[]>("sNome")[0].Text);
+            Assert.True(C<TextBox[]>("sNome")[0].ReadOnly);
             C<NumericUpDown[]>("sQtd")[0].Value = 3;
             Assert.Equal(3, Stock.Carregar().Peixe[0].Total);
 
