@@ -32,7 +32,6 @@ namespace PescaAuto
         List<KeyValuePair<string, Color>> linhas = new List<KeyValuePair<string, Color>>();
         Color cor = Tema.Verde;
         bool ajustar;
-        int topo = Environment.TickCount - 1000;
         // Arrasto: 0 nada, 1 a mover, 2 a mudar o tamanho.
         int modo;
         Point inicio;
@@ -154,12 +153,11 @@ namespace PescaAuto
         }
 
         /// <summary>
-        /// Puts the panel back on top of other topmost windows, at most once a second.
+        /// Puts the panel back on top of other topmost windows (its caller does it at most once a
+        /// second).
         /// </summary>
         public void Reafirmar()
         {
-            if (Environment.TickCount - topo < 1000) return;
-            topo = Environment.TickCount;
             if (Rolos.Windows)
             {
                 try { SetWindowPos(Handle, HWND_TOPMOST, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE); } catch { }
