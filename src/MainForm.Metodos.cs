@@ -48,7 +48,7 @@ namespace PescaAuto
         /// </summary>
         void Antes(string desc)
         {
-            try { cfg.Canas = CanasDoEcra().Escrever(); } catch { }
+            cfg.Canas = CanasDoEcra().Escrever();
             cfg.Guardar();
             stock.Guardar();
             if (ofi != null) ofi.Guardar();

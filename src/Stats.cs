@@ -57,15 +57,13 @@ namespace PescaAuto
 
         public TimeSpan Decorrido { get { lock (trinco) return relogio.Elapsed; } }
 
-        // o motor pode estar a juntar enquanto se copia: se a copia falhar, tenta outra vez
+        // o motor pode estar a juntar enquanto se copia: le-se so ate onde a lista ia
         public static List<double> Copia(List<double> l)
         {
-            for (int i = 0; i < 3; i++)
-            {
-                try { return new List<double>(l.ToArray()); }
-                catch { }
-            }
-            return new List<double>();
+            int n = l.Count;
+            List<double> c = new List<double>(n);
+            for (int i = 0; i < n; i++) c.Add(l[i]);
+            return c;
         }
 
         public static double Media(List<double> l)
