@@ -446,7 +446,6 @@ namespace PescaAuto
             stock.Acertar(it, arm, bolso);
             stock.Guardar();
             MostrarStock();
-            MostrarIscasSes();
             RecalcularCanas();
         }
 
