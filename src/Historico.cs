@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace PescaAuto
@@ -140,12 +139,16 @@ namespace PescaAuto
             catch { }
         }
 
-        // estavel: as da mesma hora ficam como estavam
+        // estavel: as da mesma hora ficam como estavam (cada uma so passa as mais tardias)
         private void Ordenar()
         {
-            List<Linha> o = Linhas.OrderBy(l => l.Inicio).ToList();
-            Linhas.Clear();
-            Linhas.AddRange(o);
+            for (int i = 1; i < Linhas.Count; i++)
+            {
+                Linha l = Linhas[i];
+                int j = i - 1;
+                while (j >= 0 && Linhas[j].Inicio > l.Inicio) { Linhas[j + 1] = Linhas[j]; j--; }
+                Linhas[j + 1] = l;
+            }
         }
     }
 }
