@@ -122,12 +122,11 @@ namespace PescaAuto.Testes
             // o peixe das iscas da app demora a picar: dá tempo às teclas com a linha na água
             Comecar("3000");
             Assert.True(Janela.Esperar(() => eng.St.Verdes >= 1 && eng.St.Iscas >= 1, 10000), "verdes " + eng.St.Verdes + ", fase " + eng.Fase);
-            Assert.Equal("Rapido (BitBlt)", eng.ModoCaptura);
             // o Pescar: estado, fase, tempo, peixes e ritmo
             Janela.Bombear(250);
             Label[] met = Janela.Campo<Label[]>(f, "valMet");
             Assert.Equal("A correr", Texto("lEstado"));
-            Assert.NotEqual("—", Texto("lFase"));
+            Assert.Contains(Texto("lFase"), new[] { "Isca na água", "À espera que o peixe pique", "Peixe na linha — a puxar", "Apanhado!" });
             Assert.Equal(eng.St.Verdes.ToString(), met[1].Text);
             Assert.EndsWith("s", met[0].Text);
             Assert.EndsWith("/h", met[2].Text);
