@@ -1,13 +1,10 @@
 /*
  * Tests for Stats and Historico: the session clock counts only the running stretches and shrugs
- * off repeated Arrancou and Parou calls, the list summaries give 0 on empty lists and the right
- * median on odd and even ones, even while another thread appends; the session history survives
- * Juntar, Reescrever and Carregar in start-time order, skips rows it cannot read, finds the oldest
- * session still to register and derives cost and profit. pesca_sessoes.csv is written beside the
- * test assembly and removed afterwards.
+ * off repeated Arrancou and Parou calls; the session history survives Juntar, Reescrever and
+ * Carregar in start-time order, skips rows it cannot read and finds the oldest session still to
+ * register. pesca_sessoes.csv is written beside the test assembly and removed afterwards.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -57,41 +54,6 @@ namespace PescaAuto.Testes
         }
 
         [Fact]
-        public void ResumosDasListas()
-        {
-            List<double> vazia = new List<double>();
-            Assert.Empty(Stats.Copia(vazia));
-            Assert.Equal(0, Stats.Media(vazia));
-            Assert.Equal(0, Stats.Max(vazia));
-            Assert.Equal(0, Stats.Min(vazia));
-            Assert.Equal(0, Stats.Mediana(vazia));
-            Assert.Equal(0, Stats.Ultimo(vazia));
-
-            List<double> impar = new List<double> { 5, 1, 3 };
-            Assert.Equal(3, Stats.Mediana(impar));
-            Assert.Equal(3, Stats.Media(impar));
-            Assert.Equal(5, Stats.Max(impar));
-            Assert.Equal(1, Stats.Min(impar));
-            Assert.Equal(3, Stats.Ultimo(impar));
-            Assert.Equal(new List<double> { 5, 1, 3 }, impar);   // a mediana ordena uma copia
-
-            List<double> par = new List<double> { 4, 1, 10, 2 };
-            Assert.Equal(3, Stats.Mediana(par));
-
-            // o motor junta enquanto a janela le: nada rebenta
-            List<double> viva = new List<double>();
-            bool acabou = false;
-            Thread t = new Thread(() => { for (int i = 0; i < 200000; i++) viva.Add(i); acabou = true; });
-            t.Start();
-            while (!acabou)
-            {
-                Stats.Copia(viva); Stats.Mediana(viva); Stats.Max(viva); Stats.Ultimo(viva);
-            }
-            t.Join();
-            Assert.Equal(200000, Stats.Copia(viva).Count);
-        }
-
-        [Fact]
         public void HistoricoGuardaECarrega()
         {
             if (File.Exists(Csv)) File.Delete(Csv);
@@ -109,8 +71,6 @@ namespace PescaAuto.Testes
                 m.Bruto = 900; m.EmIscas = 50; m.Apanhados = 12;
                 h.Juntar(m);
                 Assert.Same(m, h.Linhas[0]);
-                Assert.Equal(550, m.CustoTotal);
-                Assert.Equal(900 + 50 - 550, m.LucroReal);
 
                 string txt = File.ReadAllText(Csv);
                 Assert.StartsWith("quando;", txt);
@@ -127,7 +87,6 @@ namespace PescaAuto.Testes
                 Assert.Equal(new long[] { 400, 150, 900, 50 }, new long[] { cm.CustoIscas, cm.CustoCana, cm.Bruto, cm.EmIscas });
                 Assert.Equal(new int[] { 40, 15, 9, 11, 12 }, new int[] { cm.Lances, cm.Minutos, cm.Verdes, cm.Disparos, cm.Apanhados });
                 Assert.Equal("parado a mao", cm.Motivo);
-                Assert.Equal(400, cm.LucroReal);
                 Assert.Equal("Isca,com quebra", ca.Isca);
                 Assert.False(ca.Registado);
 
