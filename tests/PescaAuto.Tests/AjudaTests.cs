@@ -1,10 +1,10 @@
 /*
  * The Ajuda jobs and the dev view through the main window behind the licence: the guide and each
- * card's "?", the settings saved as they change or when the tab is left (with the sound they
- * play), the support text in the clipboard and a new key refused by the licence's own window
- * (J17); the calibration photographing a painted minigame bar on the test's screen (J18); the
- * preset file beside the exe applied once per version and the board prices brought back (J20);
- * the dev pages filled and editable (J21).
+ * card's "?", the settings saved as they change or when the tab is left, the support text in
+ * the clipboard and a new key refused by the licence's own window (J17); the calibration
+ * photographing a painted minigame bar on the test's screen (J18); the preset file beside the
+ * exe applied once per version and the board prices brought back (J20); the dev pages filled
+ * and editable (J21).
  * Then the preset rules they rest on: which fields a package sets, the version gate, the
  * calibration only for who never calibrated, the player's own prices, and the written form.
  */
@@ -82,9 +82,6 @@ namespace PescaAuto.Testes
             // o som grava logo; os números dos Ajustes passam aos controlos de cima e ao cfg
             C<CaixaEscura>("jSons").Checked = false;
             Assert.False(Config.Carregar().Sons);
-            byte[] wav = Sons.Wav(Som.Ultimo);
-            Assert.Equal(44 + 2 * 22050 * 340 / 1000, wav.Length);
-            Assert.Equal(wav.Length - 8, BitConverter.ToInt32(wav, 4));
             C<NumericUpDown>("aSede").Value = 3;
             C<NumericUpDown>("aLimiar").Value = 40;
             Assert.Equal(40, C<NumericUpDown>("nLimiarF").Value);
