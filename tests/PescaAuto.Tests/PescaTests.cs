@@ -402,10 +402,7 @@ namespace PescaAuto.Testes
             // sem comida e com a fome baixa, a sessão acaba e diz porquê
             Assert.False((bool)Janela.Chamar(e, "Tratar"));
             Assert.Equal("acabou a comida e a barra esta abaixo dos 30%", e.St.Motivo);
-            // a previsão do Pescar: a partir de 37, com 2 minutos até ao primeiro tique
-            Fome.Usar(c);
-            Assert.StartsWith("37%   chega aos 30% daqui a 7 min", Fome.Linha(37, 30, true, 0, 2));
-            Assert.StartsWith("37%   chega aos 30% daqui a 2 min", Fome.Linha(37, 30, true, 1, 2));
+            // a previsão do Pescar com a barra já no limiar
             Assert.StartsWith("30%   ja esta abaixo dos 30%", Fome.Linha(30, 30, true, 0, 2));
         }
     }

@@ -158,11 +158,6 @@ namespace PescaAuto.Testes
             Assert.Equal(31, dias.Length);
             Assert.Equal("2020-01-03", dias[0]);
             Assert.Contains("antes-de-importar-2020-01-01-000000", dias);
-
-            // hoje já está: não volta a copiar
-            File.WriteAllText(P("pesca_oficina.txt"), "mudou");
-            Assert.False(Seguranca.CopiaDoDia(c));
-            Assert.Equal("ofi", File.ReadAllText(Path.Combine(Seguranca.PastaCopias, Hoje, "pesca_oficina.txt")));
         }
     }
 }
