@@ -155,13 +155,15 @@ namespace PescaAuto
                 foreach (string l in File.ReadAllLines(p, Encoding.UTF8))
                 {
                     // Skips blank lines, the header and, through DeCsv, any row that doesn't
-                    // parse; a read error keeps what was loaded so far.
+                    // parse.
                     if (l.Length == 0 || l.StartsWith("quando;")) continue;
                     Evento e = Evento.DeCsv(l);
                     if (e != null) d.Lista.Add(e);
                 }
             }
-            catch { }
+            // A file that can't be read stops the load: an empty diary would be written over it
+            // at the next removal.
+            catch { throw; }
             return d;
         }
 

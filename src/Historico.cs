@@ -90,7 +90,8 @@ namespace PescaAuto
                     if (l != null) h.Linhas.Add(l);
                 }
             }
-            catch { }
+            // um ficheiro que nao se le para o arranque: a lista vazia ia por cima dele
+            catch { throw; }
             h.Ordenar();
             return h;
         }

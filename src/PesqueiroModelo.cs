@@ -326,8 +326,8 @@ namespace PescaAuto
         // ===== ficheiro de stock =====
         public static Stock Carregar()
         {
-            // Everything runs inside one try with an empty catch. A failure partway keeps whatever
-            // was parsed, and the seeding and earnings steps after the try still run.
+            // A file that exists but can't be read (locked by another program, say) stops the load:
+            // the error reaches the caller, so a half-read stock is never saved over the file.
             Stock s = new Stock();
             long totalFicheiro = 0, antigosFicheiro = 0; bool temAntigos = false, temMovimentos = false;
             try
@@ -421,7 +421,7 @@ namespace PescaAuto
                     if (antigo && s.Vendas.Count > 0) s.ReescreverLivro();   // passa o ficheiro antigo para o modo novo
                 }
             }
-            catch { }
+            catch { throw; }
             // Fish are seeded only when the list is empty, while missing default bait is always
             // added. PeixeQueEIsca runs after seeding, so the default bait names are already in
             // Isca.

@@ -4,7 +4,8 @@
  * data file (deleting one that did not exist) and the settings that go with the lists, twenty
  * at most; the export is one file that Ler checks before anything is touched, and Importar keeps
  * what was there, leaves pesca.ini alone when the export has none and forgets the undo; the daily
- * copy only with data, once a day, thirty dated folders kept. Files live beside the test assembly.
+ * copy only with data, once a day, thirty dated folders kept. A data file that can't be read stops
+ * the start instead of being written over. Files live beside the test assembly.
  */
 using System;
 using System.Collections.Generic;
@@ -69,6 +70,21 @@ namespace PescaAuto.Testes
             Assert.Equal(antes.Isca[0].Total, Janela.Campo<Stock>(f, "stock").Isca[0].Total);
             Assert.False(File.Exists(P("pesca_diario.csv")));
             Assert.Equal(0, Seguranca.QuantosAnular);
+        }
+
+        [Fact]
+        public void FicheiroPresoParaOArranque()
+        {
+            // outro programa tem o ficheiro preso: o arranque pára, em vez de seguir com a lista vazia
+            // e a escrever por cima dela na próxima gravação
+            File.WriteAllText(P("pesca_stock.txt"), "[peixe]\nTruta=2:3000\n[ganhos]\nantigos=5000\n");
+            File.WriteAllText(P("pesca_movimentos.csv"), "2026-01-02 10:00;venda;Robalo;1;1000;1000\n");
+            File.WriteAllText(P("pesca_sessoes.csv"), SESSAO);
+            File.WriteAllText(P("pesca_diario.csv"), "2026-01-02 10:05:00;pesca;peixe;Robalo;1;0\n");
+            foreach (string n in new[] { "pesca_movimentos.csv", "pesca_sessoes.csv", "pesca_diario.csv" })
+                using (new FileStream(P(n), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    Assert.ThrowsAny<IOException>(() => f = Janela.Abrir());
+            Assert.Equal(SESSAO, File.ReadAllText(P("pesca_sessoes.csv")));
         }
 
         [Fact]
