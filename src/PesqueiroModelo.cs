@@ -424,10 +424,9 @@ namespace PescaAuto
             catch { throw; }
             // Fish are seeded only when the list is empty, while missing default bait is always
             // added. PeixeQueEIsca runs after seeding, so the default bait names are already in
-            // Isca.
+            // Isca, and after the earnings, so the save it may make keeps the old earnings.
             if (s.Peixe.Count == 0) s.SemearPeixe();
             s.SemearIsca();
-            s.PeixeQueEIsca();
             // With an antigos key the value is taken as is. With a ledger but no key, it is the
             // stored total minus the ledger sales; for example total 50000 with 30000 in the
             // ledger gives 20000 and Ganhos back at 50000. With neither, the whole total is used.
@@ -435,6 +434,7 @@ namespace PescaAuto
             else if (temMovimentos) s.GanhosAntigos = Math.Max(0, totalFicheiro - s.Ganhos);
             else s.GanhosAntigos = Math.Max(0, totalFicheiro);
             s.Ganhos += s.GanhosAntigos;
+            s.PeixeQueEIsca();
             return s;
         }
         // o peixe da casa vem das especies da configuracao.

@@ -5,7 +5,8 @@
  * at most; the export is one file that Ler checks before anything is touched, and Importar keeps
  * what was there, leaves pesca.ini alone when the export has none and forgets the undo; the daily
  * copy only with data, once a day, thirty dated folders kept. A data file that can't be read stops
- * the start instead of being written over. Files live beside the test assembly.
+ * the start instead of being written over, and a bait moved out of the fish keeps the earnings
+ * from before. Files live beside the test assembly.
  */
 using System;
 using System.Collections.Generic;
@@ -73,7 +74,7 @@ namespace PescaAuto.Testes
         }
 
         [Fact]
-        public void FicheiroPresoParaOArranque()
+        public void FicheiroPresoParaOArranqueEOsGanhosDeAntesFicamQuandoAIscaSaiDoPeixe()
         {
             // outro programa tem o ficheiro preso: o arranque pára, em vez de seguir com a lista vazia
             // e a escrever por cima dela na próxima gravação
@@ -85,6 +86,11 @@ namespace PescaAuto.Testes
                 using (new FileStream(P(n), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                     Assert.ThrowsAny<IOException>(() => f = Janela.Abrir());
             Assert.Equal(SESSAO, File.ReadAllText(P("pesca_sessoes.csv")));
+
+            // a truta que estava no peixe passa para as iscas (e grava-se); os ganhos de antes ficam
+            Stock.Carregar();
+            Stock s = Stock.Carregar();
+            Assert.Equal(new long[] { 5000, 6000, 2 }, new long[] { s.GanhosAntigos, s.Ganhos, s.Achar(s.Isca, "Truta").Total });
         }
 
         [Fact]
