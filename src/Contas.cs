@@ -230,14 +230,14 @@ namespace PescaAuto
             Dictionary<string, bool> ids = new Dictionary<string, bool>();
             foreach (Historico.Linha l in hist.Linhas)
             {
-                // Only sessions with this bait and positive minutes are read. Casts are added even
-                // for unregistered sessions, but sessions, hours, cost and the ids used for the
-                // event pass come only from registered ones.
+                // Only registered sessions with this bait and positive minutes are read, so
+                // sessions, hours, casts, cost and the ids used for the event pass all come from
+                // the same sessions.
                 if (String.Compare(l.Isca, isca, true) != 0 || l.Minutos <= 0)
                     continue;
-                r.Lances += l.Lances;
                 if (!l.Registado)
                     continue;
+                r.Lances += l.Lances;
                 ids[l.Id] = true;
                 r.Sessoes++;
                 r.Horas  += l.Minutos / 60.0;

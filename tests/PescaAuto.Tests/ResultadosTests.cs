@@ -196,10 +196,11 @@ namespace PescaAuto.Testes
             Assert.Equal(8, tot);
             Assert.Equal("Truta:4:50|Robalo:3:37.5|Bota:1:12.5", string.Join("|", dr.ConvertAll(x => x.Nome + ":" + x.Qtd + ":" + x.Pct.ToString(System.Globalization.CultureInfo.InvariantCulture))));
             Assert.Equal(new[] { "Truta", "Robalo", "Bota", "Garoupa" }, ct.Ordenar("Truta", new List<string> { "Bota", "Garoupa", "Robalo", "Truta" }).ToArray());
-            // por hora: só as registadas com minutos; os lances das por registar também contam, sem minutos nada
+            // por hora: só as registadas com minutos, lances incluídos (os das por registar não contam)
             var r = ct.Rendimento("Truta", n => n == "Robalo" ? 100 : n == "Truta" ? 10 : 5);
-            Assert.Equal(new double[] { 1, 0.5, 60, 120, 7, 345 }, new double[] { r.Sessoes, r.Horas, r.Lances, r.Custo, r.Peixes, r.Valor });
+            Assert.Equal(new double[] { 1, 0.5, 50, 120, 7, 345 }, new double[] { r.Sessoes, r.Horas, r.Lances, r.Custo, r.Peixes, r.Valor });
             Assert.Equal(690, r.ValorHora);
+            Assert.Equal(36, r.SegPorLance);
             // segundos por lance: minutos x 60 / lances, nada com menos de 20
             Assert.Equal(40 * 60.0 / 60, ct.SegPorLance("Truta"));
             Assert.Equal(0, ct.SegPorLance("Minhoca"));
