@@ -41,10 +41,11 @@ namespace PescaAuto
                     foreach (ColumnHeader cab in ((ListView)c).Columns)
                         cab.Width = (int)Math.Round(cab.Width * k);
 
-                // Não se desce para dentro de campos, listas e caixas de texto.
-                if (c is UpDownBase || c is ComboBox || c is TextBoxBase || c is ListView) continue;
-                // Recursion only enters ordinary containers; the composite field controls were
-                // skipped above, so their inner parts keep their own layout.
+                // Não se desce para dentro de campos, listas e caixas de texto, nem de mosaicos,
+                // que já arrumam os rótulos ao mudar de tamanho.
+                if (c is UpDownBase || c is ComboBox || c is TextBoxBase || c is ListView || c is Mosaico) continue;
+                // Recursion only enters ordinary containers; the composite field controls and
+                // tiles were skipped above, so their inner parts keep their own layout.
                 EscalarBounds(c, k);
             }
         }
