@@ -65,8 +65,8 @@ namespace PescaAuto
                 // Reports, key by key, whether it came from the system or from polling.
                 if (SistemaArrancar && SistemaParar) return "teclas do sistema";
                 if (!SistemaArrancar && !SistemaParar) return "teclas por leitura";
-                return "teclas: " + (SistemaArrancar ? "F9 do sistema" : "F9 por leitura") +
-                    ", " + (SistemaParar ? "F10 do sistema" : "F10 por leitura");
+                return "teclas: " + Teclas.Nome(VkArrancar) + (SistemaArrancar ? " do sistema" : " por leitura") +
+                    ", " + Teclas.Nome(VkParar) + (SistemaParar ? " do sistema" : " por leitura");
             }
         }
 
