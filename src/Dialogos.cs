@@ -434,11 +434,12 @@ namespace PescaAuto
         public static string Linha(double valor, int limiar, bool eFome, int fase, double ate1)
         {
             double m = MinutosAte(valor, limiar, eFome, fase, ate1);
-            // When MinutosAte gives 0 the value is already at or below the threshold. Otherwise
-            // the line shows the wait and the clock time it is reached, taken from the local time
-            // now.
-            return m <= 0
+            // When MinutosAte gives 0 the value is already at or below the threshold, and its -1
+            // (never reached) shows as a long wait with no clock time. Otherwise the line shows the
+            // wait and the clock time it is reached, taken from the local time now.
+            return m == 0
                 ? string.Format("{0:0}%   ja esta abaixo dos {1}%", valor, limiar)
+                : m < 0 ? string.Format("{0:0}%   chega aos {1}% daqui a {2}", valor, limiar, Tempo(m))
                 : string.Format("{0:0}%   chega aos {1}% daqui a {2}   ({3})", valor, limiar, Tempo(m), DateTime.Now.AddMinutes(m).ToString("HH:mm"));
         }
     }
