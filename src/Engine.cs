@@ -1296,6 +1296,8 @@ namespace PescaAuto
         // -------- captura --------
         bool IniciarCaptura()
         {
+            // Each run tests the fast capture again; a fallback of an earlier run doesn't carry over.
+            modoLento = false;
             // Device context for the whole screen, released in FecharCaptura.
             hdcEcra = GetDC(IntPtr.Zero);
             if (hdcEcra == IntPtr.Zero) return false;
