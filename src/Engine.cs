@@ -282,8 +282,8 @@ namespace PescaAuto
 
         void Correr()
         {
-            // Catches what escapes CorrerInterno's own catch and finally, such as a throwing event
-            // handler, so the thread never dies without a visible state.
+            // Catches an error that CorrerInterno logs and passes on, and what escapes its finally,
+            // such as a throwing event handler, so the thread never dies without a visible state.
             try { CorrerInterno(); }
             catch (Exception e)
             {
@@ -455,10 +455,10 @@ namespace PescaAuto
             }
             catch (Exception e)
             {
-                // Logged here; the finally block still runs, so the thread ends with keys released
-                // and handles freed.
+                // Logged here and passed on to Correr, which marks the engine stopped and warns;
+                // the finally block still runs first, so keys are released and handles freed.
                 Reg("EXCEPCAO: " + e.Message, Nivel.Erro);
-                return;
+                throw;
             }
             finally
             {
