@@ -99,7 +99,7 @@ namespace PescaAuto
             try { return t.Join(ms); } catch { return false; }
         }
         volatile bool lancarAoRetomar; // no ultimo lancamento ficou a isca para apanhar - ao retomar lanca logo
-        StreamWriter log;
+        TextWriter log;
         /// <summary>
         /// Set by LancarIsca; on resume it decides between casting automatically and asking for a
         /// manual first cast.
@@ -1472,8 +1472,10 @@ namespace PescaAuto
             {
                 // Appends to a fixed file in the user's temp folder across runs.
                 string dir = Path.Combine(Path.GetTempPath(), "pesca_log.txt");
-                // AutoFlush writes each line at once, so the log survives an abrupt end.
-                log = new StreamWriter(dir, true); log.AutoFlush = true;
+                // AutoFlush writes each line at once, so the log survives an abrupt end; the
+                // synchronized wrapper keeps the worker's lines and the window's apart.
+                StreamWriter w = new StreamWriter(dir, true); w.AutoFlush = true;
+                log = TextWriter.Synchronized(w);
                 log.WriteLine(); log.WriteLine("===== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " =====");
             }
             catch { log = null; }
