@@ -108,7 +108,7 @@ namespace PescaAuto {
                 // Hunger and thirst are divided by 100 to give the bar fraction, so 40 fills 0.4
                 // of the bar. A value under its threshold turns the bar yellow.
                 bFome.Por(st.Fome / 100.0, st.Fome < cfg.LimiarFome ? Tema.Amarelo : Tema.Verde);
-                bSede.Por(st.Sede / 100.0, st.Sede < cfg.LimiarSede ? Tema.Amarelo : Tema.Serie);
+                bSede.Por(st.Sede / 100.0, st.Sede < cfg.LimiarSede ? Tema.Amarelo : Tema.Verde);
             }
             string faseM = vistaJogador ? Amigavel(eng.Fase) : eng.Fase;
             if (lFase.Text != faseM) lFase.Text = faseM;
