@@ -364,9 +364,10 @@ namespace PescaAuto
                     total += c;
                     m.Custo = Math.Max(0, m.Custo - c);
                     m.Qtd -= preciso;
-                    // Clears any rounding remainder once the material is used up.
+                    // Clears any rounding remainder once the material is used up. The logged unit
+                    // price is what was charged, since the average is gone once the count is 0.
                     if (m.Qtd == 0) m.Custo = 0;
-                    Anotar("usei", p.Nome, preciso, (int)Math.Round(m.Medio));
+                    Anotar("usei", p.Nome, preciso, preciso > 0 ? (int)(c / preciso) : 0);
                 }
             }
 
