@@ -404,9 +404,9 @@ namespace PescaAuto
             out int caranguejos, out long custoRoubo)
         {
             caranguejos = 0; custoRoubo = 0;
-            // The call rejects negative counts, an empty request and more traps than are out, and
-            // nothing is saved in those cases.
-            if (recolhi < 0 || roubaram < 0 || recolhi + roubaram <= 0
+            // The call rejects a missing workshop, negative counts, an empty request and more traps
+            // than are out, and nothing is saved in those cases.
+            if (O == null || recolhi < 0 || roubaram < 0 || recolhi + roubaram <= 0
                 || recolhi + roubaram > O.Armadilhas) return false;
             if (recolhi > 0)
             {
