@@ -221,8 +221,8 @@ namespace PescaAuto
                         try
                         {
                             mostra.WaitOne();
-                            // Ends once the form is disposed; any exception in the loop also ends
-                            // it.
+                            // Ends once the form is disposed; a request that fails, such as one
+                            // made before the window has its handle, waits for the next one.
                             if (f.IsDisposed) { break; }
                             f.BeginInvoke((Action)delegate
                             {
@@ -232,7 +232,7 @@ namespace PescaAuto
                             });
                             ok.Set();
                         }
-                        catch { break; }
+                        catch { }
                     }
                 });
                 // Background, so this endless wait never keeps the process alive after the form
