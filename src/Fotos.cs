@@ -60,14 +60,14 @@ namespace PescaAuto {
 		/// <summary>Tira a foto. O que estiver indisponível guarda-se a vazio: null quer
 		/// dizer «esta coisa não existia».</summary>
 		public static void Fotografar(string descricao, Config c) {
-			// The whole capture is inside one try, so a failing read pushes nothing and the caller
-			// is never told.
+			// A file that can't be read is left out of the snapshot, so undo leaves it as it is,
+			// and the snapshot is still pushed, so the next undo takes back this change.
 			try {
 				Foto f = new Foto();
 				f.Descricao = descricao ?? string.Empty;
 				foreach (string n in FICHEIROS) {
 					string p = Pasta.Ficheiro(n);
-					f.Ficheiros[n] = File.Exists(p) ? File.ReadAllBytes(p) : null;
+					try { f.Ficheiros[n] = File.Exists(p) ? File.ReadAllBytes(p) : null; } catch { }
 				}
 				// With a null config the snapshot has no fields, so undoing it leaves the
 				// configuration as it is.
