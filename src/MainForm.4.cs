@@ -288,8 +288,8 @@ namespace PescaAuto
             long custoCada;
             string erro;
             // Fazer consumes the materials and returns the material cost per unit; when it returns
-            // false, nothing further is recorded.
-            if (!ofi.Fazer(rec, qtd, stock, out custoCada, out erro)) return;
+            // false, its reason is shown and nothing further is recorded.
+            if (!ofi.Fazer(rec, qtd, stock, out custoCada, out erro)) { Msg.Show(this, "Não consegui fazer (" + erro + ").", "Pesca Auto", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             aTaxa();
             if (arm) ofi.CustoArmadilhas += taxa; else ofi.CustoCanas += taxa;
             // Example: materials at 2,000 each plus a 333 fee give 2,333 per item, and the diary
