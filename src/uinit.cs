@@ -273,8 +273,12 @@ namespace PescaAuto
                 virt = alvo.Bounds;
                 if (virt.Width < 16 || virt.Height < 16) virt = Screen.PrimaryScreen.Bounds;
                 Bitmap b = new Bitmap(virt.Width, virt.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                using (Graphics g = Graphics.FromImage(b))
-                    g.CopyFromScreen(virt.X, virt.Y, 0, 0, new Size(virt.Width, virt.Height), CopyPixelOperation.SourceCopy);
+                try
+                {
+                    using (Graphics g = Graphics.FromImage(b))
+                        g.CopyFromScreen(virt.X, virt.Y, 0, 0, new Size(virt.Width, virt.Height), CopyPixelOperation.SourceCopy);
+                }
+                catch { b.Dispose(); throw; }
 
                 // The old bitmap is disposed only after the new capture succeeded, so a failure
                 // keeps the previous image on the canvas.
