@@ -398,7 +398,6 @@ namespace PescaAuto
                 // tolerance. A fit of 0.6125 gives step 0 (0.5x), so "+" goes straight to 1x.
                 nivel = 0;
                 for (int i = 0; i < NIVEIS.Length; i++) if (NIVEIS[i] <= fit + 0.001) nivel = i;
-                ajustado = false;
             }
             int antes = nivel;
             nivel += d;
@@ -407,8 +406,10 @@ namespace PescaAuto
             // o Windows diz que uma janela passa de 32767px a meio - e em
             // fotografias maiores (monitores altos) deixava de se poder ampliar
             while (nivel > 0 && Math.Max(ecra.Width, ecra.Height) * NIVEIS[nivel] > 32000) nivel--;
-            // Returns when clamping left the step unchanged, without touching the view.
+            // Returns when clamping left the step unchanged, without touching the view, unless
+            // this step leaves fit mode.
             if (nivel == antes && !ajustado) return;
+            ajustado = false;
             mexeuNoZoom = true;
             AplicarZoom();
             // Where the canvas origin must sit so the anchored point lands at noEcra. At zoom 2,
