@@ -35,10 +35,10 @@ namespace PescaAuto
         public Evento() { }
 
         /// <summary>
-        /// Null becomes empty, and semicolons and newlines are replaced, so a field can never split
-        /// into extra columns or rows.
+        /// Null becomes empty, and semicolons and line breaks are replaced, so a field can never
+        /// split into extra columns or rows.
         /// </summary>
-        private static string L(string x) { return (x ?? string.Empty).Replace(";", ",").Replace("\n", " "); }
+        private static string L(string x) { return (x ?? string.Empty).Replace(";", ",").Replace("\n", " ").Replace("\r", " "); }
 
         /// <summary>
         /// Seconds precision in invariant format, the exact format DeCsv expects.
