@@ -148,22 +148,18 @@ namespace PescaAuto
         {
             Diario d = new Diario();
             d.Ficheiro = ficheiro;
-            try
-            {
-                string p = Pasta.Ficheiro(ficheiro);
-                if (!File.Exists(p)) return d;
-                foreach (string l in File.ReadAllLines(p, Encoding.UTF8))
-                {
-                    // Skips blank lines, the header and, through DeCsv, any row that doesn't
-                    // parse.
-                    if (l.Length == 0 || l.StartsWith("quando;")) continue;
-                    Evento e = Evento.DeCsv(l);
-                    if (e != null) d.Lista.Add(e);
-                }
-            }
             // A file that can't be read stops the load: an empty diary would be written over it
             // at the next removal.
-            catch { throw; }
+            string p = Pasta.Ficheiro(ficheiro);
+            if (!File.Exists(p)) return d;
+            foreach (string l in File.ReadAllLines(p, Encoding.UTF8))
+            {
+                // Skips blank lines, the header and, through DeCsv, any row that doesn't
+                // parse.
+                if (l.Length == 0 || l.StartsWith("quando;")) continue;
+                Evento e = Evento.DeCsv(l);
+                if (e != null) d.Lista.Add(e);
+            }
             return d;
         }
 

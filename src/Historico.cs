@@ -78,20 +78,16 @@ namespace PescaAuto
         public static Historico Carregar()
         {
             Historico h = new Historico();
-            try
-            {
-                string p = Pasta.Ficheiro(FICHEIRO);
-                if (!File.Exists(p)) return h;
-                foreach (string s in File.ReadAllLines(p, Encoding.UTF8))
-                {
-                    // linhas vazias, o cabecalho e as que nao se leem ficam de fora
-                    if (s.Length == 0 || s.StartsWith("quando;")) continue;
-                    Linha l = Linha.DeCsv(s);
-                    if (l != null) h.Linhas.Add(l);
-                }
-            }
             // um ficheiro que nao se le para o arranque: a lista vazia ia por cima dele
-            catch { throw; }
+            string p = Pasta.Ficheiro(FICHEIRO);
+            if (!File.Exists(p)) return h;
+            foreach (string s in File.ReadAllLines(p, Encoding.UTF8))
+            {
+                // linhas vazias, o cabecalho e as que nao se leem ficam de fora
+                if (s.Length == 0 || s.StartsWith("quando;")) continue;
+                Linha l = Linha.DeCsv(s);
+                if (l != null) h.Linhas.Add(l);
+            }
             h.Ordenar();
             return h;
         }

@@ -330,98 +330,94 @@ namespace PescaAuto
             // the error reaches the caller, so a half-read stock is never saved over the file.
             Stock s = new Stock();
             long totalFicheiro = 0, antigosFicheiro = 0; bool temAntigos = false, temMovimentos = false;
-            try
+            string f = Pasta.Ficheiro("pesca_stock.txt");
+            if (File.Exists(f))
             {
-                string f = Pasta.Ficheiro("pesca_stock.txt");
-                if (File.Exists(f))
+                string sec = string.Empty;
+                foreach (string B in File.ReadAllLines(f, Encoding.UTF8))
                 {
-                    string sec = string.Empty;
-                    foreach (string B in File.ReadAllLines(f, Encoding.UTF8))
+                    string l = B.Trim();
+                    // Blank lines and lines starting with ';' are skipped. A bracketed line
+                    // sets the lowercased section name for the lines that follow.
+                    if (l.Length == 0 || l[0] == ';') continue;
+                    if (l[0] == '[') { sec = l.Trim(new char[] { '[', ']' }).ToLower(); continue; }
+                    // The line splits at the last '=', so a name may contain '=' but a value
+                    // may not.
+                    int e = l.LastIndexOf('=');
+                    if (e <= 0) continue;
+                    string[] esq = new string[] { l.Substring(0, e).Trim(), l.Substring(e + 1) };
+                    // In the ganhos section only the keys "antigos" and "total" are read; any
+                    // other key is dropped.
+                    if (sec == "ganhos")
                     {
-                        string l = B.Trim();
-                        // Blank lines and lines starting with ';' are skipped. A bracketed line
-                        // sets the lowercased section name for the lines that follow.
-                        if (l.Length == 0 || l[0] == ';') continue;
-                        if (l[0] == '[') { sec = l.Trim(new char[] { '[', ']' }).ToLower(); continue; }
-                        // The line splits at the last '=', so a name may contain '=' but a value
-                        // may not.
-                        int e = l.LastIndexOf('=');
-                        if (e <= 0) continue;
-                        string[] esq = new string[] { l.Substring(0, e).Trim(), l.Substring(e + 1) };
-                        // In the ganhos section only the keys "antigos" and "total" are read; any
-                        // other key is dropped.
-                        if (sec == "ganhos")
-                        {
-                            if (esq[0] == "antigos") { antigosFicheiro = (long)Pasta.D(esq[1]); temAntigos = true; }
-                            else if (esq[0] == "total") totalFicheiro = (long)Pasta.D(esq[1]);  // formato antigo
-                            continue;
-                        }
-                        // The value fields are qtd:preco:bolso:vende:custo:proprias. Missing
-                        // trailing fields default to Vende true and Proprias 0, with Custo 0 for
-                        // fish and items but Total times preco for bait. Example: "Truta=2:3000:1"
-                        // in [isca] gives Qtd 2, Bolso 1 and Custo 9000.
-                        string[] q = esq[1].Split(new char[] { ':' });   // formato novo: a quarta casa diz se se vende (1) ou so isca (0)
-                        int qtd = Pasta.I(q[0]); int preco = q.Length > 1 ? Pasta.I(q[1]) : 0;
-                        int bolso = q.Length > 2 ? Pasta.I(q[2]) : 0;
-                        bool vende = q.Length > 3 ? Pasta.I(q[3]) != 0 : true;   // ficheiros antigos: tudo se vendia
-                        Item it = new Item(esq[0], qtd, bolso, preco, vende);
-                        it.Custo = q.Length > 4 ? (long)Pasta.D(q[4]) : (sec == "isca" ? (long)it.Total * preco : 0);
-                        it.Proprias = q.Length > 5 ? Math.Min(it.Total, Pasta.I(q[5])) : 0;
-                        // Any section other than isca and itens, including lines before the first
-                        // header, goes to Peixe.
-                        if (sec == "isca") s.Isca.Add(it);
-                        else if (sec == "itens") s.Itens.Add(it);
-                        else s.Peixe.Add(it);
+                        if (esq[0] == "antigos") { antigosFicheiro = (long)Pasta.D(esq[1]); temAntigos = true; }
+                        else if (esq[0] == "total") totalFicheiro = (long)Pasta.D(esq[1]);  // formato antigo
+                        continue;
                     }
-                }
-                // o livro de movimentos; se faltar, le-se o ficheiro antigo de vendas.
-                // formatos: quando;tipo;item;quantidade;preco;total (novo, com compras e lembrancas) ou
-                //           quando;item;quantidade;preco[;total] (antigo - so vendas, lidas como estavam)
-                string fm = Pasta.Ficheiro("pesca_movimentos.csv"); bool antigo = false;
-                // If the new ledger is missing, the old sales file is read in its older column
-                // order.
-                if (!File.Exists(fm)) { fm = Pasta.Ficheiro("pesca_vendas.csv"); antigo = true; }
-                if (File.Exists(fm))
-                {
-                    temMovimentos = true;
-                    foreach (string B in File.ReadAllLines(fm, Encoding.UTF8))
-                    {
-                        // The header is skipped. Lines are not trimmed, so the column values keep
-                        // any spaces.
-                        if (B.Length == 0 || B.StartsWith("quando;")) continue;   // cabecalho
-                        string[] p = B.Split(new char[] { ';' });
-                        if (p.Length < 4) continue;
-                        Venda v = new Venda();
-                        // The timestamp must match the exact pattern in the invariant culture; a
-                        // line that fails to parse is skipped.
-                        try { v.Quando = DateTime.ParseExact(p[0], "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture); }
-                        catch { continue; }   // sem instante nao sei a que dia pertence - linha partida
-                        if (antigo)
-                        {
-                            // The old layout has no type column, so the item sits at index 1 and
-                            // every line is a sale.
-                            v.Tipo = "venda"; v.Nome = p[1]; v.Qtd = Pasta.I(p[2]); v.Preco = Pasta.I(p[3]);
-                        }
-                        else
-                        {
-                            if (p.Length < 5) continue;
-                            string tip = p[1].Trim().ToLower();
-                            // Lines with any type other than compra or venda are dropped.
-                            if (tip != "compra" && tip != "venda") continue;
-                            v.Tipo = tip; v.Nome = p[2]; v.Qtd = Pasta.I(p[3]); v.Preco = Pasta.I(p[4]);
-                        }
-                        s.Vendas.Add(v);
-                        // Ganhos, Investido and CanasCompradas come from the ledger, not from the
-                        // stock file.
-                        if (v.Compra) { s.Investido += v.Bruto; if (EhCana(v.Nome)) s.CanasCompradas += v.Qtd; }
-                        else s.Ganhos += v.Bruto;
-                    }
-                    // Migrates the old file by writing pesca_movimentos.csv; the old file is not
-                    // removed here.
-                    if (antigo && s.Vendas.Count > 0) s.ReescreverLivro();   // passa o ficheiro antigo para o modo novo
+                    // The value fields are qtd:preco:bolso:vende:custo:proprias. Missing
+                    // trailing fields default to Vende true and Proprias 0, with Custo 0 for
+                    // fish and items but Total times preco for bait. Example: "Truta=2:3000:1"
+                    // in [isca] gives Qtd 2, Bolso 1 and Custo 9000.
+                    string[] q = esq[1].Split(new char[] { ':' });   // formato novo: a quarta casa diz se se vende (1) ou so isca (0)
+                    int qtd = Pasta.I(q[0]); int preco = q.Length > 1 ? Pasta.I(q[1]) : 0;
+                    int bolso = q.Length > 2 ? Pasta.I(q[2]) : 0;
+                    bool vende = q.Length > 3 ? Pasta.I(q[3]) != 0 : true;   // ficheiros antigos: tudo se vendia
+                    Item it = new Item(esq[0], qtd, bolso, preco, vende);
+                    it.Custo = q.Length > 4 ? (long)Pasta.D(q[4]) : (sec == "isca" ? (long)it.Total * preco : 0);
+                    it.Proprias = q.Length > 5 ? Math.Min(it.Total, Pasta.I(q[5])) : 0;
+                    // Any section other than isca and itens, including lines before the first
+                    // header, goes to Peixe.
+                    if (sec == "isca") s.Isca.Add(it);
+                    else if (sec == "itens") s.Itens.Add(it);
+                    else s.Peixe.Add(it);
                 }
             }
-            catch { throw; }
+            // o livro de movimentos; se faltar, le-se o ficheiro antigo de vendas.
+            // formatos: quando;tipo;item;quantidade;preco;total (novo, com compras e lembrancas) ou
+            //           quando;item;quantidade;preco[;total] (antigo - so vendas, lidas como estavam)
+            string fm = Pasta.Ficheiro("pesca_movimentos.csv"); bool antigo = false;
+            // If the new ledger is missing, the old sales file is read in its older column
+            // order.
+            if (!File.Exists(fm)) { fm = Pasta.Ficheiro("pesca_vendas.csv"); antigo = true; }
+            if (File.Exists(fm))
+            {
+                temMovimentos = true;
+                foreach (string B in File.ReadAllLines(fm, Encoding.UTF8))
+                {
+                    // The header is skipped. Lines are not trimmed, so the column values keep
+                    // any spaces.
+                    if (B.Length == 0 || B.StartsWith("quando;")) continue;   // cabecalho
+                    string[] p = B.Split(new char[] { ';' });
+                    if (p.Length < 4) continue;
+                    Venda v = new Venda();
+                    // The timestamp must match the exact pattern in the invariant culture; a
+                    // line that fails to parse is skipped.
+                    try { v.Quando = DateTime.ParseExact(p[0], "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture); }
+                    catch { continue; }   // sem instante nao sei a que dia pertence - linha partida
+                    if (antigo)
+                    {
+                        // The old layout has no type column, so the item sits at index 1 and
+                        // every line is a sale.
+                        v.Tipo = "venda"; v.Nome = p[1]; v.Qtd = Pasta.I(p[2]); v.Preco = Pasta.I(p[3]);
+                    }
+                    else
+                    {
+                        if (p.Length < 5) continue;
+                        string tip = p[1].Trim().ToLower();
+                        // Lines with any type other than compra or venda are dropped.
+                        if (tip != "compra" && tip != "venda") continue;
+                        v.Tipo = tip; v.Nome = p[2]; v.Qtd = Pasta.I(p[3]); v.Preco = Pasta.I(p[4]);
+                    }
+                    s.Vendas.Add(v);
+                    // Ganhos, Investido and CanasCompradas come from the ledger, not from the
+                    // stock file.
+                    if (v.Compra) { s.Investido += v.Bruto; if (EhCana(v.Nome)) s.CanasCompradas += v.Qtd; }
+                    else s.Ganhos += v.Bruto;
+                }
+                // Migrates the old file by writing pesca_movimentos.csv; the old file is not
+                // removed here.
+                if (antigo && s.Vendas.Count > 0) s.ReescreverLivro();   // passa o ficheiro antigo para o modo novo
+            }
             // Fish are seeded only when the list is empty, while missing default bait is always
             // added. PeixeQueEIsca runs after seeding, so the default bait names are already in
             // Isca, and after the earnings, so the save it may make keeps the old earnings.
