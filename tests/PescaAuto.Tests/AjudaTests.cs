@@ -100,10 +100,13 @@ namespace PescaAuto.Testes
             Assert.Equal(0x7A, C<Atalhos>("atalhos").VkArrancar);
             Assert.Contains("F11", C<BotaoEscuro>("bArrancar").Text);
 
-            // o que mudou no Preparar está no cartão dos Ajustes ao voltar à Ajuda
+            // o que mudou no Preparar está no cartão dos Ajustes ao voltar à Ajuda, e a tecla e o
+            // ritmo escolhidos ficam
             C<NumericUpDown>("nGanhoC").Value = 45;
             tabs.SelectedTab = aj;
             Assert.Equal(45, C<NumericUpDown>("aGanhoC").Value);
+            Assert.Equal("F11", ja.Text);
+            Assert.Equal(2, C<ComboBox>("jRitmo").SelectedIndex);
         }
 
         [Fact]
