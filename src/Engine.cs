@@ -555,6 +555,14 @@ namespace PescaAuto
             fomeComecou = true;
             // Restarting the cycle begins a full period now, and the next tick takes FomeQueda1.
             if (reiniciarCiclo) { tTique = agora; faseTique = 0; }
+            // Otherwise the periods already gone by are in the values written, so the clock passes
+            // them without a drop and keeps its phase.
+            else if (tTique >= 0)
+            {
+                long limiar = Math.Max(1, Cfg.MinutosTique) * 60000L;
+                long n = (agora - tTique) / limiar;
+                if (n > 0) { tTique += n * limiar; faseTique += (int)n; }
+            }
             // se for antes de arrancar, respeita o que escreveste ao arrancar
             if (!ARodar) corrigidoAntes = true;
             Reg(string.Format("valores corrigidos a mao: fome {0:0}%  sede {1:0}%", St.Fome, St.Sede), Nivel.Destaque);

@@ -399,6 +399,13 @@ namespace PescaAuto.Testes
             // «Corrigir pelo jogo» com o número a mudar agora: ciclo novo, a começar nos 6
             e.Corrigir(25, 90, true);
             Assert.True(e.FaseQueda == 0 && e.MinutosAteTique == 5 && e.St.Fome == 25);
+            // corrigido meia hora depois sem o número a mudar: os tiques dessa meia hora já estão
+            // no que se escreveu, e o ciclo segue no mesmo passo
+            e.DeslocamentoMs += 32 * 60000;
+            e.Corrigir(25, 90, false);
+            e.ActualizarFome();
+            Assert.True(e.St.Fome == 25 && e.St.Sede == 90 && e.FaseQueda == 6);
+            Assert.Equal(3, e.MinutosAteTique, 3);
             // sem comida e com a fome baixa, a sessão acaba e diz porquê
             Assert.False((bool)Janela.Chamar(e, "Tratar"));
             Assert.Equal("acabou a comida e a barra esta abaixo dos 30%", e.St.Motivo);
