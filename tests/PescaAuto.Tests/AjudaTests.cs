@@ -1,10 +1,10 @@
 /*
  * The Ajuda jobs and the dev view through the main window behind the licence: the guide and each
  * card's "?", the settings saved as they change or when the tab is left, the support text in
- * the clipboard and a new key refused by the licence's own window (J17); the calibration
- * photographing a painted minigame bar on the test's screen (J18); the preset file beside the
- * exe applied once per version and the board prices brought back (J20); the dev pages filled
- * and editable (J21).
+ * the clipboard and a new key refused by the licence's own window; the calibration
+ * photographing a painted minigame bar on the test's screen; the preset file beside the
+ * exe applied once per version and the board prices brought back; the dev pages filled
+ * and editable.
  * Then the preset rules they rest on: which fields a package sets, the version gate, the
  * calibration only for who never calibrated, the player's own prices, and the written form.
  */

@@ -1,8 +1,9 @@
 /*
- * The start of the program and the settings it keeps (J1, J2, J3, J4, J22). J1 and J2 run the
- * real PescaAuto.exe under mono on the test's display, find its windows with xdotool (Mono names
- * every control's X window after its text) and always kill the process at the end. J3 calls the
- * crash handler the program installs; J4 and J22 use a MainForm behind the licence.
+ * The start of the program and the settings it keeps. The licence window and the self-test run
+ * the real PescaAuto.exe under mono on the test's display, find its windows with xdotool (Mono
+ * names every control's X window after its text) and always kill the process at the end. The
+ * crash report calls the handler the program installs; the scale switch and the settings use a
+ * MainForm behind the licence.
  */
 using System;
 using System.Diagnostics;

@@ -1,11 +1,11 @@
 /*
  * The bookkeeping jobs through the main window, with every dialog answered as the player would:
  * the Preparar page (bait, baits carried, rods in the rod editor, food, drink and starting hunger)
- * saved on leaving it and used by the next session, and "Como da última vez" (J10); the stored
- * catch on O meu peixe corrected, sold by row, lost, taken by the police, recycled and sold whole
- * (J11); a catch registered by hand on another day (J12); baits bought, sold and corrected, the
- * licence paid and the money cards (J13); the diary list, undoing the last change and the records
- * window that redates and deletes (J14). Then the rules they rest on (Operacoes): a session's cost
+ * saved on leaving it and used by the next session, and "Como da última vez"; the stored
+ * catch on O meu peixe corrected, sold by row, lost, taken by the police, recycled and sold
+ * whole; a catch registered by hand on another day; baits bought, sold and corrected, the
+ * licence paid and the money cards; the diary list, undoing the last change and the records
+ * window that redates and deletes. Then the rules they rest on (Operacoes): a session's cost
  * spread over the baits caught, and each kind of diary line taken back by Apagar.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * The workshop job through the main window (J15): the Oficina page filled on opening, today's
+ * The workshop job through the main window: the Oficina page filled on opening, today's
  * material prices, buying materials, crafting rods with the game's fee, traps bought in the shop,
  * put in the water and collected (one stolen), and the calculator of what is left to buy. Then the
  * rules it rests on (Oficina.cs): average costs through buying, selling and crafting, a shortfall

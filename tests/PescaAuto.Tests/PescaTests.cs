@@ -1,11 +1,11 @@
 /*
  * The fishing jobs through the main window, on the stand-in for the game and the Windows calls
  * (stubs/janelas.c): fishing with start, pause, resume and the two stops, and what the Pescar page
- * shows (J5); hunger and thirst on the session clock, eating below the threshold, "Corrigir pelo
- * jogo" and the forecast (J6); the cast limit, the session ending at it and leaving the game
- * through the console, the end without a minigame, and the exit test without Enter (J7); the
- * session line, once per session, the catch card and the pending banner (J8); the overlay panel
- * (J9). Then the hunger clock's rules: the alternating drops, eating strictly below the threshold,
+ * shows; hunger and thirst on the session clock, eating below the threshold, "Corrigir pelo
+ * jogo" and the forecast; the cast limit, the session ending at it and leaving the game
+ * through the console, the end without a minigame, and the exit test without Enter; the
+ * session line, once per session, the catch card and the pending banner; the overlay
+ * panel. Then the hunger clock's rules: the alternating drops, eating strictly below the threshold,
  * food before drink, and the end when the food runs out. The settings go into the program folder's
  * pesca.ini before the window opens; the stand-in reads the same file and logs the keys and the
  * game's events in a temporary folder.

@@ -1,5 +1,5 @@
 /*
- * The results job through the main window (J16): sessions registered through the program's own
+ * The results job through the main window: sessions registered through the program's own
  * operations on several days plus one still pending, then the day, week, month and all-time views
  * with the arrows, the numbers and the bars, the drop per bait, the catch-or-buy comparison and the
  * summary copied to the clipboard. Then the period sums they rest on (Contas.cs): sessions and

@@ -1,5 +1,5 @@
 /*
- * Data safety (J19): the daily copy the start makes in copias/, undo of the last data change
+ * Data safety: the daily copy the start makes in copias/, undo of the last data change
  * through the main window, and the rules of Seguranca they rest on: a snapshot puts back every
  * data file (deleting one that did not exist) and the settings that go with the lists, twenty
  * at most; the export is one file that Ler checks before anything is touched, and Importar keeps
