@@ -210,11 +210,11 @@ namespace PescaAuto
             {
                 // Gives a closing worker up to 4 s to finish, for example while it types the exit
                 // command.
-                bool ainda = false;
-                try { ainda = th.Join(4000); } catch { }
+                bool terminou = false;
+                try { terminou = th.Join(4000); } catch { }
                 // Still alive after the wait: refuses to start and asks the user to try again,
                 // rather than overlap two threads.
-                if (!ainda) { Reg("a sessao anterior ainda esta a fechar - carrega outra vez daqui a pouco", Nivel.Aviso); Avisar("A sessão anterior ainda está a fechar", "A app ainda está a acabar a sessão de antes (a sair do jogo, por exemplo). Espera uns segundos e carrega outra vez em Começar.", Nivel.Aviso); return; }
+                if (!terminou) { Reg("a sessao anterior ainda esta a fechar - carrega outra vez daqui a pouco", Nivel.Aviso); Avisar("A sessão anterior ainda está a fechar", "A app ainda está a acabar a sessão de antes (a sair do jogo, por exemplo). Espera uns segundos e carrega outra vez em Começar.", Nivel.Aviso); return; }
             }
             // Flags are reset before Start so the new thread does not see the old sair=true and
             // exit at once.
@@ -394,7 +394,7 @@ namespace PescaAuto
                     // Bounds every later step to the game window; a pause during the wait loops
                     // back to the pause handling.
                     if (!EsperarFoco()) { if (sair) break; continue; }   // jogo fora do foco: nao lanca
-                    VerificarHud();                    // uma vez: avisa de onde vem a fome/sede
+                    AvisarRelogioFome();               // uma vez: avisa de onde vem a fome/sede
                     ActualizarFome();                  // deixa o relogio da fome/sede ao dia
                     // No bar before TimeoutAparecer. Stop and pause are checked first, then the
                     // last-fish request, then the manual first cast, and only then is it counted
@@ -487,7 +487,7 @@ namespace PescaAuto
         /// run that manages hunger.
         /// </summary>
         bool avisouFome;
-        void VerificarHud()
+        void AvisarRelogioFome()
         {
             if (avisouFome || !Cfg.GerirFome) return;
             avisouFome = true;
@@ -529,7 +529,7 @@ namespace PescaAuto
             long limiar = Math.Max(1, Cfg.MinutosTique) * 60000L;
             while (agora - tTique >= limiar && aplicados++ < 500) Tique(tTique + limiar, "relogio");
         }
-        public int FaseQueda { get { return faseTique; } }                 // 0 = perde FomeQueda1, 1 = FomeQueda2
+        public int FaseQueda { get { return faseTique; } }                 // par = perde FomeQueda1, impar = FomeQueda2
         public double MinutosAteTique
         {
             get
@@ -900,7 +900,7 @@ namespace PescaAuto
                     Reg("janela apertada - margem baixa para " + margem + "px", Nivel.Aviso);
                 }
                 // analisa as 3 colunas de uma vez: o cursor, a zona e se o cursor ja esta dentro
-                int okn = 0, okcy = 0;
+                int colunasDentro = 0, colunasEstrutura = 0;
                 int cursorN = 0, cursorSoma = 0;   // centro do cursor, visto por cada coluna valida
                 int zonaTopo = 0, zonaFundo = 0, zonaOk = 0;
                 int alturaSoma = 0;
@@ -913,10 +913,10 @@ namespace PescaAuto
                     if (l.Zona.Valido) { zonaTopo += l.Zona.Topo; zonaFundo += l.Zona.Fundo; zonaOk++; }
                     // Estrutura means the cursor was found inside a valid zone, and only those
                     // heights feed the average cursor height.
-                    if (l.Estrutura) { okcy++; alturaSoma += l.Cursor.Altura; }
+                    if (l.Estrutura) { colunasEstrutura++; alturaSoma += l.Cursor.Altura; }
                     // Dentro is evaluated with the current margin, so it widens as the margin
                     // drops.
-                    if (l.Dentro) okn++;
+                    if (l.Dentro) colunasDentro++;
                 }
 
                 // No column sees a zone, so this frame cannot decide anything and the cursor
@@ -968,11 +968,11 @@ namespace PescaAuto
                 bool disparar = false;
                 int folgaAtras = 0;
                 int folgaFrente = 0;    // quanto falta para o lado da zona (na direccao do cursor)
-                if (okn >= Cfg.ColunasMin && velocidadeSegura && zonaOk > 0 && okcy > 0 && Math.Abs(velocidadeInstantanea) >= VEL_MIN)
+                if (colunasDentro >= Cfg.ColunasMin && velocidadeSegura && zonaOk > 0 && colunasEstrutura > 0 && Math.Abs(velocidadeInstantanea) >= VEL_MIN)
                 {
                     // Average zone limits and cursor height from this frame, in capture rows.
                     int topo = zonaTopo / zonaOk, fundo = zonaFundo / zonaOk;
-                    int cursorH = alturaSoma / okcy;
+                    int cursorH = alturaSoma / colunasEstrutura;
                     // folgaAtras is the gap from the zone top to the cursor top; folgaFrente is
                     // the gap from the cursor bottom to the zone bottom.
                     folgaAtras = (cursorPrev - cursorH / 2) - topo;
@@ -1067,8 +1067,7 @@ namespace PescaAuto
 
                     // Three empty frames in a row mean the bar is gone; one frame with the bar
                     // resets the count.
-                    int stillThere = ContarBarra();
-                    if (stillThere == 0)
+                    if (ContarBarra() == 0)
                     {
                         gone++;
                         // Exits early only after the bar is gone and either a colour was read or
@@ -1132,18 +1131,18 @@ namespace PescaAuto
                     int p = y * largura + x, c = agora[p];
                     // Unpacks 0x00RRGGBB, the layout both capture paths produce.
                     int r = (c >> 16) & 0xFF, g = (c >> 8) & 0xFF, b = c & 0xFF;
-                    bool v = EhVerde(r, g, b);
+                    bool verde = EhVerde(r, g, b);
                     // A pixel counts as green first; it is red only if it is not green.
-                    bool q = !v && EhVermelho(r, g, b);
-                    if (!v && !q) continue;                       // nao e cor do resultado
+                    bool vermelho = !verde && EhVermelho(r, g, b);
+                    if (!verde && !vermelho) continue;            // nao e cor do resultado
                     if (antes != null && p < antes.Length)
                     {
                         // pixels que JA tinham esta cor antes de puxar nao contam
                         int c0 = antes[p], r0 = (c0 >> 16) & 0xFF, g0 = (c0 >> 8) & 0xFF, b0 = c0 & 0xFF;
-                        if (v && EhVerde(r0, g0, b0)) continue;
-                        if (q && EhVermelho(r0, g0, b0)) continue;
+                        if (verde && EhVerde(r0, g0, b0)) continue;
+                        if (vermelho && EhVermelho(r0, g0, b0)) continue;
                     }
-                    if (v) nv++; else na++;
+                    if (verde) nv++; else na++;
                 }
             }
             // Needs at least PixeisResultado pixels and three times the other colour. Example: 30
@@ -1479,10 +1478,9 @@ namespace PescaAuto
             try
             {
                 // Appends to a fixed file in the user's temp folder across runs.
-                string dir = Path.Combine(Path.GetTempPath(), "pesca_log.txt");
                 // AutoFlush writes each line at once, so the log survives an abrupt end; the
                 // synchronized wrapper keeps the worker's lines and the window's apart.
-                StreamWriter w = new StreamWriter(dir, true); w.AutoFlush = true;
+                StreamWriter w = new StreamWriter(Path.Combine(Path.GetTempPath(), "pesca_log.txt"), true); w.AutoFlush = true;
                 log = TextWriter.Synchronized(w);
                 log.WriteLine(); log.WriteLine("===== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " =====");
             }
