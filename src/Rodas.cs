@@ -27,9 +27,9 @@ namespace PescaAuto
                 // AutoScrollPosition reads back negative but is set with positive values, hence
                 // the sign flips; scrolled 300 px down with delta +120, the new Y is 180, and it
                 // never goes below 0.
-                Point traçado = sc.AutoScrollPosition;
+                Point pos = sc.AutoScrollPosition;
                 Rolos.SemDesenhar(sc, () =>
-                    sc.AutoScrollPosition = new Point(-traçado.X, Math.Max(0, -traçado.Y - delta)));
+                    sc.AutoScrollPosition = new Point(-pos.X, Math.Max(0, -pos.Y - delta)));
                 // Only the nearest suitable ancestor scrolls.
                 return;
             }
@@ -79,14 +79,14 @@ namespace PescaAuto
     public class ComboEscuro : ComboBox
     {
         [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern IntPtr BeginPaint(IntPtr h, ref PINTURA ps);
+        private static extern IntPtr BeginPaint(IntPtr h, ref PAINTSTRUCT ps);
         [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool EndPaint(IntPtr h, ref PINTURA ps);
+        private static extern bool EndPaint(IntPtr h, ref PAINTSTRUCT ps);
         /// <summary>
         /// Sequential layout for the paint structure that BeginPaint fills and EndPaint reads back.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
-        private struct PINTURA { public IntPtr hdc; public int fErase; public int l, t, r, b; public int fRestore, fIncUpdate; [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)] public byte[] rgb; }
+        private struct PAINTSTRUCT { public IntPtr hdc; public int fErase; public int l, t, r, b; public int fRestore, fIncUpdate; [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)] public byte[] rgb; }
 
         public ComboEscuro() { }
         protected override void OnSelectedIndexChanged(EventArgs e) { base.OnSelectedIndexChanged(e); Invalidate(); }
@@ -96,7 +96,7 @@ namespace PescaAuto
         {
             // With the list closed, the wheel message goes to the panel: the signed high word of
             // WParam is the delta, so a high word of 0xFF88 reads as -120.
-            if (m.Msg == 0x20A && !DroppedDown) { int d = (int)((short)((long)m.WParam >> 16 & 0xFFFF)); Roda.Passar(this, d); return; }
+            if (m.Msg == 0x20A && !DroppedDown) { int d = (short)((long)m.WParam >> 16 & 0xFFFF); Roda.Passar(this, d); return; }
             // On Windows the whole face is painted here and the base painting is skipped; if
             // PintarTudo throws, the base paints instead.
             if (Windows && IsHandleCreated)
@@ -129,7 +129,7 @@ namespace PescaAuto
                     using (Graphics g = Graphics.FromHdc(m.WParam)) g.DrawImageUnscaled(img, 0, 0);
                 else
                 {
-                    PINTURA ps = new PINTURA();
+                    PAINTSTRUCT ps = new PAINTSTRUCT();
                     IntPtr dc = BeginPaint(Handle, ref ps);
                     try { using (Graphics g = Graphics.FromHdc(dc)) g.DrawImageUnscaled(img, 0, 0); }
                     finally { EndPaint(Handle, ref ps); }
