@@ -97,11 +97,10 @@ namespace PescaAuto
             }
             // O custo da sessão reparte-se pelas apanhas: a parte que cabe às
             // iscas apanhadas entra no stock de iscas como custo delas.
-            long usadas = l.CustoTotal;
             // Example: CustoTotal 100 with 10 units caught, 3 of them bait, gives round(100*3/10)
             // = 30. Math.Round uses banker's rounding, so 2.5 becomes 2. When nothing was caught,
             // the share is 0.
-            long custoIscas = apanhadas > 0 ? (long)Math.Round(usadas * (double)iscaApanhadas / apanhadas) : 0;
+            long custoIscas = apanhadas > 0 ? (long)Math.Round(l.CustoTotal * (double)iscaApanhadas / apanhadas) : 0;
 
             long bruto = 0;
             // These are running remainders of the bait cost and bait units. The last bait entry
@@ -173,13 +172,12 @@ namespace PescaAuto
         {
             if (n <= 0) return 0;
             Stock.Item i = S.Achar(S.Isca, isca);
-            // Despite its name, preco holds the units in stock (i.Total), not a price.
-            int preco = i != null ? i.Total : 0;
+            int emStock = i != null ? i.Total : 0;
             long custo = S.GastarIsca(isca, n);
             // Units spent beyond those in stock are costed at the bait's unit price and added to
             // what S.GastarIsca returned. Example: with 8 in stock, 10 spent and Preco 20, this
             // adds 2*20 = 40.
-            if (n > preco && i != null) custo += (long)(n - preco) * i.Preco;
+            if (n > emStock && i != null) custo += (long)(n - emStock) * i.Preco;
             D.Juntar("gasto", "isca", isca, n, custo, sessao, isca, string.Empty);
             S.Guardar();
             return custo;
@@ -286,19 +284,19 @@ namespace PescaAuto
             peca = Catalogo.Recicla(Cfg, item);
             pecas = 0;
             if (peca == null || n <= 0 || O == null) return false;
-            Stock.Item td = S.Achar(S.Itens, item);
-            if (td == null || td.Total <= 0) return false;
-            n = Math.Min(n, td.Total);
+            Stock.Item si = S.Achar(S.Itens, item);
+            if (si == null || si.Total <= 0) return false;
+            n = Math.Min(n, si.Total);
             // The value of the removed items becomes the cost of the materials entering the
             // Oficina.
-            long valor = S.Tirar(td, n, false);
+            long valor = S.Tirar(si, n, false);
             pecas = n * peca.PorUm;
             Oficina.Material m = O.Entrar(peca.Nome, pecas, valor);
             // The diary value is the market value of the pieces, not their cost. Example: 3 items
             // with PorUm 4 give 12 pieces, so at Mercado 50 the line holds 600. The note carries
             // the piece count for the reversal message.
             long rendeu = m != null ? (long)pecas * m.Mercado : 0;
-            D.Juntar("reciclagem", "item", td.Nome, n, rendeu, string.Empty, string.Empty,
+            D.Juntar("reciclagem", "item", si.Nome, n, rendeu, string.Empty, string.Empty,
                 Evento.Quantos(pecas, peca.Nome));
             S.Guardar(); O.Guardar();
             return true;
@@ -410,12 +408,12 @@ namespace PescaAuto
                 || recolhi + roubaram > O.Armadilhas) return false;
             if (recolhi > 0)
             {
-                long por;
+                long lucro;
                 // O custo da recolha é o quanto o custo das recolhidas subiu.
                 long antes = O.CustoRecolhidas;
                 // A failed collection returns false before robbery is handled or anything is
                 // saved, even when the counts were valid.
-                if (!O.Recolher(recolhi, Cfg.CaranguejosPorArmadilha, S, out caranguejos, out por)) return false;
+                if (!O.Recolher(recolhi, Cfg.CaranguejosPorArmadilha, S, out caranguejos, out lucro)) return false;
                 D.Juntar("recolha", "isca", "Caranguejo", caranguejos, O.CustoRecolhidas - antes, string.Empty, string.Empty, string.Empty);
             }
             if (roubaram > 0)
