@@ -58,8 +58,8 @@ namespace PescaAuto
             /// 2 hours and 240 casts give SegPorLance = 2*3600/240 = 30 seconds.
             /// </summary>
             public double PeixesHora  { get { return Horas > 0 ? Peixes / Horas : 0; } }
-            public double ValorHora   { get { return Horas > 0 ? (double)Valor / Horas : 0; } }
-            public double CustoHora   { get { return Horas > 0 ? (double)Custo / Horas : 0; } }
+            public double ValorHora   { get { return Horas > 0 ? Valor / Horas : 0; } }
+            public double CustoHora   { get { return Horas > 0 ? Custo / Horas : 0; } }
             /// Segundos por lance, a partir das horas.
             public double SegPorLance { get { return Lances > 0 ? Horas * 3600.0 / Lances : 0; } }
         }
@@ -261,38 +261,37 @@ namespace PescaAuto
         /// lances contados.
         public double SegPorLance(string isca)
         {
-            double horas = 0;
+            double minutos = 0;
             int lances = 0;
             foreach (Historico.Linha l in hist.Linhas)
             {
                 if (isca != null && String.Compare(l.Isca, isca, true) != 0)
                     continue;
-                // The horas accumulator actually sums minutes, so multiplying by 60 gives seconds:
-                // 50 minutes over 100 casts gives 30. Only lines with positive casts and minutes
-                // count.
+                // The minutes are summed, so multiplying by 60 gives seconds: 50 minutes over 100
+                // casts gives 30. Only lines with positive casts and minutes count.
                 if (l.Lances <= 0 || l.Minutos <= 0)
                     continue;
-                horas  += l.Minutos;
+                minutos += l.Minutos;
                 lances += l.Lances;
             }
-            return lances >= 20 ? horas * 60.0 / lances : 0;
+            return lances >= 20 ? minutos * 60.0 / lances : 0;
         }
 
-        /// Valor médio por peça da isca apanhada com este nome; base_ devolve a
+        /// Valor médio por peça da isca apanhada com este nome; contadas devolve a
         /// quantidade contada.
-        public long CustoDaPropria(string nome, out int base_)
+        public long CustoDaPropria(string nome, out int contadas)
         {
             long custo = 0;
-            base_ = 0;
+            contadas = 0;
             foreach (Evento ev in diario.Lista)
                 if (ev.Tipo == "pesca" && ev.Cat == "isca" && String.Compare(ev.Nome, nome, true) == 0)
                 {
                     custo += ev.Valor;
-                    base_ += ev.Qtd;
+                    contadas += ev.Qtd;
                 }
             // Integer division truncates the average, so a value of 25 over 10 pieces gives 2; the
             // result is 0 when no such bait was caught.
-            return base_ > 0 ? custo / base_ : 0;
+            return contadas > 0 ? custo / contadas : 0;
         }
 
         /// O aviso da comparação com o costume da isca, para o resultado. Nada com menos
@@ -301,10 +300,10 @@ namespace PescaAuto
         {
             if (l == null || !l.Registado)
                 return string.Empty;
-            int cost;
+            int totalCostume;
             // These usual drops include this session's own events, which is why the code below
             // subtracts them to compare against the rest of the history.
-            List<Drop> costume = Drops(l.Isca, out cost);
+            List<Drop> costume = Drops(l.Isca, out totalCostume);
             Dictionary<string, int> esta = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             int naCaixa = 0;
             // Every fishing event of this session counts, whatever its Isca field says.
@@ -317,9 +316,9 @@ namespace PescaAuto
                 esta[ev.Nome] = q + ev.Qtd;
                 naCaixa += ev.Qtd;
             }
-            // cost - naCaixa is the number of pieces from other sessions, and it is at least 50
-            // once this check passes.
-            if (naCaixa < 10 || cost - naCaixa < 50)
+            // totalCostume - naCaixa is the number of pieces from other sessions, and it is at
+            // least 50 once this check passes.
+            if (naCaixa < 10 || totalCostume - naCaixa < 50)
                 return string.Empty;
             string pior = string.Empty;
             // A share is reported only when it is more than 1.5 times the usual one, and each
@@ -331,20 +330,20 @@ namespace PescaAuto
                 esta.TryGetValue(d.Nome, out q);
                 if (q < 3)
                     continue;
-                double pctCost = 100.0 * (d.Qtd - q) / Math.Max(1, cost - naCaixa);
-                double pctAq = 100.0 * q / naCaixa;
+                double pctCostume = 100.0 * (d.Qtd - q) / Math.Max(1, totalCostume - naCaixa);
+                double pctAqui = 100.0 * q / naCaixa;
                 // A name seen only in this session has no share elsewhere and is skipped. For
                 // example, 8 of 20 here is 40%, and 28 of 220 overall leaves 20 of 200 elsewhere,
                 // or 10%: the ratio is 4, reported as "o dobro" because it is at least 1.9.
-                if (pctCost <= 0)
+                if (pctCostume <= 0)
                     continue;
-                double razao = pctAq / pctCost;
+                double razao = pctAqui / pctCostume;
                 if (razao > maior)
                 {
                     maior = razao;
                     pior = string.Format(System.Globalization.CultureInfo.InvariantCulture,
                             "Saiu {0} de {1}: {2:0.#}% contra os {3:0.#}% do costume.",
-                            (razao >= 1.9 ? "o dobro" : "mais"), Evento.Bonito(d.Nome), pctAq, pctCost);
+                            (razao >= 1.9 ? "o dobro" : "mais"), Evento.Bonito(d.Nome), pctAqui, pctCostume);
                 }
             }
             // Returns an empty string when no name passes the thresholds.
