@@ -127,10 +127,10 @@ namespace PescaAuto
             // A calibração das predefinições só entra para quem nunca calibrou.
             bool jaCalibrou = c.CalW > 0;
             // Counts calibration values only when PorValor returns true.
-            int diferentes = 0;
+            int calibracoes = 0;
             if (!jaCalibrou)
             {
-                foreach (string nome in Calibracao) { string v; if (k.Valores.TryGetValue(nome, out v) && c.PorValor(nome, v)) { diferentes++; } }
+                foreach (string nome in Calibracao) { string v; if (k.Valores.TryGetValue(nome, out v) && c.PorValor(nome, v)) { calibracoes++; } }
             }
 
             int iscas = 0;
@@ -157,7 +157,7 @@ namespace PescaAuto
             c.PredefVersao = k.Versao;
             // With 5 fields, a package that has calibration, a user who already calibrated, and 2
             // baits: "5 definicoes (a tua calibracao ficou como estava), 2 iscas".
-            resumo = qt + " definicoes" + (diferentes > 0 ? ", " + diferentes + " de calibracao" : "")
+            resumo = qt + " definicoes" + (calibracoes > 0 ? ", " + calibracoes + " de calibracao" : "")
                 + (jaCalibrou && HaCalibracao(k) ? " (a tua calibracao ficou como estava)" : "") + (iscas > 0 ? ", " + iscas + " iscas" : "");
             return true;
         }
@@ -188,11 +188,11 @@ namespace PescaAuto
             {
                 // Stock prices change only where the board has a positive price for that name;
                 // zero or unknown names keep their price. Items use c.Itens as just merged.
-                Dictionary<string, int> p = Catalogo.Precos(q);
-                foreach (Stock.Item it in s.Peixe) { int v; if (p.TryGetValue(it.Nome, out v) && v > 0) { it.Preco = v; } }
-                foreach (Stock.Item it in s.Isca) { int v; if (p.TryGetValue(it.Nome, out v) && v > 0) { it.Preco = v; } }
-                Dictionary<string, int> q2 = Catalogo.Precos(c.Itens);    // os objectos
-                foreach (Stock.Item it in s.Itens) { int v; if (q2.TryGetValue(it.Nome, out v) && v > 0) { it.Preco = v; } }
+                Dictionary<string, int> precosQuadro = Catalogo.Precos(q);
+                foreach (Stock.Item it in s.Peixe) { int v; if (precosQuadro.TryGetValue(it.Nome, out v) && v > 0) { it.Preco = v; } }
+                foreach (Stock.Item it in s.Isca) { int v; if (precosQuadro.TryGetValue(it.Nome, out v) && v > 0) { it.Preco = v; } }
+                Dictionary<string, int> precosItens = Catalogo.Precos(c.Itens);    // os objectos
+                foreach (Stock.Item it in s.Itens) { int v; if (precosItens.TryGetValue(it.Nome, out v) && v > 0) { it.Preco = v; } }
             }
         }
 
@@ -204,19 +204,19 @@ namespace PescaAuto
         public static string JuntarEspecies(string dele, string novas, string meus)
         {
             // Protected names, compared ignoring case; blank entries are skipped.
-            HashSet<string> preco0 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string x in (meus ?? string.Empty).Split('|')) { if (x.Trim().Length > 0) { preco0.Add(x.Trim()); } }
-            Dictionary<string, string> valor = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> protegidos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string x in (meus ?? string.Empty).Split('|')) { if (x.Trim().Length > 0) { protegidos.Add(x.Trim()); } }
+            Dictionary<string, string> precoDele = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // From the user's list, each name's price (field 2) and third field; a repeated name
             // keeps the last values, while ordem keeps every raw entry.
-            Dictionary<string, string> peso0 = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> qtdDele = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             List<string> ordem = new List<string>();
             foreach (string e in (dele ?? string.Empty).Split('|'))
             {
                 string[] pp = e.Split(':');
                 if (pp[0].Trim().Length == 0) { continue; }
-                peso0[pp[0].Trim()] = pp.Length > 2 ? pp[2] : "0";
-                valor[pp[0].Trim()] = pp.Length > 1 ? pp[1] : "0";
+                qtdDele[pp[0].Trim()] = pp.Length > 2 ? pp[2] : "0";
+                precoDele[pp[0].Trim()] = pp.Length > 1 ? pp[1] : "0";
                 ordem.Add(e);
             }
             List<string> final = new List<string>();
@@ -232,10 +232,10 @@ namespace PescaAuto
                 if (nome.Length == 0) { continue; }
                 string preco = pp.Length > 1 ? pp[1] : "0";
                 string pvp;
-                if (preco0.Contains(nome) && valor.TryGetValue(nome, out pvp)) { preco = pvp; }
-                string pes;
-                if (!peso0.TryGetValue(nome, out pes)) { pes = "0"; }
-                final.Add(nome + ":" + preco + ":" + pes);
+                if (protegidos.Contains(nome) && precoDele.TryGetValue(nome, out pvp)) { preco = pvp; }
+                string qtd;
+                if (!qtdDele.TryGetValue(nome, out qtd)) { qtd = "0"; }
+                final.Add(nome + ":" + preco + ":" + qtd);
                 novos.Add(nome);
             }
             // User entries absent from the board are appended unchanged, in their original order.
