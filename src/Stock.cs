@@ -334,9 +334,9 @@ namespace PescaAuto
             if (File.Exists(f))
             {
                 string sec = string.Empty;
-                foreach (string B in File.ReadAllLines(f, Encoding.UTF8))
+                foreach (string cru in File.ReadAllLines(f, Encoding.UTF8))
                 {
-                    string l = B.Trim();
+                    string l = cru.Trim();
                     // Blank lines and lines starting with ';' are skipped. A bracketed line
                     // sets the lowercased section name for the lines that follow.
                     if (l.Length == 0 || l[0] == ';') continue;
@@ -345,24 +345,24 @@ namespace PescaAuto
                     // may not.
                     int e = l.LastIndexOf('=');
                     if (e <= 0) continue;
-                    string[] esq = new string[] { l.Substring(0, e).Trim(), l.Substring(e + 1) };
+                    string[] par = new string[] { l.Substring(0, e).Trim(), l.Substring(e + 1) };
                     // In the ganhos section only the keys "antigos" and "total" are read; any
                     // other key is dropped.
                     if (sec == "ganhos")
                     {
-                        if (esq[0] == "antigos") { antigosFicheiro = (long)Pasta.D(esq[1]); temAntigos = true; }
-                        else if (esq[0] == "total") totalFicheiro = (long)Pasta.D(esq[1]);  // formato antigo
+                        if (par[0] == "antigos") { antigosFicheiro = (long)Pasta.D(par[1]); temAntigos = true; }
+                        else if (par[0] == "total") totalFicheiro = (long)Pasta.D(par[1]);  // formato antigo
                         continue;
                     }
                     // The value fields are qtd:preco:bolso:vende:custo:proprias. Missing
                     // trailing fields default to Vende true and Proprias 0, with Custo 0 for
                     // fish and items but Total times preco for bait. Example: "Truta=2:3000:1"
                     // in [isca] gives Qtd 2, Bolso 1 and Custo 9000.
-                    string[] q = esq[1].Split(new char[] { ':' });   // formato novo: a quarta casa diz se se vende (1) ou so isca (0)
+                    string[] q = par[1].Split(new char[] { ':' });   // formato novo: a quarta casa diz se se vende (1) ou so isca (0)
                     int qtd = Pasta.I(q[0]); int preco = q.Length > 1 ? Pasta.I(q[1]) : 0;
                     int bolso = q.Length > 2 ? Pasta.I(q[2]) : 0;
                     bool vende = q.Length > 3 ? Pasta.I(q[3]) != 0 : true;   // ficheiros antigos: tudo se vendia
-                    Item it = new Item(esq[0], qtd, bolso, preco, vende);
+                    Item it = new Item(par[0], qtd, bolso, preco, vende);
                     it.Custo = q.Length > 4 ? (long)Pasta.D(q[4]) : (sec == "isca" ? (long)it.Total * preco : 0);
                     it.Proprias = q.Length > 5 ? Math.Min(it.Total, Pasta.I(q[5])) : 0;
                     // Any section other than isca and itens, including lines before the first
@@ -382,12 +382,12 @@ namespace PescaAuto
             if (File.Exists(fm))
             {
                 temMovimentos = true;
-                foreach (string B in File.ReadAllLines(fm, Encoding.UTF8))
+                foreach (string linha in File.ReadAllLines(fm, Encoding.UTF8))
                 {
                     // The header is skipped. Lines are not trimmed, so the column values keep
                     // any spaces.
-                    if (B.Length == 0 || B.StartsWith("quando;")) continue;   // cabecalho
-                    string[] p = B.Split(new char[] { ';' });
+                    if (linha.Length == 0 || linha.StartsWith("quando;")) continue;   // cabecalho
+                    string[] p = linha.Split(new char[] { ';' });
                     if (p.Length < 4) continue;
                     Venda v = new Venda();
                     // The timestamp must match the exact pattern in the invariant culture; a
