@@ -24,7 +24,7 @@ namespace PescaAuto
         /// </summary>
         public DateTime Quando = DiaRegisto.Registo;
         public string Tipo = string.Empty;   // pesca, venda, compra, perda, roubo, recolha, feito, gasto, entrada, acerto, reciclagem
-        public string Cat = string.Empty;    // peixes, caranguejos, conchas, crustaceos, pedras
+        public string Cat = string.Empty;    // peixe, isca, item, material, armadilha, cana, licenca, fabrico
         public string Nome = string.Empty;
         public int Qtd;
         public long Valor;
@@ -38,7 +38,7 @@ namespace PescaAuto
         /// Null becomes empty, and semicolons and line breaks are replaced, so a field can never
         /// split into extra columns or rows.
         /// </summary>
-        private static string L(string x) { return (x ?? string.Empty).Replace(";", ",").Replace("\n", " ").Replace("\r", " "); }
+        private static string Campo(string x) { return (x ?? string.Empty).Replace(";", ",").Replace("\n", " ").Replace("\r", " "); }
 
         /// <summary>
         /// Seconds precision in invariant format, the exact format DeCsv expects.
@@ -46,8 +46,8 @@ namespace PescaAuto
         public string ParaCsv()
         {
             return Quando.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ";" +
-                L(Tipo) + ";" + L(Cat) + ";" + L(Nome) + ";" + Qtd + ";" + Valor + ";" +
-                L(Sessao) + ";" + L(Isca) + ";" + L(Nota);
+                Campo(Tipo) + ";" + Campo(Cat) + ";" + Campo(Nome) + ";" + Qtd + ";" + Valor + ";" +
+                Campo(Sessao) + ";" + Campo(Isca) + ";" + Campo(Nota);
         }
 
         public static Evento DeCsv(string l)
@@ -141,7 +141,7 @@ namespace PescaAuto
         /// Kept in file order, then in the order events are added.
         /// </summary>
         public readonly List<Evento> Lista = new List<Evento>();
-        public string Ficheiro = "pesca_diario.csv";
+        public string Ficheiro = FICHEIRO;
 
         public static Diario Carregar() { return Carregar(FICHEIRO); }
         public static Diario Carregar(string ficheiro)

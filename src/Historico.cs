@@ -39,13 +39,13 @@ namespace PescaAuto
             public long LucroReal { get { return Bruto + EmIscas - CustoTotal; } }
 
             // como no Diario: nem ';' nem mudancas de linha dentro de um campo
-            private static string L(string x) { return (x ?? string.Empty).Replace(";", ",").Replace("\n", " "); }
+            private static string Campo(string x) { return (x ?? string.Empty).Replace(";", ",").Replace("\n", " "); }
 
             internal string ParaCsv()
             {
                 return Inicio.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ";" +
-                    L(Id) + ";" + L(Isca) + ";" + Lances + ";" + Minutos + ";" + Verdes + ";" + Disparos + ";" +
-                    L(Motivo) + ";" + CustoIscas + ";" + CustoCana + ";" + Bruto + ";" + EmIscas + ";" +
+                    Campo(Id) + ";" + Campo(Isca) + ";" + Lances + ";" + Minutos + ";" + Verdes + ";" + Disparos + ";" +
+                    Campo(Motivo) + ";" + CustoIscas + ";" + CustoCana + ";" + Bruto + ";" + EmIscas + ";" +
                     Apanhados + ";" + (Registado ? "1" : "0");
             }
 
