@@ -11,7 +11,7 @@ using System.Collections.Generic;
 namespace PescaAuto
 {
     /// Consultas às tabelas que o Config guarda.
-    /// As listas vivem no Config como texto, no formato com que os XCP já são escritos.
+    /// As listas vivem no Config como texto, no formato nome:preço|nome:preço do pesca.ini.
     public static class Catalogo
     {
         // --- Isca + Itens --------------------------------------------------------
@@ -110,7 +110,7 @@ namespace PescaAuto
         }
 
         // --- consultas às tabelas Especies e Itens do Config ---
-        // No Config as tabelas ficam do modo como o Perfil as lê e escreve (nome:0|nome:0),
+        // No Config as tabelas ficam do modo como o Config as lê e escreve (nome:0|nome:0),
         // mas na hora de usar viram um Dictionary.
 
         public static Dictionary<string, int> Precos(string lista)
