@@ -19,7 +19,7 @@ namespace PescaAuto
     // o stock ja conta cada coisa que usas como isca (minhocao, soneca, e por ai fora).
     // aqui meti as coisas que nao sao isca: a ripa, o bordo, o fio, o anzol de solar, o
     // caranguejo que apanhaste.  cada um com quantas tens e o que pagaste por elas, para
-    // o preco medio ser de verdade e o lucro nao ser uma inventada.
+    // o preco medio ser de verdade e o lucro nao ser inventado.
     public class Oficina
     {
         /// <summary>
@@ -51,7 +51,7 @@ namespace PescaAuto
         /// </summary>
         public readonly List<Material> Materiais = new List<Material>();
 
-        // o que e teu e nao e isca: as armadilhas, as canas, e os recolhes
+        // o que e teu e nao e isca: as armadilhas, as canas, e as recolhas
         public int Armadilhas;
         /// <summary>
         /// Total cost of the traps on hand; it drops by their average cost when traps leave and is
@@ -105,7 +105,7 @@ namespace PescaAuto
             return null;
         }
 
-        // as iscas continuam a viver no stock: la os preco medios e os compros.
+        // as iscas continuam a viver no stock: la os precos medios e as compras.
         public static bool EhIsca(Stock s, string nome) { return s != null && s.Achar(s.Isca, nome) != null; }
 
         // garante que cada peca das receitas ja aparece na lista, com os que ja tens

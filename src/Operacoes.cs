@@ -266,7 +266,7 @@ namespace PescaAuto
             D.Juntar("entrada", "isca", nome, qtd, 0, string.Empty, string.Empty, "ja tinha");
         }
 
-        // Paga uma licença ou um fabrico, ou qualquer comprar que o jogo mostrou.
+        // Paga uma licença ou um fabrico, ou qualquer compra que o jogo mostrou.
         public void Pagar(string oque, int qtd, int preco)
         {
             // No stock list is given, and the diary line always uses the licenca category, so
