@@ -23,14 +23,14 @@ namespace PescaAuto
     {
         /// <summary>
         /// The frozen capture, owned by this form. Each recapture replaces and disposes it, and
-        /// Dispose releases the last one. Its pixel coordinates are relative to virt.
+        /// Dispose releases the last one. Its pixel coordinates are relative to monitor.
         /// </summary>
         Bitmap ecra;
         /// <summary>
         /// Bounds of the captured monitor. Adding its X,Y turns image coordinates into real screen
         /// coordinates in CaixaFeita and Mover.
         /// </summary>
-        Rectangle virt;
+        Rectangle monitor;
         Panel vista;
         Tela tela;
         Label lPasso, lEstado;
@@ -270,13 +270,13 @@ namespace PescaAuto
                     catch { }
                 }
                 if (alvo == null) alvo = Screen.PrimaryScreen;
-                virt = alvo.Bounds;
-                if (virt.Width < 16 || virt.Height < 16) virt = Screen.PrimaryScreen.Bounds;
-                Bitmap b = new Bitmap(virt.Width, virt.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                monitor = alvo.Bounds;
+                if (monitor.Width < 16 || monitor.Height < 16) monitor = Screen.PrimaryScreen.Bounds;
+                Bitmap b = new Bitmap(monitor.Width, monitor.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 try
                 {
                     using (Graphics g = Graphics.FromImage(b))
-                        g.CopyFromScreen(virt.X, virt.Y, 0, 0, new Size(virt.Width, virt.Height), CopyPixelOperation.SourceCopy);
+                        g.CopyFromScreen(monitor.X, monitor.Y, 0, 0, new Size(monitor.Width, monitor.Height), CopyPixelOperation.SourceCopy);
                 }
                 catch { b.Dispose(); throw; }
 
@@ -452,7 +452,7 @@ namespace PescaAuto
             Rectangle c = tela.Caixa;
             // The box is in image pixels, and adding the monitor origin gives real screen
             // coordinates.
-            Regiao = new Rectangle(c.X + virt.X, c.Y + virt.Y, c.Width, c.Height);
+            Regiao = new Rectangle(c.X + monitor.X, c.Y + monitor.Y, c.Width, c.Height);
             // A ceiling of 99 never binds, since the top step is 12.
             Aproximar(c, 99);
             // Drawing a box moves straight on to sampling the blue cursor.
@@ -512,10 +512,10 @@ namespace PescaAuto
             if (tela.Modo == 1)
             {
                 CurR = r; CurG = g; CurB = b;
-                int spread = Math.Max(Math.Max(Esp(R), Esp(G)), Esp(B));
+                int amplitude = Math.Max(Math.Max(Amplitude(R), Amplitude(G)), Amplitude(B));
                 // Tolerance is the widest middle-80% channel spread plus 10, kept in 24..60.
                 // Spreads of 8, 12 and 20 give 30.
-                CurTol = Math.Min(60, Math.Max(24, spread + 10));
+                CurTol = Math.Min(60, Math.Max(24, amplitude + 10));
                 // Both gaps keep 55% of the sampled gap, with 10 as the minimum. r=20, g=120,
                 // b=220 gives CurGR = 55 and CurBG = 55.
                 CurGR = Math.Max(10, (int)Math.Round((g - r) * 0.55));
@@ -551,7 +551,7 @@ namespace PescaAuto
         /// Expects a sorted list. With 81 values it reads indexes 72 and 8, and fewer than 4 values
         /// return a fixed 14.
         /// </summary>
-        static int Esp(List<int> v)          // amplitude dos 80% do meio
+        static int Amplitude(List<int> v)    // amplitude dos 80% do meio
         {
             if (v.Count < 4) return 14;
             return Math.Abs(v[v.Count * 9 / 10] - v[v.Count / 10]);
@@ -564,7 +564,7 @@ namespace PescaAuto
             if (ecra == null || tela.Modo == 0) return;
             if (p.X < 0 || p.Y < 0 || p.X >= ecra.Width || p.Y >= ecra.Height) return;
             Color cc = ecra.GetPixel(p.X, p.Y);
-            lEstado.Text = string.Format("pixel {0}, {1}   ·   RGB {2}, {3}, {4}", p.X + virt.X, p.Y + virt.Y, cc.R, cc.G, cc.B);
+            lEstado.Text = string.Format("pixel {0}, {1}   ·   RGB {2}, {3}, {4}", p.X + monitor.X, p.Y + monitor.Y, cc.R, cc.G, cc.B);
             lEstado.ForeColor = Tema.Fraco;
         }
 
@@ -573,22 +573,22 @@ namespace PescaAuto
             Rectangle c = tela.Caixa;
             // A box counts once its width passes 1. That alone unlocks sampling and Confirmar,
             // while Terminar checks size separately.
-            bool defAzul = c.Width > 1;
-            bAzul.Enabled = defAzul; bCinza.Enabled = defAzul;
-            bOk.Enabled = defAzul;
+            bool temCaixa = c.Width > 1;
+            bAzul.Enabled = temCaixa; bCinza.Enabled = temCaixa;
+            bOk.Enabled = temCaixa;
             // Step text is chosen in order: no box, blue mode, grey mode, both samples taken, or
             // box only.
-            if (!defAzul) lPasso.Text = "Passo 1:  arrasta um rectangulo a volta de toda a barra vertical do minijogo.";
+            if (!temCaixa) lPasso.Text = "Passo 1:  arrasta um rectangulo a volta de toda a barra vertical do minijogo.";
             else if (tela.Modo == 1) lPasso.Text = "Passo 2:  clica mesmo em cima do cursor AZUL.";
             else if (tela.Modo == 2) lPasso.Text = "Passo 3:  clica dentro da zona CINZENTA, longe do cursor.";
             else if (TemCor && TemZona) lPasso.Text = "Pronto. Carrega em Confirmar.";
             else lPasso.Text = "Caixa definida. Amostra as cores, ou confirma so a regiao.";
-            lPasso.ForeColor = (TemCor && TemZona && defAzul) ? Tema.Verde : Tema.Azul;
+            lPasso.ForeColor = (TemCor && TemZona && temCaixa) ? Tema.Verde : Tema.Azul;
             string alvo = tituloAlvo.Length > 0 ? tituloAlvo : "(nao sei qual era a janela)";
             // Long window titles are cut to 64 characters so the status line stays readable.
             if (alvo.Length > 64) alvo = alvo.Substring(0, 64) + "...";
             string s = "Janela: " + alvo + "   ·   ecra " + (ecra != null ? ecra.Width + "x" + ecra.Height : "-");
-            if (defAzul) s += "   ·   caixa " + c.Width + "x" + c.Height + " em " + Regiao.X + "," + Regiao.Y;
+            if (temCaixa) s += "   ·   caixa " + c.Width + "x" + c.Height + " em " + Regiao.X + "," + Regiao.Y;
             s += "   ·   roda do rato ou +/- para zoom";
             lEstado.Text = s;
             lEstado.ForeColor = Tema.Fraco;
