@@ -373,7 +373,7 @@ public class Tela : Control {
         Cursor = Cursors.Cross;
     }
 
-    Point a, b;
+    Point inicio, fim;
     bool arrastando;
 
     public Point ParaImagem(Point p) {
@@ -388,20 +388,20 @@ public class Tela : Control {
     protected override void OnMouseDown(MouseEventArgs e) {
         Focus();
         if (e.Button != MouseButtons.Left) return;
-        if (Modo == 0) { a = b = ParaImagem(e.Location); arrastando = true; Invalidate(); }
+        if (Modo == 0) { inicio = fim = ParaImagem(e.Location); arrastando = true; Invalidate(); }
         else if (AoClicar != null) AoClicar(ParaImagem(e.Location));
     }
     protected override void OnMouseMove(MouseEventArgs e) {
         Point pi = ParaImagem(e.Location);
-        if (arrastando) { b = pi; Invalidate(); }
+        if (arrastando) { fim = pi; Invalidate(); }
         if (AoMover != null) AoMover(pi);
     }
     protected override void OnMouseUp(MouseEventArgs e) {
         if (!arrastando) return;
         arrastando = false;
-        b = ParaImagem(e.Location);
-        var r = Rectangle.FromLTRB(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y),
-                                   Math.Max(a.X, b.X) + 1, Math.Max(a.Y, b.Y) + 1);
+        fim = ParaImagem(e.Location);
+        var r = Rectangle.FromLTRB(Math.Min(inicio.X, fim.X), Math.Min(inicio.Y, fim.Y),
+                                   Math.Max(inicio.X, fim.X) + 1, Math.Max(inicio.Y, fim.Y) + 1);
         if (Imagem != null) r.Intersect(new Rectangle(0, 0, Imagem.Width, Imagem.Height));
         if (r.Width < 2 || r.Height < 2) { Invalidate(); return; }
         Caixa = r;
@@ -427,8 +427,8 @@ public class Tela : Control {
         g.DrawImage(Imagem, new RectangleF(dest.X, dest.Y, dest.Width, dest.Height), origem, GraphicsUnit.Pixel);
         g.InterpolationMode = InterpolationMode.Default;
 
-        Rectangle arr = arrastando ? Rectangle.FromLTRB(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y),
-                                                        Math.Max(a.X, b.X) + 1, Math.Max(a.Y, b.Y) + 1)
+        Rectangle arr = arrastando ? Rectangle.FromLTRB(Math.Min(inicio.X, fim.X), Math.Min(inicio.Y, fim.Y),
+                                                        Math.Max(inicio.X, fim.X) + 1, Math.Max(inicio.Y, fim.Y) + 1)
                                    : Caixa;
         if (arr.Width > 0 && arr.Height > 0) {
             Rectangle r = ParaEcra(arr);
