@@ -266,17 +266,17 @@ namespace PescaAuto
                     g.FillEllipse(aro, vao);
                 // The inner disc is inset by d/22 but at least 2 px; for example, d=44 gives an
                 // inset of 2.
-                Rectangle ecra = Rectangle.Inflate(vao, -Math.Max(2, d / 22), -Math.Max(2, d / 22));
-                using (SolidBrush luz = new SolidBrush(Tema.Caixa)) g.FillEllipse(luz, ecra);
+                Rectangle disco = Rectangle.Inflate(vao, -Math.Max(2, d / 22), -Math.Max(2, d / 22));
+                using (SolidBrush luz = new SolidBrush(Tema.Caixa)) g.FillEllipse(luz, disco);
                 // Brilho amarelo interior, mais forte quando a boia não está parada.
-                using (System.Drawing.Drawing2D.GraphicsPath mais = new System.Drawing.Drawing2D.GraphicsPath())
+                using (System.Drawing.Drawing2D.GraphicsPath contorno = new System.Drawing.Drawing2D.GraphicsPath())
                 {
-                    mais.AddEllipse(ecra);
-                    using (System.Drawing.Drawing2D.PathGradientBrush sombra = new System.Drawing.Drawing2D.PathGradientBrush(mais))
+                    contorno.AddEllipse(disco);
+                    using (System.Drawing.Drawing2D.PathGradientBrush brilho = new System.Drawing.Drawing2D.PathGradientBrush(contorno))
                     {
-                        sombra.CenterColor = Color.FromArgb((estado == EstadoBoia.Parada) ? 30 : 70, Tema.Amarelo);
-                        sombra.SurroundColors = new[] { Color.FromArgb(0, Tema.Amarelo) };
-                        g.FillEllipse(sombra, ecra);
+                        brilho.CenterColor = Color.FromArgb((estado == EstadoBoia.Parada) ? 30 : 70, Tema.Amarelo);
+                        brilho.SurroundColors = new[] { Color.FromArgb(0, Tema.Amarelo) };
+                        g.FillEllipse(brilho, disco);
                     }
                 }
             }
@@ -291,18 +291,18 @@ namespace PescaAuto
             int td = (int)(d * (Anel ? 0.42 : 0.70));
             int tx = vao.X + (d - td) / 2;
             int ty = vao.Y + (d - td) / 2 + (int)Math.Round(incl) + (int)(td * 0.08);
-            Rectangle tela = new Rectangle(tx, ty, td, td);
+            Rectangle corpo = new Rectangle(tx, ty, td, td);
             using (SolidBrush w = new SolidBrush(Color.FromArgb(244, 241, 234)))
-                g.FillEllipse(w, tela);
+                g.FillEllipse(w, corpo);
             using (SolidBrush r = new SolidBrush(Color.FromArgb(227, 87, 74)))
-                g.FillPie(r, tela.X, tela.Y, tela.Width, tela.Height, 180, 180);
+                g.FillPie(r, corpo.X, corpo.Y, corpo.Width, corpo.Height, 180, 180);
             using (Pen linha = new Pen(Tema.Neutro, Math.Max(1.4f, d / 30f)))
             {
                 linha.StartCap = linha.EndCap = System.Drawing.Drawing2D.LineCap.Round;
-                int cx = tela.X + tela.Width / 2;
+                int cx = corpo.X + corpo.Width / 2;
                 // The line rises from the top of the float by 38% of its size, so it moves with
                 // the float.
-                g.DrawLine(linha, cx, tela.Y - td * 0.38f, cx, tela.Y);
+                g.DrawLine(linha, cx, corpo.Y - td * 0.38f, cx, corpo.Y);
             }
         }
     }
