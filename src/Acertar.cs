@@ -40,25 +40,25 @@ namespace PescaAuto
                 Controls.Add(nP);
                 y += 34;
             }
-            var nota2 = Uf.Rot(nota, Uf.E(16), Uf.E(y + 6), Uf.E(388), Tema.Apagado, 8.5F);
-            nota2.Height = Uf.E(50); nota2.TextAlign = ContentAlignment.TopLeft;
-            Controls.Add(nota2);
+            var lNota = Uf.Rot(nota, Uf.E(16), Uf.E(y + 6), Uf.E(388), Tema.Apagado, 8.5F);
+            lNota.Height = Uf.E(50); lNota.TextAlign = ContentAlignment.TopLeft;
+            Controls.Add(lNota);
 
             nQ.ValueChanged += delegate { Dif(); };
             Dif();
 
             // The buttons are placed 50 above the window's bottom, so they follow the chosen
             // height.
-            int ok = alt - 50;
-            BotaoEscuro bok = Uf.Bot("Corrigir", Uf.E(176), Uf.E(ok), Uf.E(120), Uf.E(34), Tema.Azul);
-            bok.Cheio = true;
+            int yBotoes = alt - 50;
+            BotaoEscuro ok = Uf.Bot("Corrigir", Uf.E(176), Uf.E(yBotoes), Uf.E(120), Uf.E(34), Tema.Azul);
+            ok.Cheio = true;
             // Without a price field, Preco returns the preco argument unchanged.
-            bok.Click += delegate { Qtd = (int)nQ.Value; Preco = nP != null ? (int)nP.Value : preco;
+            ok.Click += delegate { Qtd = (int)nQ.Value; Preco = nP != null ? (int)nP.Value : preco;
                 DialogResult = DialogResult.OK; Close(); };
-            BotaoEscuro no = Uf.Bot("Cancelar", Uf.E(304), Uf.E(ok), Uf.E(100), Uf.E(34), Tema.Fraco);
+            BotaoEscuro no = Uf.Bot("Cancelar", Uf.E(304), Uf.E(yBotoes), Uf.E(100), Uf.E(34), Tema.Fraco);
             no.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
-            Controls.Add(bok); Controls.Add(no);
-            AcceptButton = bok; CancelButton = no;
+            Controls.Add(ok); Controls.Add(no);
+            AcceptButton = ok; CancelButton = no;
         }
 
         void Dif()

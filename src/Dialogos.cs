@@ -393,15 +393,15 @@ namespace PescaAuto
         public static double MinutosComComida(double valor, int limiar, bool eFome, int fase, double ate1,
             int quantas, int ganho)
         {
-            double base_ = MinutosAte(valor, limiar, eFome, fase, ate1);
-            if (base_ < 0) return -1;
+            double semComer = MinutosAte(valor, limiar, eFome, fase, ate1);
+            if (semComer < 0) return -1;
             // Food is handled with an average loss per minute, not with exact ticks. With the
             // defaults, hunger loses (6+7)/2/5 = 1.3 per minute and thirst loses 2/5 = 0.4.
             double perdaPorMin = eFome ? (QUEDA_PAR + QUEDA_IMPAR) / 2.0 / MIN_TIQUE : QUEDA_SEDE / MIN_TIQUE;
             if (perdaPorMin <= 0) return -1;
             // Each gained point adds time at that rate. Eating twice for 13 points with the
             // default hunger rates adds 26 / 1.3 = 20 minutes.
-            return base_ + (Math.Max(0, quantas) * Math.Max(0, ganho)) / perdaPorMin;
+            return semComer + (Math.Max(0, quantas) * Math.Max(0, ganho)) / perdaPorMin;
         }
 
         // O valor que ficará daqui a "minutos", sem nunca descer abaixo de 0.

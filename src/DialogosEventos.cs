@@ -300,9 +300,9 @@ namespace PescaAuto
             nPreco.ValueChanged += delegate { Total(); };
             Controls.Add(nPreco);
 
-            Label total = Uf.Rot("É o preço de uma só, não o total. O total aparece aqui:", Uf.E(16), Uf.E(104), Uf.E(408),
-                                 Tema.Apagado, 8.5f, FontStyle.Regular);
-            Controls.Add(total);
+            Label nota = Uf.Rot("É o preço de uma só, não o total. O total aparece aqui:", Uf.E(16), Uf.E(104), Uf.E(408),
+                                Tema.Apagado, 8.5f, FontStyle.Regular);
+            Controls.Add(nota);
             lTotal = Uf.Rot("", Uf.E(16), Uf.E(126), Uf.E(408), Tema.Amarelo, 10f, FontStyle.Bold);
             Controls.Add(lTotal);
             // Called after lTotal is created, so the total shows before the price is first

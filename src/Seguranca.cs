@@ -121,7 +121,7 @@ namespace PescaAuto {
 		/// </summary>
 		public static string PastaCopias { get { return Pasta.Ficheiro("copias"); } }
 
-		/// <summary>Copy antes da primeira gravação de cada dia, a 30 cópias em rotação.
+		/// <summary>Cópia antes da primeira gravação de cada dia, a 30 cópias em rotação.
 		/// O primeiro ficheiro que se estraga é o histórico, por isso não chega copiar o resto.</summary>
 		public static bool CopiaDoDia(Config c) {
 			// The invariant yyyy-MM-dd key serves as the marker in CopiaDia and as the folder
@@ -433,9 +433,9 @@ namespace PescaAuto {
 			foreach (Control ct in ant) ct.Dispose();
 			linhas.Clear();
 			// Uses the order from contas when available, otherwise catalogue order.
-			List<string> isc = contas != null ? contas.Ordenar(Isca, Catalogo.Da(cfg, Isca)) : Catalogo.Da(cfg, Isca);
+			List<string> nomes = contas != null ? contas.Ordenar(Isca, Catalogo.Da(cfg, Isca)) : Catalogo.Da(cfg, Isca);
 			int y = 0;
-			foreach (string n in isc) { Juntar(n, false, y); y += 32; }
+			foreach (string n in nomes) { Juntar(n, false, y); y += 32; }
 			// com uma só espécie, pré-preenche o que a app contou
 			if (linhas.Count == 1 && contados > 0) linhas[0].Qtd.Value = Math.Min(linhas[0].Qtd.Maximum, contados);
 			if (Catalogo.DaItens(cfg, Isca)) {
@@ -468,9 +468,9 @@ namespace PescaAuto {
 
 		void Juntar(string nome, bool item, int y) {
 			Linha l = new Linha(); l.Nome = nome; l.Item = item;
-			Stock.Item pac = stock.Achar(stock.Isca, nome);
+			Stock.Item comoIsca = stock.Achar(stock.Isca, nome);
 			// The stock entry for the current stock bait wins when its price is positive.
-			int pre = (pac != null && pac.Preco > 0) ? pac.Preco : Catalogo.PrecoDe(cfg, nome);  // sem preço no stock, vale o do catálogo
+			int pre = (comoIsca != null && comoIsca.Preco > 0) ? comoIsca.Preco : Catalogo.PrecoDe(cfg, nome);  // sem preço no stock, vale o do catálogo
 			l.Rot = Uf.Rot(Evento.Bonito(nome), Uf.E(16), Uf.E(y + 3), Uf.E(200), Tema.Texto, 9.5f, FontStyle.Regular);
 			l.Qtd = Uf.Num(Uf.E(222), Uf.E(y), Uf.E(80), 0, 100000, 0, 0, null);
 			l.Preco = Uf.Num(Uf.E(308), Uf.E(y), Uf.E(96), 0, 100000000, pre, 0, "Se no jogo estiver a outro preço, muda aqui: a app lembra-se.");
