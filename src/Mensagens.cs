@@ -239,9 +239,9 @@ public static class Lento {
 
     // Só acrescenta ao ficheiro; se passar dos 100 KB, começa um novo
     public static void Escrever(string linha) {
-        // Each line holds the timestamp, a fixed label, " dev" when Edicao.Dev is set, and then
+        // Each line holds the timestamp, the version, " dev" when Edicao.Dev is set, and then
         // the text. The oldest entry is dropped once there are more than 30.
-        string s = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  7.9.5" + (Edicao.Dev ? " dev" : string.Empty) + "  " + linha;
+        string s = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + Edicao.Versao + (Edicao.Dev ? " dev" : string.Empty) + "  " + linha;
         lock (recentes) { recentes.Add(s); if (recentes.Count > 30) recentes.RemoveAt(0); }
         // A file over 100000 bytes is deleted before appending. File errors are swallowed, but the
         // in-memory list has already been updated.
