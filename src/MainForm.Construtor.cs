@@ -369,10 +369,10 @@ namespace PescaAuto
 			dpiApp = Math.Max(1f, Math.Min(Tema.Dpi, (area.Width - 40f) / 1036f));
 			dpiApp = (float)Math.Floor(dpiApp * 20f) / 20f;
 			// Width is capped at the working area. Height is 780 scaled, capped by the area height
-			// less NDROP, but that cap is never below 560.
+			// less 20, but that cap is never below 560.
 			MinimumSize = new Size(
 				Math.Min(area.Width, (int)(1036f * dpiApp)),
-				Math.Min((int)(780f * dpiApp), Math.Max(560, area.Height - NDROP)));
+				Math.Min((int)(780f * dpiApp), Math.Max(560, area.Height - 20)));
 			ClientSize = TamanhoInicial();
 			BackColor = Tema.Fundo;
 			Font = Tema.F(9f);

@@ -91,7 +91,7 @@ namespace PescaAuto
             c.Controls.Add(bExp);
             c.Controls.Add(bImp);
             c.Controls.Add(Uf.Rot("Queres os preços do quadro de volta?", 16, 122, 424, Tema.Apagado, 8.5f, FontStyle.Italic));
-            BotaoEscuro bQ = Uf.Bot("Voltar aos preços do quadro", 16, 146, HPARTES, CGAP, Tema.Fraco);
+            BotaoEscuro bQ = Uf.Bot("Voltar aos preços do quadro", 16, 146, 240, CGAP, Tema.Fraco);
             bQ.Font = Tema.F(9.0f);
             bQ.Click += delegate
             {

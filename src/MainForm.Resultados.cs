@@ -64,7 +64,7 @@ namespace PescaAuto
                 int x = 16 + (i % 2) * 216;
                 int y = CGAP + (i / 2) * 62;
                 rCap[i] = Uf.RotFraco(caps[i], x, y, 200);
-                rVal[i] = Uf.Rot("-", x, y + NDROP, 200, Tema.Texto, 16f, FontStyle.Bold);
+                rVal[i] = Uf.Rot("-", x, y + 20, 200, Tema.Texto, 16f, FontStyle.Bold);
                 rVal[i].Height = CGAP;
                 nums.Controls.Add(rCap[i]);
                 nums.Controls.Add(rVal[i]);

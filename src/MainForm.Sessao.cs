@@ -61,7 +61,7 @@ namespace PescaAuto
             // reaches LevarCanas. Without the guard, every redisplay would rewrite the rod list.
             nLevoCanas.ValueChanged += (s, e) => { if (!aPorCanas) LevarCanas((int)nLevoCanas.Value); };
             grpC.Controls.Add(nLevoCanas);
-            grpC.Controls.Add(Uf.Rot("canas", HPARTES, 100, 80, Tema.Fraco, 9f));
+            grpC.Controls.Add(Uf.Rot("canas", 240, 100, 80, Tema.Fraco, 9f));
 
             // Corrigir a lista das canas no proprio dia, sem ir ao Stock.
             bCanasVer = Uf.Bot("Ver e corrigir as canas", 16, 206, 220, 30, Tema.Azul);
@@ -159,8 +159,8 @@ namespace PescaAuto
             Teclas.Encher(cbComer, Teclas.Digitos(), cfg.TeclaComer);
             Teclas.Encher(cbBeber, Teclas.Digitos(), cfg.TeclaBeber);
             grpF.Controls.Add(refs["quantasComRot"] = Uf.Rot("Quantas tens contigo", 16, 244, 180));
-            nComidas = Uf.Num(200, HPARTES, 90, 0, 999, cfg.Comidas, 0, "Quantas comidas tens no inventario");
-            nBebidas = Uf.Num(300, HPARTES, 90, 0, 999, cfg.Bebidas, 0, "Quantas bebidas tens no inventario");
+            nComidas = Uf.Num(200, 240, 90, 0, 999, cfg.Comidas, 0, "Quantas comidas tens no inventario");
+            nBebidas = Uf.Num(300, 240, 90, 0, 999, cfg.Bebidas, 0, "Quantas bebidas tens no inventario");
             // Mexer nestes numeros manualmente acerta o stock quando a sessao esta a rodar.
             nComidas.ValueChanged += (s, e) => { if (eng.ARodar && nComidas.Focused) cfg.Comidas = (int)nComidas.Value; };
             // While stopped, a change to any of these four reruns the forecast. Any exception it
@@ -170,7 +170,7 @@ namespace PescaAuto
                 n.ValueChanged += (s, e) => { if (!eng.ARodar) { try { Previsao(); } catch { } } };
             nBebidas.ValueChanged += (s, e) => { if (eng.ARodar && nBebidas.Focused) cfg.Bebidas = (int)nBebidas.Value; };
             grpF.Controls.Add(refs["animRot"] = Uf.Rot("Animacao (ms)", 16, 276, 180));
-            nMsAnim = Uf.Num(200, HREND, 90, 1000, 20000, cfg.MsAnimacao, 0,
+            nMsAnim = Uf.Num(200, 272, 90, 1000, 20000, cfg.MsAnimacao, 0,
                 "Quanto dura a animacao de comer ou beber. Sao ~5s, com folga.");
             grpF.Controls.Add(refs["animDica"] = Uf.Rot("para as duas", 300, 276, 120, Tema.Apagado, 8.5f, FontStyle.Italic));
             kPararSemComida = Uf.Chk("Terminar a sessao se acabar a comida ou a bebida", 16, 306, 420, cfg.PararSemComida);
@@ -178,11 +178,11 @@ namespace PescaAuto
             // O que cada comida ou bebida repoe de facto no jogo.
             grpF.Controls.Add(refs["ganhoCRot"] = Uf.Rot("Cada comida repoe", 16, 344, 150));
             nGanhoC = Uf.Num(200, 340, 70, 1, 100, cfg.GanhoComida, 0, "Quantos pontos de fome uma comida devolve. Ve no jogo: come uma e repara quanto subiu.");
-            grpF.Controls.Add(refs["ganhoCPct"] = Uf.Rot("%", 278, 344, NDROP, Tema.Apagado, 9f));
+            grpF.Controls.Add(refs["ganhoCPct"] = Uf.Rot("%", 278, 344, 20, Tema.Apagado, 9f));
 
             grpF.Controls.Add(refs["ganhoBRot"] = Uf.Rot("Cada bebida repoe", 16, 376, 150));
             nGanhoB = Uf.Num(200, 372, 70, 1, 100, cfg.GanhoBebida, 0, "Quantos pontos de sede uma bebida devolve.");
-            grpF.Controls.Add(refs["ganhoBPct"] = Uf.Rot("%", 278, 376, NDROP, Tema.Apagado, 9f));
+            grpF.Controls.Add(refs["ganhoBPct"] = Uf.Rot("%", 278, 376, 20, Tema.Apagado, 9f));
             lHud = Uf.Rot(string.Empty, 306, 344, 134, Tema.Apagado, 8.5f);
             grpF.Controls.Add(refs["fomeNota1"] = Uf.Rot("A fome desce 6 e 7 a alternar de 5 em 5 min; a sede desce 2. Se", 16, 408, 424, Tema.Apagado, 8.5f, FontStyle.Italic));
             grpF.Controls.Add(refs["fomeNota2"] = Uf.Rot("nao bater certo, usa \"Corrigir pelo jogo\" no Inicio.", 16, 426, 424, Tema.Apagado, 8.5f, FontStyle.Italic));
