@@ -23,13 +23,13 @@ namespace PescaAuto
 
 		private readonly List<Control> ofiDir = new List<Control>();
 
-		private Label[] oMatNome = new Label[16];
+		private Label[] oMatNome = new Label[NMAT];
 
-		private Label[] oMatQtd = new Label[16];
+		private Label[] oMatQtd = new Label[NMAT];
 
-		private Label[] oMatValor = new Label[16];
+		private Label[] oMatValor = new Label[NMAT];
 
-		private NumericUpDown[] oMatPreco = new NumericUpDown[16];
+		private NumericUpDown[] oMatPreco = new NumericUpDown[NMAT];
 
 		private Label[] cNome = new Label[17];
 
@@ -53,11 +53,11 @@ namespace PescaAuto
 
 		private string aguaAntes = string.Empty;
 
-		private Label[] pNome = new Label[8];
+		private Label[] pNome = new Label[NPARTES];
 
-		private Label[] pQtd = new Label[8];
+		private Label[] pQtd = new Label[NPARTES];
 
-		private Label[] pValor = new Label[8];
+		private Label[] pValor = new Label[NPARTES];
 
 		private Label[] gNome = new Label[48];
 
@@ -73,15 +73,15 @@ namespace PescaAuto
 
 		private string[] gItem = new string[48];
 
-		private Label[] xNome = new Label[8];
+		private Label[] xNome = new Label[NISCA];
 
-		private Label[] xQtd = new Label[8];
+		private Label[] xQtd = new Label[NISCA];
 
-		private Label[] xCada = new Label[8];
+		private Label[] xCada = new Label[NISCA];
 
-		private BotaoEscuro[] xComprei = new BotaoEscuro[8];
+		private BotaoEscuro[] xComprei = new BotaoEscuro[NISCA];
 
-		private BotaoEscuro[] xVendi = new BotaoEscuro[8];
+		private BotaoEscuro[] xVendi = new BotaoEscuro[NISCA];
 
 		/// <summary>
 		/// Starts as a one-character NUL string, not empty, so it differs from an empty string.
@@ -122,13 +122,13 @@ namespace PescaAuto
 
 		private BotaoEscuro[] rIscaB = new BotaoEscuro[3];
 
-		private Label[] rdNome = new Label[20];
+		private Label[] rdNome = new Label[NDROP];
 
-		private Label[] rdPct = new Label[20];
+		private Label[] rdPct = new Label[NDROP];
 
-		private Label[] rdQtd = new Label[20];
+		private Label[] rdQtd = new Label[NDROP];
 
-		private Barra[] rdBar = new Barra[20];
+		private Barra[] rdBar = new Barra[NDROP];
 
 		/// <summary>
 		/// Messages raised through the engine's AoRegistar, added only while holding tranca.
@@ -149,13 +149,13 @@ namespace PescaAuto
 
 		private readonly List<Control> advDir = new List<Control>();
 
-		private TextBox[] bNome = new TextBox[24];
+		private TextBox[] bNome = new TextBox[NLINHAS];
 
-		private NumericUpDown[] bPreco = new NumericUpDown[24];
+		private NumericUpDown[] bPreco = new NumericUpDown[NLINHAS];
 
-		private NumericUpDown[] bQtd = new NumericUpDown[24];
+		private NumericUpDown[] bQtd = new NumericUpDown[NLINHAS];
 
-		private Label[] bTotal = new Label[24];
+		private Label[] bTotal = new Label[NLINHAS];
 
 		private readonly List<Control> balCol = new List<Control>();
 
@@ -171,31 +171,31 @@ namespace PescaAuto
 
 		private readonly List<Control> stkDir = new List<Control>();
 
-		private TextBox[] sNome = new TextBox[24];
+		private TextBox[] sNome = new TextBox[NSTOCK];
 
-		private NumericUpDown[] sQtd = new NumericUpDown[24];
+		private NumericUpDown[] sQtd = new NumericUpDown[NSTOCK];
 
-		private NumericUpDown[] sPreco = new NumericUpDown[24];
+		private NumericUpDown[] sPreco = new NumericUpDown[NSTOCK];
 
-		private Label[] sValor = new Label[24];
+		private Label[] sValor = new Label[NSTOCK];
 
-		private BotaoEscuro[] sVender = new BotaoEscuro[24];
+		private BotaoEscuro[] sVender = new BotaoEscuro[NSTOCK];
 
-		private BotaoEscuro[] sComprar = new BotaoEscuro[24];
+		private BotaoEscuro[] sComprar = new BotaoEscuro[NSTOCK];
 
-		private BotaoEscuro[] iComprar = new BotaoEscuro[8];
+		private BotaoEscuro[] iComprar = new BotaoEscuro[NISCA];
 
-		private TextBox[] iNome = new TextBox[8];
+		private TextBox[] iNome = new TextBox[NISCA];
 
-		private NumericUpDown[] iQtd = new NumericUpDown[8];
+		private NumericUpDown[] iQtd = new NumericUpDown[NISCA];
 
-		private NumericUpDown[] iBolso = new NumericUpDown[8];
+		private NumericUpDown[] iBolso = new NumericUpDown[NISCA];
 
-		private NumericUpDown[] iPreco = new NumericUpDown[8];
+		private NumericUpDown[] iPreco = new NumericUpDown[NISCA];
 
-		private CaixaEscura[] iVende = new CaixaEscura[8];
+		private CaixaEscura[] iVende = new CaixaEscura[NISCA];
 
-		private Label[] iValor = new Label[8];
+		private Label[] iValor = new Label[NISCA];
 
 		/// <summary>
 		/// Starts true so closing the window before any session never records one; FormClosing

@@ -36,7 +36,7 @@ namespace PescaAuto {
       // ofi.Materiais.Count. Row i sits at 120 + i*28, so row 0 is at 120 and row 15 at 540. k is
       // a per-iteration copy so that each lambda keeps its own row index rather than the loop
       // variable.
-      for (int i = 0; i < 16; i++) {
+      for (int i = 0; i < NMAT; i++) {
         int y = 120 + i * 28; int k = i;
         oMatNome[i] = Uf.Rot("", 16, y + 1, 170, Tema.Texto);
         oMatQtd[i] = Uf.Rot("", 190, y + 1, 60, Tema.Fraco); oMatQtd[i].TextAlign = System.Drawing.ContentAlignment.MiddleRight;
@@ -207,7 +207,7 @@ namespace PescaAuto {
       oCanas.Text = c.Quantas + (c.Quantas == 1 ? " cana" : " canas") + " (" + contigo + " contigo)   ·   cada uma custou " + Mil(medio);
       oArm.Text = ofi.Armadilhas + (ofi.Armadilhas == 1 ? " armadilha" : " armadilhas") + (ofi.Armadilhas > 0 ? "   ·   cada uma custou " + Mil((long)Math.Round(ofi.MedioArmadilha)) : "");
       int visiveis = 0;
-      for (int i = 0; i < 16; i++) {
+      for (int i = 0; i < NMAT; i++) {
         // visiveis ends up as the smaller of 16 and the material count, and it drives the layout
         // below.
         bool v = i < ofi.Materiais.Count; oMatNome[i].Visible = oMatQtd[i].Visible = oMatPreco[i].Visible = oMatValor[i].Visible = v; if (!v) continue;

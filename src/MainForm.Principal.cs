@@ -82,7 +82,7 @@ namespace PescaAuto
                 h = (int)(h * dpi);
                 // Clamps to the work area minus margins, but the width never goes below 1020
                 // scaled by dpi.
-                if (w > wa.Width - 80) w = Math.Max((int)(1020 * dpi), wa.Width - 80);
+                if (w > wa.Width - 80) w = Math.Max((int)(LARG * dpi), wa.Width - 80);
                 if (h > wa.Height - 40) h = Math.Max(560, wa.Height - 40);
                 return new Size(w, h);
             }
@@ -110,8 +110,8 @@ namespace PescaAuto
             if (SemEscala || !escalaPronta || aEscalar) return;
             // Compares the window to a 1020 by 860 base and uses the smaller ratio, so both
             // directions still fit.
-            double a = ClientSize.Width / 1020d;
-            double b = ClientSize.Height / 860d;
+            double a = ClientSize.Width / (double)LARG;
+            double b = ClientSize.Height / (double)ALT;
             double manter = Math.Min(a, b) / dpiApp;
             // amortecida: a letra só cresce 55% do que a janela cresceu
             float novo = (float)(1 + (manter - 1) * 0.55);
