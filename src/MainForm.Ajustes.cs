@@ -158,7 +158,7 @@ namespace PescaAuto
             n.Value = Math.Max(n.Minimum, Math.Min(n.Maximum, v));
         }
 
-        /// <summary>Ajustes: mostra no ecrã próprio os valores que o PescaAuto.cfg traz na altura.</summary>
+        /// <summary>Ajustes: mostra no ecrã próprio os valores que o pesca.ini traz na altura.</summary>
         private void LerAjustes()
         {
             // Does nothing until MontarAjustes has built the card.
@@ -201,7 +201,7 @@ namespace PescaAuto
             finally { aLerAjustes = false; }
         }
 
-        /// <summary>Ajustes: aplica o que mudou logo (a pescar ou não), guardado no PescaAuto.cfg.</summary>
+        /// <summary>Ajustes: aplica o que mudou logo (a pescar ou não), guardado no pesca.ini.</summary>
         private void AplicarAjustes()
         {
             // Ignores changes made during LerAjustes or AjustesDeOrigem, and any calls made before

@@ -51,12 +51,12 @@ namespace PescaAuto
         }
 
         /// <summary>
-        /// Copies the Finance page editors into cfg, saves, and rebuilds the workshop view from the
-        /// new recipes.
+        /// Copies the «Receitas e loja» editors into cfg, saves, and rebuilds the workshop view from
+        /// the new recipes.
         /// </summary>
         void LerReceitas()
         {
-            if (dRecCana == null) return;   // a página Finanças não foi aberta: não há nada a guardar
+            if (dRecCana == null) return;   // a caixa «Receitas e loja» não foi construída: não há nada a guardar
             cfg.ReceitaCana             = dRecCana.Text.Trim();
             cfg.ReceitaArmadilha        = dRecArm.Text.Trim();
             cfg.PrecoArmadilha          = (int)dPrecoArm.Value;
@@ -68,7 +68,7 @@ namespace PescaAuto
             if (dIscaDa.Text.Trim().Length > 0) cfg.IscaDa = dIscaDa.Text.Trim();
             cfg.Itens = dItens.Text.Trim();
             // dReciclar gets its own null check, because it can be null even when the other
-            // Finance editors exist.
+            // «Receitas e loja» editors exist.
             if (dReciclar != null) cfg.Reciclar = dReciclar.Text.Trim();
             cfg.Guardar();
             MostrarOficina();   // os custos e o «Tenho» são calculados com as receitas atuais
