@@ -98,13 +98,12 @@ namespace PescaAuto
             cAj.Controls.Add(aComando); cy = cy + 44;
 
             // The button's height is CGAP, the same value used as the card's top padding.
-            BotaoEscuro boo = Uf.Bot("Valores de origem", 16, cy, 200, CGAP, Tema.Fraco);
-            boo.Font = Tema.F(9F, FontStyle.Regular);
-            Uf.Dicas.SetToolTip(boo, "Põe todos estes números como vêm de origem (os do servidor)");
-            boo.Click += (a, e) => AjustesDeOrigem();
-            cAj.Controls.Add(boo);
-            Label booO = Uf.Rot("Muda logo, também a pescar.", 226, cy + 8, 214, Tema.Apagado, 8.5F, FontStyle.Italic);
-            cAj.Controls.Add(booO);
+            BotaoEscuro bOrigem = Uf.Bot("Valores de origem", 16, cy, 200, CGAP, Tema.Fraco);
+            bOrigem.Font = Tema.F(9F, FontStyle.Regular);
+            Uf.Dicas.SetToolTip(bOrigem, "Põe todos estes números como vêm de origem (os do servidor)");
+            bOrigem.Click += (a, e) => AjustesDeOrigem();
+            cAj.Controls.Add(bOrigem);
+            cAj.Controls.Add(Uf.Rot("Muda logo, também a pescar.", 226, cy + 8, 214, Tema.Apagado, 8.5F, FontStyle.Italic));
             cy = cy + 48;
             // The card's height follows the final cursor, so adding or removing rows above resizes
             // it without further changes.

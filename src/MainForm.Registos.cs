@@ -334,8 +334,8 @@ public partial class MainForm : Form
             // against null are the controls that may not have been built yet.
             if (nPrecoCana != null) nPrecoCana.Value = Math.Min(nPrecoCana.Maximum, Math.Max(0, cfg.PrecoCana));
             if (dPrecoArm != null) dPrecoArm.Value = Math.Min(dPrecoArm.Maximum, Math.Max(0, cfg.PrecoArmadilha));
-            if (nFomeIni != null) nFomeIni.Value = Math.Min(nFomeIni.Maximum, (decimal)Math.Max(0, cfg.FomeInicial));
-            if (nSedeIni != null) nSedeIni.Value = Math.Min(nSedeIni.Maximum, (decimal)Math.Max(0, cfg.SedeInicial));
+            if (nFomeIni != null) nFomeIni.Value = Math.Min(nFomeIni.Maximum, Math.Max(0, cfg.FomeInicial));
+            if (nSedeIni != null) nSedeIni.Value = Math.Min(nSedeIni.Maximum, Math.Max(0, cfg.SedeInicial));
             // The food and drink counts are only clamped from above.
             if (nComidas != null) nComidas.Value = Math.Min(nComidas.Maximum, cfg.Comidas);
             if (nBebidas != null) nBebidas.Value = Math.Min(nBebidas.Maximum, cfg.Bebidas);

@@ -94,8 +94,7 @@ namespace PescaAuto {
             lEstado.Text = eng.Estado;
             // Green when the engine is active, yellow when it is running but not active, dim when
             // it is stopped.
-            Color cEstado = eng.Activo ? Tema.Verde : (eng.ARodar ? Tema.Amarelo : Tema.Fraco);
-            lEstado.ForeColor = cEstado;
+            lEstado.ForeColor = eng.Activo ? Tema.Verde : (eng.ARodar ? Tema.Amarelo : Tema.Fraco);
             // boia: parada / a pescar / a puxar (minijogo activo)
             EstadoBoia be = !eng.Activo ? EstadoBoia.Parada
                 : (eng.Fase == "Minijogo activo" || eng.Fase == "Apanhado") ? EstadoBoia.Pica
