@@ -27,12 +27,12 @@ namespace PescaAuto
             // cy is the running vertical cursor. Secao and Linha move it down by ref, so the order
             // of the calls below is the order of the rows on screen.
             int cy = CGAP;
-            Label aa = Uf.Rot("Os números com que a app faz as contas. Os de origem são os do servidor: "
+            Label lIntro = Uf.Rot("Os números com que a app faz as contas. Os de origem são os do servidor: "
                 + "só mudes se no jogo for diferente. Passa o rato por cima de cada um para saber mais.",
                 16, cy, 424, Tema.Apagado, 8.5F, FontStyle.Regular);
             // The label is 52 px tall and the cursor moves 60, leaving an 8 px gap before the
             // first section.
-            aa.Height = 52; aa.TextAlign = ContentAlignment.TopLeft; cAj.Controls.Add(aa); cy = cy + 60;
+            lIntro.Height = 52; lIntro.TextAlign = ContentAlignment.TopLeft; cAj.Controls.Add(lIntro); cy = cy + 60;
 
             Secao(cAj, "COMER E BEBER", ref cy);
             aGanhoC = Linha(cAj, "Cada comida repõe", "%", 1, 100, ref cy,
@@ -389,18 +389,18 @@ namespace PescaAuto
         private void MostrarOutroDia()
         {
             // Reads the mode once, so the button, the label and the title all show the same state.
-            bool a = DiaRegisto.NoutroDia;
+            bool noutroDia = DiaRegisto.NoutroDia;
             // «Foi noutro dia...» vira «Voltar a hoje» (amarelo) quando se está a registar num dia que não é hoje
-            if (bOutroDia != null) { bOutroDia.Text = a ? "Voltar a hoje" : "Foi noutro dia..."; bOutroDia.Acento = a ? Tema.Amarelo : Tema.Fraco; bOutroDia.Invalidate(); }
-            if (lOutroDia != null) { lOutroDia.Text = a
+            if (bOutroDia != null) { bOutroDia.Text = noutroDia ? "Voltar a hoje" : "Foi noutro dia..."; bOutroDia.Acento = noutroDia ? Tema.Amarelo : Tema.Fraco; bOutroDia.Invalidate(); }
+            if (lOutroDia != null) { lOutroDia.Text = noutroDia
                 ? "Os registos que fizeres agora (aqui e na Oficina) ficam em " + DiaRegisto.Texto + ". "
                   + "Quando acabares, carrega em «Voltar a hoje»."
                 : "Esqueceste-te de registar uma venda, uma compra ou uma pesca? "
-                  + "Carrega em «Foi noutro dia» e escolhe quando foi."; lOutroDia.ForeColor = a ? Tema.Amarelo : Tema.Apagado; }
+                  + "Carrega em «Foi noutro dia» e escolhe quando foi."; lOutroDia.ForeColor = noutroDia ? Tema.Amarelo : Tema.Apagado; }
             // The dev edition adds a suffix to the title, and the other-day text is added after
             // that.
             string nt = Edicao.Dev ? "Pesca Auto  -  dev" : "Pesca Auto";
-            Text = a ? nt + "   ·   a registar em " + DiaRegisto.Texto : nt;
+            Text = noutroDia ? nt + "   ·   a registar em " + DiaRegisto.Texto : nt;
         }
         // ==================================================================
         // Notificação limpa (canto de baixo à direita)

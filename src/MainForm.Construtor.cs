@@ -157,7 +157,7 @@ namespace PescaAuto
 
 		private Label[] bTotal = new Label[NLINHAS];
 
-		private readonly List<Control> balCol = new List<Control>();
+		private readonly List<Control> balEsq = new List<Control>();
 
 		private readonly List<Control> balDir = new List<Control>();
 
@@ -433,7 +433,7 @@ namespace PescaAuto
 			tInicio.Resize += (s, e) => DisporInicio();
 			tStats.Resize += (s, e) => DisporStats();
 			// Balanco and Stock centre columns of 600 and 312; most other pages use CW for both.
-			tBal.Resize += (s, e) => Centrar(tBal, balCol, balDir, 600, 312);
+			tBal.Resize += (s, e) => Centrar(tBal, balEsq, balDir, 600, 312);
 			tSes.Resize += (s, e) => Centrar(tSes, sesEsq, sesDir, CW, CW);
 			tStk.Resize += (s, e) => Centrar(tStk, stkEsq, stkDir, 600, 312);
 			tHis.Resize += (s, e) => DisporHistorico();

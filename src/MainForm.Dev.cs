@@ -73,7 +73,7 @@ namespace PescaAuto
             bQuadro.Click += (s, e) => PrecosDoQuadroNoBalanco();
             gContas.Controls.Add(bQuadro);
 
-            balCol.Add(gLinhas);
+            balEsq.Add(gLinhas);
             balDir.Add(gContas);
             t.Controls.Add(gLinhas);
             t.Controls.Add(gContas);
@@ -261,11 +261,11 @@ namespace PescaAuto
 
             Caixa gLance = Uf.Grupo("Custo de um lance", 0, 366, 312, 178);
             lPrecoIsca = Uf.Rot(string.Empty, 16, 36, 280, Tema.Texto, 9f, FontStyle.Regular);
-            lPrecoIsca0 = Uf.Rot(string.Empty, 16, 62, 280, Tema.Fraco, 9f, FontStyle.Regular);
+            lPrecoIscaHoje = Uf.Rot(string.Empty, 16, 62, 280, Tema.Fraco, 9f, FontStyle.Regular);
             lDesgaste = Uf.Rot(string.Empty, 16, 88, 280, Tema.Texto, 9f, FontStyle.Regular);
-            lDesgaste0 = Uf.Rot(string.Empty, 16, 114, 280, Tema.Fraco, 9f, FontStyle.Regular);
+            lDesgasteCanaNova = Uf.Rot(string.Empty, 16, 114, 280, Tema.Fraco, 9f, FontStyle.Regular);
             lCustoLance = Uf.Rot(string.Empty, 16, 140, 280, Tema.Amarelo, 9.5f, FontStyle.Bold);
-            foreach (Label l in new Label[] { lPrecoIsca, lPrecoIsca0, lDesgaste, lDesgaste0, lCustoLance }) gLance.Controls.Add(l);
+            foreach (Label l in new Label[] { lPrecoIsca, lPrecoIscaHoje, lDesgaste, lDesgasteCanaNova, lCustoLance }) gLance.Controls.Add(l);
 
             stkEsq.Add(gPeixe); stkEsq.Add(gIscas);
             stkDir.Add(gTens); stkDir.Add(gDinheiro); stkDir.Add(gLance);
@@ -361,9 +361,9 @@ namespace PescaAuto
             int porCanaNova = nLancesCana != null ? (int)nLancesCana.Value : cfg.LancesPorCana;
             double canaNova = (double)loja / Math.Max(1, porCanaNova);
             lPrecoIsca.Text = Bonito(isca) + ": custou " + Mil((long)Math.Round(porIsca)) + " cada";
-            lPrecoIsca0.Text = "a preco de hoje: " + Mil(it != null ? it.Preco : 0);
+            lPrecoIscaHoje.Text = "a preco de hoje: " + Mil(it != null ? it.Preco : 0);
             lDesgaste.Text = "Cana: " + Mil((long)Math.Round(porCana)) + " por lance (as que levas)";
-            lDesgaste0.Text = "cana nova a " + Mil(loja) + ": " + Mil((long)Math.Round(canaNova)) + " por lance";
+            lDesgasteCanaNova.Text = "cana nova a " + Mil(loja) + ": " + Mil((long)Math.Round(canaNova)) + " por lance";
             lCustoLance.Text = "Um lance custa " + Mil((long)Math.Round(porIsca + porCana));
         }
 

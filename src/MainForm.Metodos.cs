@@ -488,7 +488,7 @@ namespace PescaAuto
             else if (p == tStats) DisporStats();
             else if (p == tHis) DisporHistorico();
             else if (p == tAdv) DisporAvancado();
-            else if (p == tBal) Centrar(tBal, balCol, balDir, 600, 312);
+            else if (p == tBal) Centrar(tBal, balEsq, balDir, 600, 312);
             else if (p == tStk) Centrar(tStk, stkEsq, stkDir, 600, 312);
             else if (p == tSes) Centrar(tSes, sesEsq, sesDir, CW, CW);
             else if (p == tDef) Centrar(tDef, colEsq, colDir, CW, CW);
@@ -653,7 +653,7 @@ namespace PescaAuto
         string ParaJogador(string m)
         {
             if (m == null) return null;
-            string f9 = Teclas.Nome(cfg.TeclaArrancar), f10 = Teclas.Nome(cfg.TeclaSair);
+            string teclaArrancar = Teclas.Nome(cfg.TeclaArrancar), teclaSair = Teclas.Nome(cfg.TeclaSair);
             // só interessam a quem afina o motor
             string[] tecnicas = {
                 "ecra ", "barra de ", "E  cursor=", "resultado por confirmar", "timeout na perseguicao",
@@ -678,9 +678,9 @@ namespace PescaAuto
             if (m.StartsWith("fome ") && m.Contains("contadas pelo relogio"))
                 return "a fome e a sede contam-se pelo relógio: se não baterem com o jogo, carrega em «Corrigir pelo jogo»";
             if (m.StartsWith("valores corrigidos a mao")) return "fome e sede acertadas pelo jogo";
-            if (m.StartsWith("ultimo lancamento:")) return "último peixe: apanho o que está na linha e pauso. " + f9 + " continua a pescar, " + f10 + " outra vez pára já.";
+            if (m.StartsWith("ultimo lancamento:")) return "último peixe: apanho o que está na linha e pauso. " + teclaArrancar + " continua a pescar, " + teclaSair + " outra vez pára já.";
             if (m.StartsWith("ultimo lancamento cancelado")) return "continuo a pescar";
-            if (m.Contains(" - em pausa. F9 continua")) return "último peixe: em pausa. " + f9 + " continua (eu lanço a isca), " + f10 + " termina.";
+            if (m.Contains(" - em pausa. F9 continua")) return "último peixe: em pausa. " + teclaArrancar + " continua (eu lanço a isca), " + teclaSair + " termina.";
             if (m == "pausado") return "em pausa";
             if (m == "motor parado") return "parado";
             if (m == "continuo: lanco a isca") return "continuo: lanço a isca";

@@ -31,7 +31,7 @@ namespace PescaAuto {
       oTenho.Controls.Add(Uf.RotFraco("Material", 16, 96, 170));
       oTenho.Controls.Add(Uf.RotFraco("Tenho", 190, 96, 60));
       oTenho.Controls.Add(Uf.RotFraco("Preço hoje", 262, 96, 90));
-      var vControl = Uf.RotFraco("Vale", 356, 96, 84); vControl.TextAlign = System.Drawing.ContentAlignment.MiddleRight; oTenho.Controls.Add(vControl);
+      var cabVale = Uf.RotFraco("Vale", 356, 96, 84); cabVale.TextAlign = System.Drawing.ContentAlignment.MiddleRight; oTenho.Controls.Add(cabVale);
       // There are always 16 material rows, and MostrarOficina hides those past
       // ofi.Materiais.Count. Row i sits at 120 + i*28, so row 0 is at 120 and row 15 at 540. k is
       // a per-iteration copy so that each lambda keeps its own row index rather than the loop

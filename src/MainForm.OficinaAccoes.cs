@@ -385,7 +385,7 @@ namespace PescaAuto
         {
             // Nothing to collect when no traps are out.
             if (ofi.Armadilhas <= 0) return;
-            int recolhi;
+            int caranguejos;
             using (Armadilhas a = new Armadilhas(ofi.Armadilhas, cfg.CaranguejosPorArmadilha))
             {
                 if (a.ShowDialog(this) != DialogResult.OK) return;
@@ -393,9 +393,9 @@ namespace PescaAuto
                 long custo;
                 // op.FuiAsArmadilhas reports the crabs gathered and the cost of stolen traps; when
                 // it returns false, nothing is logged.
-                if (!op.FuiAsArmadilhas(a.Recolhi, a.Roubaram, out recolhi, out custo)) return;
+                if (!op.FuiAsArmadilhas(a.Recolhi, a.Roubaram, out caranguejos, out custo)) return;
                 if (a.Recolhi > 0) Reg(string.Format("recolhi {0} armadilha{1}: {2} caranguejos",
-                    a.Recolhi, a.Recolhi == 1 ? "" : "s", recolhi), Nivel.Ok);
+                    a.Recolhi, a.Recolhi == 1 ? "" : "s", caranguejos), Nivel.Ok);
                 if (a.Roubaram > 0) Reg(string.Format("roubaram {0} armadilha{1} - perda de {2}",
                     a.Roubaram, a.Roubaram == 1 ? "" : "s", Mil(custo)), Nivel.Aviso);
                 cfg.ArmadilhasDesde = "";   // a próxima ida conta de novo

@@ -404,12 +404,12 @@ namespace PescaAuto
 
         void MostrarPainel()
         {
-            bool a = cfg.Painel && eng.ARodar;
+            bool aoVivo = cfg.Painel && eng.ARodar;
             // When no live panel is wanted, a running sample or an adjustment keeps the panel as
             // it is instead of hiding it.
-            if (!a && amostra != null && amostra.Enabled) return;       /* a mostrar o exemplo de 5 segundos */
-            if (!a && painel != null && painel.AAjustar) return;        /* a ajustar o sítio */
-            if (!a)
+            if (!aoVivo && amostra != null && amostra.Enabled) return;  /* a mostrar o exemplo de 5 segundos */
+            if (!aoVivo && painel != null && painel.AAjustar) return;   /* a ajustar o sítio */
+            if (!aoVivo)
             {
                 if (painel != null) painel.Esconder();
                 return;

@@ -395,11 +395,11 @@ namespace PescaAuto
                 bool ja = false;
                 foreach (Reciclei.Opcao o in r) if (string.Compare(o.Item, it.Nome, true) == 0) ja = true;
                 if (ja) continue;
-                Reciclei.Opcao op1 = new Reciclei.Opcao();
-                op1.Item = it.Nome; op1.Peca = p.Nome; op1.Tem = it.Total; op1.PorUm = p.PorUm;
-                op1.PrecoPeca = ofi != null ? ofi.PrecoMercado(p.Nome, stock) : 0;
-                op1.PrecoItem = it.Preco;
-                r.Add(op1);
+                Reciclei.Opcao opcao = new Reciclei.Opcao();
+                opcao.Item = it.Nome; opcao.Peca = p.Nome; opcao.Tem = it.Total; opcao.PorUm = p.PorUm;
+                opcao.PrecoPeca = ofi != null ? ofi.PrecoMercado(p.Nome, stock) : 0;
+                opcao.PrecoItem = it.Preco;
+                r.Add(opcao);
             }
             return r;
         }

@@ -5,8 +5,8 @@
  * order: an early return on a cancelled or empty dialog, then Antes with a label naming the
  * change, then the Operacoes call that alters the data, then Reg to write the log line, then
  * Depois. Undo reloads every store and rebuilds op, so op must never be kept past RecarregarDados.
- * Tabs build their native windows one per timer tick after the form appears, and TickV72 refreshes
- * the pending-catch banner and the buttons on each tick.
+ * Tabs build their native windows one per timer tick after the form appears, and TickAvisos
+ * refreshes the pending-catch banner and the buttons on each tick.
  */
 using System;
 using System.Collections.Generic;
@@ -157,9 +157,9 @@ public partial class MainForm : Form
             foreach (Stock.Item it in stock.Isca) Juntar(ls, "isca", it.Nome, it.Total);
             // As canas contam pelas que levas.
             Canas cv = CanasDoEcra();
-            int iso = 0;
-            for (int i = 0; i < cv.Quantas; i++) if (cv.Levo[i]) iso++;
-            Juntar(ls, "cana", "Canas que levavas", iso);
+            int levo = 0;
+            for (int i = 0; i < cv.Quantas; i++) if (cv.Levo[i]) levo++;
+            Juntar(ls, "cana", "Canas que levavas", levo);
             // The dialog calls ValorPerda to price each line as the quantity changes.
             using (Confisco c = new Confisco(ls, delegate(Confisco.Linha l, int q) { return ValorPerda(l, q); }))
             {
@@ -277,19 +277,19 @@ public partial class MainForm : Form
         private void PagueiLicenca()
         {
             // Licença ou segunda via, cada uma com o seu preço.
-            string lingua; int q, p;
+            string escolha; int q, p;
             // Offers two choices. The delegate gives each its price from cfg: names starting with
             // "Seg" use PrecoSegundaVia and the rest use PrecoLicenca. The chosen name comes back
-            // in lingua.
+            // in escolha.
             if (!Compra.Escolher(this, "Paguei a licença", "O que pagaste?",
                 new string[] { "Licença de pesca", "Segunda via" }, 0,
                 delegate(string n) { return n.StartsWith("Seg") ? cfg.PrecoSegundaVia : cfg.PrecoLicenca; },
-                1, false, 0, out lingua, out q, out p)) return;
+                1, false, 0, out escolha, out q, out p)) return;
             // The lowercased choice becomes the undo label, so the undo prompt names what was
             // paid.
-            Antes(lingua.ToLower());
-            op.Pagar(lingua, q, p);
-            Reg("paguei " + lingua.ToLower() + ": " + Mil((long)q * p), Nivel.Aviso);
+            Antes(escolha.ToLower());
+            op.Pagar(escolha, q, p);
+            Reg("paguei " + escolha.ToLower() + ": " + Mil((long)q * p), Nivel.Aviso);
             Depois();
         }
 
@@ -502,7 +502,7 @@ public partial class MainForm : Form
             if (m.Msg == Atalhos.WM_HOTKEY && atalhos != null && atalhos.Mensagem(m.WParam.ToInt32())) return;
             base.WndProc(ref m);
         }
-        private void TickV72()
+        private void TickAvisos()
         {
             // A sound can be queued by setting somPendente to 1. It plays once here and is
             // cleared.

@@ -335,11 +335,11 @@ namespace PescaAuto
             {
             try
             {
-                Stock.Item it2 = stock.Achar(stock.Isca, nome);
-                int total = it2 != null ? it2.Total : 0;
+                Stock.Item it = stock.Achar(stock.Isca, nome);
+                int total = it != null ? it.Total : 0;
                 // Nothing is asked when the stock already covers what the player carries.
                 if (levas <= total) return;
-                int preco = it2 != null ? it2.Preco : 0;
+                int preco = it != null ? it.Preco : 0;
                 bool got; bool comprei = false; int precoN = 0;
                 using (var d = new DeOndeVem(nome, total, levas, preco))
                 {
@@ -353,13 +353,13 @@ namespace PescaAuto
                     // that were already owned.
                     int falta = levas - total;
                     Antes((comprei ? "compra de " : "entrada de ") + falta + " " + nome);
-                    // The cast to long keeps falta * precoN from overflowing int in the logged
-                    // amount.
                     if (comprei) op.ComprarIsca(nome, falta, precoN);
                     else op.JaTinhaIsca(nome, falta);
                     // Estas iscas vao para o bolso.
-                    it2 = stock.Achar(stock.Isca, nome);
-                    if (it2 != null) stock.Acertar(it2, Math.Max(0, it2.Total - levas), levas);
+                    it = stock.Achar(stock.Isca, nome);
+                    if (it != null) stock.Acertar(it, Math.Max(0, it.Total - levas), levas);
+                    // The cast to long keeps falta * precoN from overflowing int in the logged
+                    // amount.
                     Reg(comprei ? string.Format("comprei {0} {1} por {2}", falta, nome.ToLower(), Mil((long)falta * precoN)) : string.Format("juntei {0} {1} que já tinha", falta, nome.ToLower()), Nivel.Ok);
                     Depois();
                 }

@@ -127,14 +127,14 @@ namespace PescaAuto {
             Por(1, contados.ToString(), Tema.Texto);
             Por(2, porHora > 0 ? porHora.ToString("0") + "/h" : "-", Tema.Texto);
             if (vistaJogador) {
-                string dz = eng.ARodar ? FimPrevisto() : string.Empty;
+                string fim = eng.ARodar ? FimPrevisto() : string.Empty;
                 // Shows at most five characters after the first '~' of the predicted end text. A
                 // text "a~12:05 b" shows "12:05", and a text with no '~' shows "-". The tooltip is
                 // only reset when the full text changes.
-                int ci = dz.IndexOf('~');
-                Por(7, ci >= 0 ? dz.Substring(ci + 1, Math.Min(5, dz.Length - ci - 1)) : "-", Tema.Nacar1);
-                if (ci >= 0 && dz != fimDica) {
-                    fimDica = dz; Uf.Dicas.SetToolTip(valMet[7], dz);
+                int ci = fim.IndexOf('~');
+                Por(7, ci >= 0 ? fim.Substring(ci + 1, Math.Min(5, fim.Length - ci - 1)) : "-", Tema.Nacar1);
+                if (ci >= 0 && fim != fimDica) {
+                    fimDica = fim; Uf.Dicas.SetToolTip(valMet[7], fim);
                 }
             }
             // Shows the most recent wait, not an average.
@@ -153,18 +153,18 @@ namespace PescaAuto {
             bParar.Enabled = eng.ARodar;
 
             // 5 — alvo
-            bool focarJogo = eng.JogoEmFoco();
+            bool jogoEmFoco = eng.JogoEmFoco();
             // With the focus check off, the text says so and the expected window name is left out
             // of the line.
             string foco = !cfg.VerificarFoco ? "sem verificação de foco"
-                : (focarJogo ? "jogo em foco" : "jogo fora de foco");
+                : (jogoEmFoco ? "jogo em foco" : "jogo fora de foco");
             string tela = eng.EcraW > 0 ? eng.EcraW + "x" + eng.EcraH + "  ·  " + eng.ModoCaptura : string.Empty;
-            string agua0 = AguaTexto(true);
-            lAlvo.Text = (agua0.Length > 0 ? agua0 + "  ·  " : string.Empty)
+            string agua = AguaTexto(true);
+            lAlvo.Text = (agua.Length > 0 ? agua + "  ·  " : string.Empty)
                 + (cfg.VerificarFoco ? cfg.JanelaEsperada + "  ·  " : string.Empty)
                 + foco + (tela.Length > 0 ? "  ·  " + tela : string.Empty);
             // Yellow only when the focus check is on and the game window is not in focus.
-            lAlvo.ForeColor = (cfg.VerificarFoco && !focarJogo) ? Tema.Amarelo : Tema.Fraco;
+            lAlvo.ForeColor = (cfg.VerificarFoco && !jogoEmFoco) ? Tema.Amarelo : Tema.Fraco;
 
             // 6 — abas, só a que está aberta
             TabPage aba = null;
@@ -175,7 +175,7 @@ namespace PescaAuto {
             if (aba == tStats) AtualizarStats(st, porHora);
             if (aba == tBal) RecalcularBalanco();
             if (aba == tInicio || aba == tSes) MostrarHud();
-            TickV72();
+            TickAvisos();
         }
 
         // hh:mm:ss a contar, em texto curto
@@ -257,12 +257,12 @@ namespace PescaAuto {
             sb.AppendLine();
             // Minigames without a trigger are failures minus timeouts, clamped at 0 so the text
             // never shows a negative count.
-            int pesc = st.Falhas - st.Timeouts; if (pesc < 0) pesc = 0;
+            int semDisparo = st.Falhas - st.Timeouts; if (semDisparo < 0) semDisparo = 0;
             sb.AppendLine("ISCAS                   " + st.Iscas + " lancadas pelo programa   ·   " + st.Ciclos + " minijogos apanhados");
             if (cfg.VerificarResultado) sb.AppendLine("RESULTADO NA BARRA      " + st.Verdes + " verdes   " + st.Vermelhos + " vermelhas   " + st.Indef + " por confirmar");
             // The latency line appears only when the stats hold a positive suggested value.
             if (st.LatSugerida > 0) sb.AppendLine("LATENCIA                " + cfg.LatenciaMax + " ms configurados   as falhas pediam " + F0(st.LatSugerida) + " ms");
-            sb.Append("INCIDENTES              " + st.BarrasPerdidas + " barras perdidas   " + st.Timeouts + " sem minijogo a tempo   " + pesc + " minijogos sem disparo   ·   ultima zona " + st.UltimaZona);
+            sb.Append("INCIDENTES              " + st.BarrasPerdidas + " barras perdidas   " + st.Timeouts + " sem minijogo a tempo   " + semDisparo + " minijogos sem disparo   ·   ultima zona " + st.UltimaZona);
             return sb.ToString();
         }
         static string F0(double v) { return v.ToString("0"); }
@@ -508,71 +508,71 @@ namespace PescaAuto {
         /// <summary>
         /// Records the player layout for the session page: positions, heights, player texts and
         /// which controls belong to only one view. It acts only through those records, so nothing
-        /// moves until AplicarVistaJa applies the player view. The r dictionary supplies labels by
-        /// key.
+        /// moves until AplicarVistaJa applies the player view. The refs dictionary supplies labels
+        /// by key.
         /// </summary>
-        void MarcarSessaoJogador(Caixa g1, Caixa g2, Caixa g3, Caixa g4, Panel acc, Dictionary<string, Control> r) {
-            Pos(g2, 0, 212); Pos(g1, 0, 428);
-            cIscasLevas = g2;
-            TxtJ(g1, "As tuas canas");
-            TxtJ(r["canasDica"], "Levo comigo");
-            SoDev(r["lancesCanaRot"]); SoDev(nLancesCana);
-            TxtJ(g2, "Quantas iscas levas");
-            SoDev(r["iscaRot"]); SoDev(cbIsca);
-            SoDev(r["bolsoCab"]);
-            TxtJ(r["quantasRot"], "Levo comigo");
-            Pos(r["quantasRot"], 16, 38);
+        void MarcarSessaoJogador(Caixa caixaCanas, Caixa caixaIscas, Caixa caixaComer, Caixa caixaFim, Panel rodape, Dictionary<string, Control> refs) {
+            Pos(caixaIscas, 0, 212); Pos(caixaCanas, 0, 428);
+            cIscasLevas = caixaIscas;
+            TxtJ(caixaCanas, "As tuas canas");
+            TxtJ(refs["canasDica"], "Levo comigo");
+            SoDev(refs["lancesCanaRot"]); SoDev(nLancesCana);
+            TxtJ(caixaIscas, "Quantas iscas levas");
+            SoDev(refs["iscaRot"]); SoDev(cbIsca);
+            SoDev(refs["bolsoCab"]);
+            TxtJ(refs["quantasRot"], "Levo comigo");
+            Pos(refs["quantasRot"], 16, 38);
             Pos(nIscasSes, 190, 34);
             // The unit label is created here, hidden and marked player-only. Its text follows the
             // chosen bait through MostrarPreparaJogador.
             lIscasUnid = Uf.Rot(PluralIsca(), 312, 38, 128, Tema.Fraco, 9.0f, FontStyle.Regular);
             lIscasUnid.Visible = false;
-            g2.Controls.Add(lIscasUnid);
+            caixaIscas.Controls.Add(lIscasUnid);
             soJog.Add(lIscasUnid);
-            SoDev(r["armazemRot"]); SoDev(nIscasArm); SoDev(r["iscasDica"]);
+            SoDev(refs["armazemRot"]); SoDev(nIscasArm); SoDev(refs["iscasDica"]);
             TxtJ(kLimitar, "Parar sozinho quando acabar o que levo");
-            Explica(g2, "As que tens agora no inventário do jogo. Se forem mais do que as que a app tem registadas, ela pergunta de onde vieram (compradas ou já as tinhas).", 16, 66, 424, 34);
+            Explica(caixaIscas, "As que tens agora no inventário do jogo. Se forem mais do que as que a app tem registadas, ela pergunta de onde vieram (compradas ou já as tinhas).", 16, 66, 424, 34);
             Pos(kLimitar, 16, 106);
             Pos(lLimite, 16, 140); Pos(lDetLimite, 16, 168);
-            Alt(g2, 204);
-            SoDev(acc);
-            TxtJ(g3, "Comer e beber");
+            Alt(caixaIscas, 204);
+            SoDev(rodape);
+            TxtJ(caixaComer, "Comer e beber");
             TxtJ(kFome, "Comer e beber sozinho quando for preciso");
-            TxtJ(r["fomeDica"], "Escreve a fome e a sede que o jogo mostra. A app desconta com o tempo.");
-            SoDev(r["limiarRot"]); SoDev(nLimiarF);
-            Pos(r["comerCab"], 200, 150); Pos(r["beberCab"], 300, 150);
-            Pos(r["teclaRot"], 16, 184);
+            TxtJ(refs["fomeDica"], "Escreve a fome e a sede que o jogo mostra. A app desconta com o tempo.");
+            SoDev(refs["limiarRot"]); SoDev(nLimiarF);
+            Pos(refs["comerCab"], 200, 150); Pos(refs["beberCab"], 300, 150);
+            Pos(refs["teclaRot"], 16, 184);
             Pos(cbComer, 200, 180); Pos(cbBeber, 300, 180);
-            Pos(r["quantasComRot"], 16, 216); Pos(nComidas, 200, 212); Pos(nBebidas, 300, 212);
-            TxtJ(r["ganhoCRot"], "Cada uma repõe (%)");
-            Pos(r["ganhoCRot"], 16, 248); Pos(nGanhoC, 200, 244); Pos(nGanhoB, 300, 244);
+            Pos(refs["quantasComRot"], 16, 216); Pos(nComidas, 200, 212); Pos(nBebidas, 300, 212);
+            TxtJ(refs["ganhoCRot"], "Cada uma repõe (%)");
+            Pos(refs["ganhoCRot"], 16, 248); Pos(nGanhoC, 200, 244); Pos(nGanhoB, 300, 244);
             // Changing either count or the food checkbox refreshes the food hint and its warning
             // colour.
             foreach (NumericUpDown nq in new NumericUpDown[] { nComidas, nBebidas })
                 nq.ValueChanged += (sq, eq) => MostrarPreparaJogador();
             kFome.CheckedChanged += (sq, eq) => MostrarPreparaJogador();
-            SoDev(r["ganhoCPct"]); SoDev(r["ganhoBRot"]); SoDev(r["ganhoBPct"]);
-            SoDev(r["animRot"]); SoDev(nMsAnim); SoDev(r["animDica"]);
+            SoDev(refs["ganhoCPct"]); SoDev(refs["ganhoBRot"]); SoDev(refs["ganhoBPct"]);
+            SoDev(refs["animRot"]); SoDev(nMsAnim); SoDev(refs["animDica"]);
             TxtJ(kPararSemComida, "Parar se a comida ou a bebida acabarem");
-            lComidaDica = Explica(g3, TEXTO_COMIDA, 16, 280, 424, 34);
+            lComidaDica = Explica(caixaComer, TEXTO_COMIDA, 16, 280, 424, 34);
             Pos(kPararSemComida, 16, 320);
             SoDev(lHud);                      // a linha de estado fica só no dev
-            SoDev(r["fomeNota1"]); SoDev(r["fomeNota2"]);
-            Alt(g3, 362);
-            TxtJ(g4, "Quando acabar");
+            SoDev(refs["fomeNota1"]); SoDev(refs["fomeNota2"]);
+            Alt(caixaComer, 362);
+            TxtJ(caixaFim, "Quando acabar");
             // The end-of-session box is placed only in the player view; in the developer view it
             // keeps its saved position.
-            Pos(g4, 0, 386);
+            Pos(caixaFim, 0, 386);
             TxtJ(kSairFim, "Sair do jogo sozinho no fim");
-            SoDev(r["consolaRot"]); SoDev(cbConsola);
-            SoDev(r["comandoRot"]); SoDev(tComando);
-            SoDev(r["esperaRot"]); SoDev(nMsConsola); SoDev(nMsTecla);
+            SoDev(refs["consolaRot"]); SoDev(cbConsola);
+            SoDev(refs["comandoRot"]); SoDev(tComando);
+            SoDev(refs["esperaRot"]); SoDev(nMsConsola); SoDev(nMsTecla);
             TxtJ(kPausaSemMini, "Pausar se o peixe deixar de aparecer");
             Pos(kPausaSemMini, 16, 62);
             TxtJ(kSairSemMini, "...e nesse caso sair também do jogo");
             // Indented under the pause checkbox above, as its follow-up option.
             Pos(kSairSemMini, 36, 90);
-            Alt(g4, 130);
+            Alt(caixaFim, 130);
         }
     }
 }

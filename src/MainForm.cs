@@ -136,7 +136,7 @@ public partial class MainForm : Form {
     const int NSTOCK = 24;
     const int NISCA = 8;
     Label lValorStock, lTotalStock, lInvestido;
-    Label lPrecoIsca, lPrecoIsca0, lDesgaste, lDesgaste0, lCustoLance;
+    Label lPrecoIsca, lPrecoIscaHoje, lDesgaste, lDesgasteCanaNova, lCustoLance;
     Label lInvest, lRecebido, lCaixa, lEmMao, lPosicao, lCanasComp;
     TabPage tHis;
     Registo lstHis;
