@@ -62,25 +62,25 @@ public class CaixaMensagem : Form
 		// "Parar?\n\nO peixe fica" gives the heading "Parar?" and the body "O peixe fica". Text
 		// without a blank line becomes the heading only.
 		string s = Texto.Replace("\r\n", "\n").Trim();
-		string titl = s, resto = string.Empty;
+		string cabeca = s, resto = string.Empty;
 		int i = s.IndexOf("\n\n");
-		if (i > 0) { titl = s.Substring(0, i).Trim(); resto = s.Substring(i + 2).Trim(); }
+		if (i > 0) { cabeca = s.Substring(0, i).Trim(); resto = s.Substring(i + 2).Trim(); }
 
-		int esq = Uf.E(20);
+		int topo = Uf.E(20);
 		int tw = Uf.E(460 - 20 - 64);
 		// The text starts at x = 64, which leaves room for the 32-unit circle painted at x = 18.
-		Label a = Rotulo(titl, Uf.E(64), esq, tw, Tema.Texto, 10.5f, FontStyle.Bold);
+		Label a = Rotulo(cabeca, Uf.E(64), topo, tw, Tema.Texto, 10.5f, FontStyle.Bold);
 		Controls.Add(a);
-		esq = a.Bottom + Uf.E(8);
+		topo = a.Bottom + Uf.E(8);
 		if (resto.Length > 0)
 		{
-			Label b = Rotulo(resto, Uf.E(64), esq, tw, Tema.Fraco, 9.5f, FontStyle.Regular);
-			Controls.Add(b); esq = b.Bottom + Uf.E(8);
+			Label b = Rotulo(resto, Uf.E(64), topo, tw, Tema.Fraco, 9.5f, FontStyle.Regular);
+			Controls.Add(b); topo = b.Bottom + Uf.E(8);
 		}
 		int altura = Uf.E(20) + Uf.E(36); /* ? e uma folga */
 		// The buttons go below both the text and the circle's area, whichever is lower, plus a gap
 		// of 14.
-		int botTopo = Math.Max(esq, altura) + Uf.E(14);
+		int botTopo = Math.Max(topo, altura) + Uf.E(14);
 
 		if (nomes == null || nomes.Length == 0) nomes = Nomes(botoes);
 		DialogResult[] res = Resultados(botoes);
@@ -176,8 +176,7 @@ public class CaixaMensagem : Form
 	{
 		// true picks the first result and false the last. For YesNoCancel, false gives Cancel, not
 		// No. With a single OK button, both give OK.
-		DialogResult r = Resultados(Botoes)[sim ? 0 : Resultados(Botoes).Length - 1];
-		DialogResult = r; Close();
+		DialogResult = Resultados(Botoes)[sim ? 0 : Resultados(Botoes).Length - 1]; Close();
 	}
 }
 }
