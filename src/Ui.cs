@@ -93,7 +93,7 @@ namespace PescaAuto
             NumericUpDown n = new CampoNumero();
             n.Left = x + RECUO; n.Top = y;
             n.Width = w - RECUO * 2; n.Minimum = min; n.Maximum = max; n.DecimalPlaces = dec;
-            n.Increment = (dec > 0) ? new decimal(1, 0, 0, false, 2) : new decimal(1);
+            n.Increment = (dec > 0) ? 0.01m : 1m;
             if (val < min) val = min; if (val > max) val = max;
             n.Value = val; n.BackColor = Tema.Campo; n.ForeColor = Tema.Texto;
             n.BorderStyle = BorderStyle.None; n.Font = Tema.F(9.5f);
