@@ -16,7 +16,7 @@ namespace PescaAuto {
 /// o teclado ao jogo e espera que a tecla pedida seja premida
 public class EsperaTecla : Form {
     [DllImport("user32.dll")] static extern short GetAsyncKeyState(int vKey);
-    const int WS_EX_NOACTIVATE = 0x08000000, WS_EX_TOPMOST = 0x00000008, VK_ESC = 0x1B;
+    const int WS_EX_NOACTIVATE = 0x08000000, WS_EX_TOPMOST = 0x00000008, VK_ESCAPE = 0x1B;
 
     public bool Pronto, Cancelado;
     private readonly Label texto;
@@ -72,7 +72,7 @@ public class EsperaTecla : Form {
     /// ao carregar, fecha a janelinha e faz uma pausa curta ANTES de devolver o controlo
     public static bool Esperar(int vk, string nome) {
         GetAsyncKeyState(vk);          // ignora o que já estava premido antes de pedir
-        GetAsyncKeyState(VK_ESC);
+        GetAsyncKeyState(VK_ESCAPE);
         using (var cx = new EsperaTecla(nome)) {
             cx.Show();
             Application.DoEvents();
@@ -81,7 +81,7 @@ public class EsperaTecla : Form {
                 Application.DoEvents();
                 Thread.Sleep(12);
                 if ((GetAsyncKeyState(vk) & 0x8000) != 0) cx.Pronto = true;
-                else if ((GetAsyncKeyState(VK_ESC) & 0x8000) != 0) cx.Cancelado = true;
+                else if ((GetAsyncKeyState(VK_ESCAPE) & 0x8000) != 0) cx.Cancelado = true;
             }
             cx.Hide();
             Application.DoEvents();
