@@ -35,7 +35,7 @@
 #include <time.h>
 #include <unistd.h>
 
-typedef void *H;
+typedef void *HANDLE;
 static pthread_mutex_t mx = PTHREAD_MUTEX_INITIALIZER, mxX = PTHREAD_MUTEX_INITIALIZER;
 
 /* ---- definicoes lidas do pesca.ini (os valores de origem sao os do programa) ---- */
@@ -192,26 +192,26 @@ static uint32_t pixel(int x, int y, long t)
     return RGB(15 + (int)(n % 30), 70 + (int)((n >> 8) % 40), 100 + (int)((n >> 16) % 50));   // agua
 }
 
-#define H_ECRA ((H)(intptr_t)0x5C00)
-#define H_JANELA ((H)(intptr_t)0x5C01)
-#define H_STOCK ((H)(intptr_t)0x5C02)
+#define H_ECRA ((HANDLE)(intptr_t)0x5C00)
+#define H_JANELA ((HANDLE)(intptr_t)0x5C01)
+#define H_STOCK ((HANDLE)(intptr_t)0x5C02)
 #define NH 64
 static struct { int usado, bmp; } dcs[NH];            // bmp: indice+1 do bitmap escolhido
 static struct { int usado, w, h; uint32_t *px; } bmps[NH];
-static int dcDe(H h) { intptr_t i = (intptr_t)h - 0x10000; return i >= 0 && i < NH && dcs[i].usado ? (int)i : -1; }
-static int bmpDe(H h) { intptr_t i = (intptr_t)h - 0x20000; return i >= 0 && i < NH && bmps[i].usado ? (int)i : -1; }
+static int dcDe(HANDLE h) { intptr_t i = (intptr_t)h - 0x10000; return i >= 0 && i < NH && dcs[i].usado ? (int)i : -1; }
+static int bmpDe(HANDLE h) { intptr_t i = (intptr_t)h - 0x20000; return i >= 0 && i < NH && bmps[i].usado ? (int)i : -1; }
 
 int GetSystemMetrics(int i) { pthread_mutex_lock(&mx); avancar(); int r = i == 0 ? largura() : i == 1 ? altura() : 0; pthread_mutex_unlock(&mx); return r; }
 int SetProcessDPIAware(void) { return 1; }
-H GetDC(H h) { return H_ECRA; }
-int ReleaseDC(H h, H hdc) { return hdc == H_ECRA; }
-H GetForegroundWindow(void) { return H_JANELA; }
+HANDLE GetDC(HANDLE h) { return H_ECRA; }
+int ReleaseDC(HANDLE h, HANDLE hdc) { return hdc == H_ECRA; }
+HANDLE GetForegroundWindow(void) { return H_JANELA; }
 unsigned timeBeginPeriod(unsigned p) { return 0; }
 unsigned timeEndPeriod(unsigned p) { return 0; }
-int RegisterHotKey(H h, int id, unsigned mods, unsigned vk) { return 0; }
-int UnregisterHotKey(H h, int id) { return 0; }
+int RegisterHotKey(HANDLE h, int id, unsigned mods, unsigned vk) { return 0; }
+int UnregisterHotKey(HANDLE h, int id) { return 0; }
 
-int GetWindowText(H h, char *s, int max)
+int GetWindowText(HANDLE h, char *s, int max)
 {
     const char *e = getenv("PESCA_JANELA");
     if (!s || max <= 0 || h != H_JANELA) return 0;
@@ -219,36 +219,36 @@ int GetWindowText(H h, char *s, int max)
     return (int)strlen(s);
 }
 
-H CreateCompatibleDC(H hdc)
+HANDLE CreateCompatibleDC(HANDLE hdc)
 {
-    H r = NULL; pthread_mutex_lock(&mx);
-    for (int i = 0; i < NH && !r; i++) if (!dcs[i].usado) { dcs[i].usado = 1; dcs[i].bmp = 0; r = (H)(intptr_t)(0x10000 + i); }
+    HANDLE r = NULL; pthread_mutex_lock(&mx);
+    for (int i = 0; i < NH && !r; i++) if (!dcs[i].usado) { dcs[i].usado = 1; dcs[i].bmp = 0; r = (HANDLE)(intptr_t)(0x10000 + i); }
     pthread_mutex_unlock(&mx); return r;
 }
 
-H CreateCompatibleBitmap(H hdc, int w, int h)
+HANDLE CreateCompatibleBitmap(HANDLE hdc, int w, int h)
 {
-    H r = NULL; if (w <= 0 || h <= 0) return NULL;
+    HANDLE r = NULL; if (w <= 0 || h <= 0) return NULL;
     pthread_mutex_lock(&mx);
     for (int i = 0; i < NH && !r; i++)
         if (!bmps[i].usado && (bmps[i].px = calloc((size_t)w * h, 4)))
-        { bmps[i].usado = 1; bmps[i].w = w; bmps[i].h = h; r = (H)(intptr_t)(0x20000 + i); }
+        { bmps[i].usado = 1; bmps[i].w = w; bmps[i].h = h; r = (HANDLE)(intptr_t)(0x20000 + i); }
     pthread_mutex_unlock(&mx); return r;
 }
 
-H SelectObject(H hdc, H obj)
+HANDLE SelectObject(HANDLE hdc, HANDLE obj)
 {
-    H r = NULL; pthread_mutex_lock(&mx);
+    HANDLE r = NULL; pthread_mutex_lock(&mx);
     int d = dcDe(hdc), b = bmpDe(obj);
     if (d >= 0 && (b >= 0 || obj == H_STOCK))
     {
-        r = dcs[d].bmp ? (H)(intptr_t)(0x20000 + dcs[d].bmp - 1) : H_STOCK;
+        r = dcs[d].bmp ? (HANDLE)(intptr_t)(0x20000 + dcs[d].bmp - 1) : H_STOCK;
         dcs[d].bmp = b + 1;
     }
     pthread_mutex_unlock(&mx); return r;
 }
 
-int DeleteObject(H obj)
+int DeleteObject(HANDLE obj)
 {
     pthread_mutex_lock(&mx);
     int b = bmpDe(obj);
@@ -256,7 +256,7 @@ int DeleteObject(H obj)
     pthread_mutex_unlock(&mx); return b >= 0;
 }
 
-int DeleteDC(H hdc)
+int DeleteDC(HANDLE hdc)
 {
     pthread_mutex_lock(&mx);
     int d = dcDe(hdc); if (d >= 0) dcs[d].usado = 0;
@@ -264,7 +264,7 @@ int DeleteDC(H hdc)
 }
 
 // copia um rectangulo do ecra para o bitmap escolhido no DC de memoria
-int BitBlt(H hd, int x, int y, int w, int h, H hs, int sx, int sy, unsigned rop)
+int BitBlt(HANDLE hd, int x, int y, int w, int h, HANDLE hs, int sx, int sy, unsigned rop)
 {
     int ok = 0; pthread_mutex_lock(&mx);
     long t = avancar();
@@ -283,10 +283,10 @@ int BitBlt(H hd, int x, int y, int w, int h, H hs, int sx, int sy, unsigned rop)
     pthread_mutex_unlock(&mx); return ok;
 }
 
-typedef struct { int32_t biSize, biWidth, biHeight; int16_t biPlanes, biBitCount; int32_t biCompression, biSizeImage, biXPelsPerMeter, biYPelsPerMeter, biClrUsed, biClrImportant; } CABECALHO;
+typedef struct { int32_t biSize, biWidth, biHeight; int16_t biPlanes, biBitCount; int32_t biCompression, biSizeImage, biXPelsPerMeter, biYPelsPerMeter, biClrUsed, biClrImportant; } BITMAPINFOHEADER;
 
 // linhas do bitmap em 32 bits 0x00RRGGBB; altura negativa = de cima para baixo
-int GetDIBits(H hdc, H hbm, unsigned start, unsigned lines, int32_t *bits, CABECALHO *bi, unsigned usage)
+int GetDIBits(HANDLE hdc, HANDLE hbm, unsigned start, unsigned lines, int32_t *bits, BITMAPINFOHEADER *bi, unsigned usage)
 {
     int n = 0; pthread_mutex_lock(&mx);
     int b = bmpDe(hbm);
@@ -303,7 +303,7 @@ int GetDIBits(H hdc, H hbm, unsigned start, unsigned lines, int32_t *bits, CABEC
 }
 
 // COLORREF 0x00BBGGRR
-unsigned GetPixel(H hdc, int x, int y)
+unsigned GetPixel(HANDLE hdc, int x, int y)
 {
     unsigned r = 0xFFFFFFFFu; pthread_mutex_lock(&mx);
     long t = avancar();
