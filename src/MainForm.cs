@@ -1,8 +1,8 @@
 /*
  * Holds the main window's state as the fields of a partial Form class: the controls of each tab
  * page, the timers, the shared objects for config, engine, stock and history, and bool flags.
- * Nothing here runs. Every field starts at its default (null, false or zero) except the two set
- * to false on purpose; op, like the other data objects, is made in the constructor.
+ * Nothing here runs. Every field starts at its default (null, false or zero); op, like the other
+ * data objects, is made in the constructor.
  */
 using System.Drawing;
 using System.Windows.Forms;
@@ -26,10 +26,6 @@ public partial class MainForm : Form {
     // ---------- estado principal ----------
     const int NITENS = 24;
     Diario diario;
-    /// <summary>
-    /// op, like every other reference field, stays null until it is assigned (the constructor
-    /// makes it), so using it before then throws NullReferenceException.
-    /// </summary>
     Operacoes op;
     Caixa cGuardado, cContas, cIscas, cRegistos, cPartes;
     const int NPARTES = 8, HPARTES = 240;
@@ -58,10 +54,6 @@ public partial class MainForm : Form {
     CaixaEscura jpFim, jpComida, jpRitmo, jpArm;
     Painel painel;
     int painelTopo;
-    /// <summary>
-    /// A Windows Forms timer raises Tick on the UI thread, so its handler can touch controls
-    /// directly; a slow handler also holds up painting and input.
-    /// </summary>
     System.Windows.Forms.Timer amostra;
     BotaoEscuro bAjustarPainel, rAntes, rDepois;
     double segHistorico;
@@ -103,10 +95,6 @@ public partial class MainForm : Form {
     BotaoEscuro bLimparSt;
     TabPage tDef, tAdv;
     ComboBox cbArrancar, cbSair, cbLancar, cbPuxar, cbFoto;
-    /// <summary>
-    /// NumericUpDown.Value is a decimal, so each read needs a cast or a Convert call before it is
-    /// used as an int or a double.
-    /// </summary>
     NumericUpDown nMargem, nLatencia, nVelMin, nPausa, nTimeoutAp, nTimeoutMg,
         nEspLancar, nMaxFalhas, nHold;
     NumericUpDown nValor, nPrecoCana;
@@ -144,10 +132,6 @@ public partial class MainForm : Form {
     Stock stock;
     Historico hist;
     string fimPendente;
-    /// <summary>
-    /// volatile makes every read see the latest write from any thread, but a compound update such
-    /// as ++ is still not atomic.
-    /// </summary>
     volatile int somPendente;
     bool avisouComida, avisouIscas;
     CaixaEscura kResultado;
@@ -163,22 +147,11 @@ public partial class MainForm : Form {
     const int LARG = 1020, ALT = 860;
     const int CW = 456, CGAP = 32;
 
-    /// <summary>
-    /// readonly means Lic can only be assigned in a constructor or an initializer; after that the
-    /// reference is fixed, though the object it points to can still change.
-    /// </summary>
     public readonly Licenca Lic;
     TabPage tabAnterior;
-    /// <summary>
-    /// Being static, SemEscala is shared by every MainForm in the process, not kept per window.
-    /// </summary>
     public static bool SemEscala;
     bool aEscalar;
 
-    /// <summary>
-    /// Chains to the constructor that takes one argument, passing null, so both ways of creating
-    /// the form share one setup.
-    /// </summary>
     public MainForm() : this(null) { }
 
     System.Windows.Forms.Control[] tecnicos;
@@ -194,10 +167,6 @@ public partial class MainForm : Form {
     // ---------- o histórico ----------
     const string FORMATO_HIS = "{0,6}  {1,6} {2,6} {3,5}  {4,12} {5,12} {6,12}   {7}";
     Label lFomeGuardada;
-    /// <summary>
-    /// The false initializer only repeats the default. The field is public and static, so code
-    /// anywhere in the process can change it for all windows.
-    /// </summary>
     public static bool NaoAbrirCartao = false;
     Canas canasDaSessao;
 
